@@ -1,0 +1,227 @@
+namespace ExprParser;
+
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.IO;
+using System.Windows.Forms;
+using System.Linq;
+
+/// <summary>
+/// A chain of powers a^b^c kept as a list; Positive[0] is the base and each later item is applied
+/// left to right, so (2,3,2) means (2^3)^2 = 64.
+/// </summary>
+public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
+{
+	public List<OptNExprBase> Positive;
+	public void ResetPositive() => Positive = new List<OptNExprBase>();
+	public OptNPowExpr(BinaryReader br, double[] nv, string[] sv, object[] ov)
+	{
+		Positive = new List<OptNExprBase>();
+		var _Count = br.ReadInt32();
+		for (int i = 1; i <= _Count; i++)
+		{
+			Positive.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
+		}
+	}
+	protected internal OptNPowExpr()
+	{
+		Positive = new List<OptNExprBase>();
+	}
+	protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
+	{
+		bool need_copy = false;
+		var ppositive = Positive.ConvertAll(a =>
+		{
+			var res = f(a as OptExprBase);
+			if (a != res) need_copy = true;
+			return res as OptNExprBase;
+		}
+		);
+		if (need_copy)
+		{
+			var res = new OptNPowExpr();
+			res.Positive = ppositive;
+			return res;
+		}
+		return this;
+	}
+	public IEnumerable<OptExprBase> GetPositive()
+	{
+		return Positive.Select(a => { OptNExprBase tmp = a; return tmp as OptExprBase; });
+	}
+	protected internal IOptExpr OptimizeOperand(IOptExpr a)
+	{
+		return a.Optimize();
+	}
+	protected internal bool IsOneLiteralFactor(OptNExprBase a)
+	{
+		OptNExprBase b = a as OptNExprBase;
+		return (b != Positive[0]) && (b is OptNLiteralExpr) && (b.res == 1.0);
+	}
+	protected internal bool IsLiteral(OptNExprBase a)
+	{
+		OptNExprBase b = a as OptNExprBase;
+		return b is IOptLiteralExpr;
+	}
+	public override IOptExpr Optimize()
+	{
+		var TransformAllSubExprs_rez = TransformAllSubExprs(this.OptimizeOperand);
+		var npowe = TransformAllSubExprs_rez as OptNPowExpr;
+		OptNPowExpr pe;
+		// A nested power as the base is flattened: ((a^b)^c) becomes one chain a,b,c, which is the
+		// same value under left-to-right evaluation.
+		if ((npowe.Positive[0] is IOptPowExpr) ? true : false)
+		{
+			pe = new OptNPowExpr();
+			OptExprBase o;
+			foreach (var opta in (npowe.Positive[0] as IOptPowExpr).GetPositive())
+			{
+				o = opta;
+				(pe.Positive).Add((OptExprBase.AsDefinitelyNumExpr(o, null).Optimize() as OptNExprBase));
+			}
+			(pe.Positive).AddRange(npowe.Positive.Skip(1));
+		}
+		else
+			pe = npowe;
+		// Drops literal 1 exponents, since x^1 = x; the base itself is never dropped, even when it
+		// is 1.
+		pe.Positive.RemoveAll(this.IsOneLiteralFactor);
+		double tmp_res;
+		OptNExprBase o_;
+		OptNLiteralExpr fblt_res;
+		if (pe.Positive.Count == 1)
+			return pe.Positive[0];
+		var cnt_slt = (pe.Positive).Count(this.IsLiteral);
+		// Every item is a literal, so the whole chain folds to one number, e.g. 2,3,2 gives 64.
+		if (cnt_slt == pe.Positive.Count)
+		{
+			tmp_res = pe.Positive[0].res;
+			foreach (var o0 in (pe.Positive).Skip(1))
+			{
+				o_ = o0;
+				tmp_res = (System.Math.Pow(tmp_res, o_.res));
+			}
+			return new OptNLiteralExpr(tmp_res);
+		}
+		else if (cnt_slt < 2)
+			return pe;
+		else
+		{
+			// A literal base absorbs each literal exponent in place, keeping non-literal exponents
+			// in order; this reorders powers, which holds because (a^b)^c = (a^c)^b.
+			if ((pe.Positive[0] is OptNLiteralExpr))
+			{
+				fblt_res = pe.Positive[0] as OptNLiteralExpr;
+				var npe0 = new OptNPowExpr();
+				(npe0.Positive).Add(fblt_res);
+				foreach (var o1 in (pe.Positive).Skip(1))
+				{
+					o_ = o1;
+					if ((o_ is IOptLiteralExpr))
+						fblt_res.res = (System.Math.Pow(fblt_res.res, o_.res));
+					else
+						(npe0.Positive).Add(o_);
+				}
+				return npe0;
+			}
+			else
+			{
+				var npe0 = new OptNPowExpr();
+				// Literal exponents are multiplied into one, since (x^2)^3 = x^6; infinite
+				// exponents are kept apart so they are never multiplied with others.
+				var skip00_n = 1.0;
+				(npe0.Positive).Add(pe.Positive[0]);
+				foreach (var o2 in (pe.Positive).Skip(1))
+				{
+					o_ = o2;
+					if ((o_ is IOptLiteralExpr) && (!System.Double.IsInfinity(o_.res)))
+						skip00_n *= o_.res;
+					else
+						(npe0.Positive).Add(o_);
+				}
+				// A product of 1 would be a no-op exponent, so it is not appended.
+				if (!(skip00_n == 1.0))
+					(npe0.Positive).Add(new OptNLiteralExpr(skip00_n));
+				if ((npe0.Positive).Count == 1)
+					return npe0.Positive[0];
+				else
+					return npe0;
+			}
+		}
+	}
+    public override void ClampLists()
+    {
+        Positive.Capacity = Positive.Count;
+
+		foreach (var slf in Positive)
+		    slf.ClampLists();
+    }
+	public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
+	{
+		var slf = this;
+		// A power is always numeric, so a context that forbids numbers is a type conflict.
+		if (!CB_N) throw new ConflictingExprTypesException(null, null);
+		slf.ExecuteOnEverySubExpr(a => a.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn));
+	}
+	protected internal bool IsSameItemPair(Tuple<OptNExprBase, OptNExprBase> a)
+	{
+		var tmp = a as Tuple<OptNExprBase, OptNExprBase>;
+		return tmp.Item1.IsSame(tmp.Item2);
+	}
+	public override bool IsSame(IOptExpr oe)
+	{
+		var o = oe as OptNPowExpr;
+		if (o == null) return false ;
+		return (o.Positive.Count == Positive.Count) && PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(o.Positive, Positive).All(IsSameItemPair);
+	}
+	/// <summary>
+	/// Operands are yielded before this.Calc, so each operand's res is ready when Calc reads it.
+	/// </summary>
+	public override IEnumerable<Action> GetCalc()
+	{
+		foreach (var a in Positive)
+			foreach (var act in a.GetCalc())
+				yield return act;
+		yield return this.Calc;
+	}
+	public override void Save(BinaryWriter bw)
+	{
+		// Tag bytes 4 and 1 come first, then the count and the items; the BinaryReader constructor
+		// expects to be positioned after these tags.
+		bw.Write((byte)4);
+		bw.Write((byte)1);
+		bw.Write((int)Positive.Count);
+		foreach (var npoe in Positive)
+			npoe.Save(bw);
+	}
+	public override string ToString(string[] nvn, string[] svn, string[] ovn)
+	{
+		var res = "";
+		StringBuilder sb = new StringBuilder();
+		sb.Append("(");
+		sb.Append(Positive[0].ToString(nvn, svn, ovn));
+		var ii1 = Positive.Count - 1;
+		for (int i = 1; i <= ii1; i++)
+		{
+			sb.Append("^");
+			sb.Append(Positive[i].ToString(nvn, svn, ovn));
+		}
+		;
+		sb.Append(")");
+		res = sb.ToString();
+		return res;
+	}
+    internal void Calc()
+	{
+		var slf = this;
+		slf.res = slf.Positive[0].res;
+		var ii1 = slf.Positive.Count - 1;
+		for (int i = 1; i <= ii1; i++)
+		{
+			{
+				slf.res = System.Math.Pow(slf.res, slf.Positive[i].res);;
+			}
+		}
+	}
+}

@@ -1,0 +1,160 @@
+namespace ExprParser;
+
+using PABCSystem;
+using System.Linq;
+using System.Collections.Generic;
+using System.Collections;
+using System.IO;
+using System;
+using System.Text;
+using System.Windows.Forms;
+
+/// <summary>
+/// Base for function calls returning text; it mirrors the numeric version but folds into a text
+/// literal.
+/// </summary>
+public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
+{
+	public string name;
+	public OptExprBase[] par;
+	public void NormalizeName()
+	{
+		name = (name == null ? "" : name);
+	}
+	public OptSFuncExpr(BinaryReader br, string name, double[] nv, string[] sv, object[] ov)
+	{
+		// Runs before the name is assigned, so a null name argument stays null here.
+		NormalizeName();
+		this.name = name;
+		par = new OptExprBase[br.ReadInt32()];
+		// The stored count comes first; zero gives an empty par, for which ToString would fail on
+		// par[0].
+		foreach (var ff in PABCSystem.PABCSystem.Range(0, par.Length - 1))
+		{
+			par[ff] = OptExprBase.Load(br, nv, sv, ov);
+		}
+	}
+	public abstract Type[] GetTps();
+	public abstract IOptFuncExpr Copy(OptExprBase[] par);
+	public abstract void CheckParams();
+	protected internal OptSFuncExpr()
+	{
+		NormalizeName();
+	}
+	protected internal void CheckParamsBase()
+	{
+		var b = true;
+		var tps = GetTps();
+		if (par.Length != tps.Length) throw new InvalidFuncParamCountException(this, this.name, tps.Length, par.Length);
+			foreach (var ii in PABCSystem.PABCSystem.Range(0, tps.Length - 1))
+			{
+				// An argument typed object passes against any parameter type.
+				if (par[ii].GetResType() != tps[ii] && (b && par[ii].GetResType() != typeof(object))) throw new InvalidFuncParamTypesException(this, this.name, ii, tps[ii], par[ii].GetResType());
+			}
+	}
+	protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
+	{
+		bool need_copy = false;
+		var ppositive = PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll(par, a =>
+		{
+			var res = f(a);
+			if (a != res) need_copy = true;
+			return res as OptExprBase;
+		}
+		);
+		// A new node is built only when some argument changed, so an unchanged tree keeps its
+		// identity.
+		return (need_copy ? Copy(ppositive) : this);
+	}
+	protected internal IOptExpr OptimizeOperand(IOptExpr a)
+	{
+		return a.Optimize();
+	}
+	protected internal bool IsLiteralArg(OptExprBase a)
+	{
+		OptExprBase b = a as OptExprBase;
+		return b is IOptLiteralExpr;
+	}
+	public override IEnumerable<Action> GetCalc()
+	{
+		return par.SelectMany(a =>
+		{
+			OptExprBase h = a;
+			return h.GetCalc();
+		}
+		);
+	}
+	public override IOptExpr Optimize()
+	{
+		var TransformAllSubExprs_rez = TransformAllSubExprs(OptimizeOperand);
+		var sfe = TransformAllSubExprs_rez as OptSFuncExpr;
+		// Checks this node's arguments rather than those of sfe, the rebuilt copy.
+		CheckParams();
+		// With all arguments literal, the call is run once at optimize time and replaced by its
+		// text result.
+		if ((sfe.par.All(this.IsLiteralArg)))
+		{
+			foreach (var a in sfe.GetCalc())
+				a();
+			return new OptSLiteralExpr(sfe.res);
+		}
+		else
+			return sfe;
+	}
+    public override void ClampLists()
+    {
+        foreach (var slf in par)
+		    slf.ClampLists();
+    }
+	public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
+	{
+		var slf = this;
+		// A text function in a context that forbids text is a type conflict.
+		if (!CB_S) throw new ConflictingExprTypesException(null, null);
+			var tps = slf.GetTps();
+			foreach (var ii in PABCSystem.PABCSystem.Range(0, tps.Length - 1))
+			{
+				// Each argument is told which kinds it may take: a string parameter bars numbers
+				// and a double parameter bars text.
+				slf.par[ii].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, CB_N: tps[ii] != typeof(string), CB_S: tps[ii] != typeof(double));
+			}
+	}
+	protected internal bool IsSameArgPair(Tuple<OptExprBase, OptExprBase> a)
+	{
+		var tmp = a as Tuple<OptExprBase, OptExprBase>;
+		return tmp.Item1.IsSame(tmp.Item2);
+	}
+	public override bool IsSame(IOptExpr oe)
+	{
+		var o = oe as OptSFuncExpr;
+		if (o == null) return false ;
+		return (o.par.Length == par.Length) && PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(o.par, par).All(IsSameArgPair);
+	}
+	/// <summary>
+	/// Only the count and the arguments are written; the name and any tag are not written here.
+	/// </summary>
+	public override void Save(BinaryWriter bw)
+	{
+		bw.Write(par.Count());
+		foreach (var p in par)
+			p.Save(bw);
+	}
+	public override string ToString(string[] nvn, string[] svn, string[] ovn)
+	{
+		var res = "";
+		StringBuilder sb = new StringBuilder();
+		sb.Append(name);
+		sb.Append("(");
+		sb.Append(par[0].ToString(nvn, svn, ovn));
+		var ii1 = par.Length - 1;
+		for (int i = 1; i <= ii1; i++)
+		{
+			sb.Append(",");
+			sb.Append(par[i].ToString(nvn, svn, ovn));
+		}
+		;
+		sb.Append(")");
+		res = sb.ToString();
+		return res;
+	}
+}

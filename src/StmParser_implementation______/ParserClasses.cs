@@ -1,0 +1,31 @@
+using System;
+using ExprParser;
+using StmParser;
+
+namespace StmParser_implementation______ {
+	public class ExprStatementFilter {
+		public ExprStm ExprStatement;
+		public void ResetState() {}
+		/// <summary>
+		/// Reference comparison: only the exact ExprStatement instance is filtered out.
+		/// </summary>
+		public bool IsNotTarget(StmBase a) {
+			var e1 = a;
+			return e1 != ExprStatement;
+		}
+		public ExprStatementFilter() { ResetState(); }
+	}
+
+	public class StatementBinding {
+		public StmBase Statement;
+		public void ResetState() {}
+		/// <summary>
+		/// Pairs each expression with the one Statement held in the field.
+		/// </summary>
+		public Tuple<StmBase, OptExprWrapper> CreateBinding(OptExprWrapper a) {
+			var e = a;
+			return Tuple.Create(Statement, e);
+		}
+		public StatementBinding() { ResetState(); }
+	}
+}
