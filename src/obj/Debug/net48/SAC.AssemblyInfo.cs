@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("SAC")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+23d691aa46a3dbfbb3b458554e0f31d70a70d1ef")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+496cbb296c43f1a2d566cbf2fea041f0163e1d99")]
 [assembly: System.Reflection.AssemblyProductAttribute("SAC")]
 [assembly: System.Reflection.AssemblyTitleAttribute("SAC")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
