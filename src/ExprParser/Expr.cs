@@ -3,27 +3,28 @@ using System.Collections.Generic;
 using System.Linq;
 using PABCSystem;
 using PABCSystem_implementation______;
+using PABCExtension;
 using ExprParser_implementation______;
 using Parser = ExprParser_implementation______.ExprParser_implementation______;
 
 namespace ExprParser
 {
-	public class UnknownFunctionNameException : ExprCompilingException { }
-	public class InvalidFuncParamCountException : ExprCompilingException { }
-	public class InvalidFuncParamTypesException : ExprCompilingException { }
+	public class UnknownFunctionNameException : ExprCompilingException { public UnknownFunctionNameException(object Sender, string name) : base(Sender, string.Format("unknown function \"{0}\"", name), new KeyValuePair<string,object>("name", name)) { } }
+	public class InvalidFuncParamCountException : ExprCompilingException { public InvalidFuncParamCountException(object Sender, string name, int expected, int got) : base(Sender, string.Format("function \"{0}\" takes {1} parameter(s), but {2} given", name, expected, got), new KeyValuePair<string,object>("name", name)) { } }
+	public class InvalidFuncParamTypesException : ExprCompilingException { public InvalidFuncParamTypesException(object Sender, string name, int index, Type expected, Type got) : base(Sender, string.Format("parameter {0} of function \"{1}\" must be {2}, not {3}", index + 1, name, expected == null ? "null" : expected.Name, got == null ? "null" : got.Name), new KeyValuePair<string,object>("name", name)) { } }
 	
-	public class CannotSubStringExprException : ExprCompilingException { }
-	public class CannotDivStringExprException : ExprCompilingException { }
-	public class CannotMltALotStringsException : ExprCompilingException { }
-	public class CannotPowStringException : ExprCompilingException { }
-	public class TooBigStringException : ExprCompilingException { }
+	public class CannotSubStringExprException : ExprCompilingException { public CannotSubStringExprException(object Sender, object subtrahends) : base(Sender, "a string cannot be subtracted", new KeyValuePair<string,object>("subtrahends", subtrahends)) { } }
+	public class CannotDivStringExprException : ExprCompilingException { public CannotDivStringExprException(object Sender, object dividend, object divisor) : base(Sender, "a string cannot be divided or be a divisor", new KeyValuePair<string,object>("dividend", dividend), new KeyValuePair<string,object>("divisor", divisor)) { } }
+	public class CannotMltALotStringsException : ExprCompilingException { public CannotMltALotStringsException(object Sender, IEnumerable<object> strings) : base(Sender, "a string can only be multiplied by numbers, not by another string", new KeyValuePair<string,object>("strings", strings)) { } }
+	public class CannotPowStringException : ExprCompilingException { public CannotPowStringException(object Sender) : base(Sender, "a string cannot be used in a power") { } }
+	public class TooBigStringException : ExprCompilingException { public TooBigStringException(object Sender, System.Numerics.BigInteger len) : base(Sender, string.Format("the resulting string is too long ({0} characters)", len), new KeyValuePair<string,object>("len", len)) { } }
 	
-	public class CanNotMltNegStringException : ExprCompilingException { }
+	public class CanNotMltNegStringException : ExprCompilingException { public CanNotMltNegStringException(object Sender, System.Numerics.BigInteger count) : base(Sender, string.Format("a string cannot be repeated a negative number of times ({0})", count), new KeyValuePair<string,object>("count", count)) { } }
 	
-	public class ExpectedNumValueException : ExprCompilingException { }
-	public class CannotConvertToIntException : ExprCompilingException { }
+	public class ExpectedNumValueException : ExprCompilingException { public ExpectedNumValueException(object val) : base(val, string.Format("expected a number, got \"{0}\"", val), new KeyValuePair<string,object>("val", val)) { } }
+	public class CannotConvertToIntException : ExprCompilingException { public CannotConvertToIntException(object Sender, object n) : base(Sender, string.Format("{0} cannot be converted to an integer", n), new KeyValuePair<string,object>("n", n)) { } }
 	
-	public class CutOutOfRangeException : ExprCompilingException { }
+	public class CutOutOfRangeException : ExprCompilingException { public CutOutOfRangeException(object Sender, string s, System.Numerics.BigInteger i1, System.Numerics.BigInteger i2) : base(Sender, string.Format("cut {0}..{1} is out of range of \"{2}\" (length {3})", i1, i2, s, s.Length), new KeyValuePair<string,object>("s", s)) { } }
 	
 	/// <summary>
 	//Базовый класс ошибки загрузки программы
@@ -34,8 +35,8 @@ namespace ExprParser
 	}
 	
 	//Если встречена неизвестная комбинация типа и подтипа
-	public class InvalidExprTException : LoadException { }
-	public class InvalidFuncTException : LoadException { }
+	public class InvalidExprTException : LoadException { public InvalidExprTException(byte type, byte subtype) : base(string.Format("Unknown expression type {0}/{1}", type, subtype)) { } }
+	public class InvalidFuncTException : LoadException { public InvalidFuncTException(byte t) : base(string.Format("Unknown function type {0}", t)) { } }
 	
 	public abstract class Expr
 	{

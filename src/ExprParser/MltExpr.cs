@@ -182,10 +182,10 @@ namespace ExprParser
         }
 
         /// <summary>
-        /// The first step validates the count and sizes the buffer, one step then appends per
-        /// repetition, and the last step publishes the result. The loop bound reads cnt only after
-        /// the first step has been run by the consumer, so the steps must be executed in the order
-        /// yielded.
+        /// After the operands' steps, the first step validates the count and sizes the buffer, one
+        /// step then appends per repetition, and the last step publishes the result. The loop bound
+        /// reads cnt only after the first step has been run by the consumer, so the steps must be
+        /// executed in the order yielded.
         /// </summary>
         public override IEnumerable<Action> GetCalc()
         {
@@ -209,6 +209,8 @@ namespace ExprParser
                 StringBuilder sb = null;
 
                 #endregion Locals
+
+                foreach (var c in rh.Base.GetCalc().Concat(rh.Positive.GetCalc())) yield return c;
 
                 yield return
                 () =>
@@ -636,6 +638,8 @@ namespace ExprParser
                 StringBuilder sb = null;
 
                 #endregion Locals
+
+                foreach (var c in qv.Positive.Concat(qv.Negative).SelectMany(a => a.GetCalc())) yield return c;
 
                 // Whether the result is text is only known from the operands' current values, so
                 // it is decided in the first step. The branch below reads is_str only after this

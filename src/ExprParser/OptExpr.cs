@@ -11,6 +11,10 @@ namespace ExprParser
 	{
 		protected internal static System.Globalization.NumberFormatInfo nfi = new System.Globalization.NumberFormatInfo();
 		
+		// Tag bytes that Save writes and Load reads back: node type, then the sum subtype.
+		public enum EBaseType : byte { BinAriphm = 2 }
+		public enum BinAriphmType : byte { NbN = 1, SnS = 2 }
+		
 		public abstract Type GetResType();
 		public abstract object GetRes();
 		public abstract bool IsSame(IOptExpr oe);

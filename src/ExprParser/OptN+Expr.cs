@@ -125,7 +125,7 @@ namespace ExprParser
                 // removed. Then 0 == 0 holds for both counts and the result is a literal 0.
                 if (((pos_lexs == opt_self.Positive.Count) && (neg_lexs == opt_self.Negative.Count))) 
                 {
-                    var Result = new OptNLiteralExpr();
+                    var Result = new OptNLiteralExpr(0d);
                     foreach (var a in opt_self.Positive)
                     {
                         Result.res += a.res;
@@ -240,10 +240,8 @@ namespace ExprParser
         
         public override IEnumerable<Action> GetCalc()
         {
-            // This node's Calc action is yielded before its children's actions. Calc reads the
-            // children's res, so whoever runs this list must order it so children are computed
-            // first.
-            yield return () => {Calc();};
+            // The children's actions come first, so their res is ready when this node's Calc
+            // reads it.
             foreach (var a in Positive)
             {
                 foreach (var a2 in a.GetCalc())
@@ -258,6 +256,7 @@ namespace ExprParser
                     yield return a2;
                 }
             }
+            yield return () => {Calc();};
         }
         
         public override void Save(System.IO.BinaryWriter bw)
@@ -590,7 +589,6 @@ namespace ExprParser
         
         public override IEnumerable<Action> GetCalc()
         {
-            yield return () => {Calc();};
             foreach (var a in Positive)
             {
                 foreach (var a2 in a.GetCalc())
@@ -598,6 +596,7 @@ namespace ExprParser
                     yield return a2;
                 }
             }
+            yield return () => {Calc();};
         }
         
         public override void Save(System.IO.BinaryWriter bw)

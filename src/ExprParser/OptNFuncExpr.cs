@@ -6,7 +6,6 @@ using System.Collections;
 using System.IO;
 using System;
 using System.Text;
-using PABCSystem;
 using System.Windows.Forms;
 
 /// <summary>

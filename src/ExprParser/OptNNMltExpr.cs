@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using System.Text;
 using static PABCSystem.PABCSystem;
+using PABCExtension;
 
 namespace ExprParser
 {
@@ -222,6 +223,7 @@ namespace ExprParser
 
         public override IEnumerable<Action> GetCalc()
         {
+            foreach (var a in Positive.Concat(Negative)) foreach (var c in a.GetCalc()) yield return c;
             yield return Calc;
         }
 
@@ -263,9 +265,9 @@ namespace ExprParser
         }
 
         /// <summary>
-        /// Reads each item's stored res, so items must already be computed; GetCalc yields only
-        /// this node's own step. Division by a zero result gives infinity or NaN under double
-        /// arithmetic rather than an exception.
+        /// Reads each item's stored res, so items must already be computed; GetCalc yields their
+        /// steps before this node's own step. Division by a zero result gives infinity or NaN
+        /// under double arithmetic rather than an exception.
         /// </summary>
         internal void Calc()
         {

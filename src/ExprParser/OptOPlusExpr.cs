@@ -4,6 +4,7 @@ using System.Linq;
 using System.IO;
 using System.Text;
 using static PABCSystem.PABCSystem;
+using PABCExtension;
 
 namespace ExprParser
 {
@@ -143,6 +144,7 @@ namespace ExprParser
 
         public override IEnumerable<Action> GetCalc()
         {
+            foreach (var a in Positive.Concat(Negative)) foreach (var c in a.GetCalc()) yield return c;
             yield return Calc;
         }
 

@@ -1,6 +1,5 @@
 namespace ExprParser;
 
-using PABCSystem;
 using System.Linq;
 using System.Collections.Generic;
 using System.Collections;

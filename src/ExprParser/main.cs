@@ -313,13 +313,12 @@ namespace ExprParser
         }
 
         /// <summary>
-        /// Combines all steps into one multicast delegate that runs them in list order. An empty
-        /// sequence combines to null, so the result is null and StartCalc skips evaluation.
+        /// Runs the steps in list order, each one before the next is enumerated, since a step may
+        /// decide which steps follow. An empty sequence gives null, and StartCalc skips evaluation.
         /// </summary>
         private static CalcAction MakeCalcProc(IEnumerable<Action> calcs)
         {
-            var combined = Delegate.Combine(calcs.Cast<Delegate>().ToArray()) as Action;
-            return combined == null ? null : new CalcAction(combined.Invoke);
+            return calcs.Any() ? new CalcAction(() => { foreach (var a in calcs) a(); }) : null;
         }
 
         private static OptExprWrapper CreateWrapper(object main)
@@ -380,8 +379,9 @@ namespace ExprParser
             expr = expr.Optimize();
 
             // IsSame on variable nodes compares only the slot id, not the backing array. That is
-            // why SetVars runs on the result even when it is this wrapper.
+            // why SetMain and SetVars run on the result even when it is this wrapper.
             OptExprWrapper result = expr.IsSame(GetMain()) ? this : CreateWrapper(expr);
+            result.SetMain(expr as OptExprBase);
             result.SetVars(nNames, sNames, oNames, nValues, sValues, oValues);
             // Lists are clamped before GetCalc collects the calculation steps.
             expr.ClampLists();
@@ -422,6 +422,7 @@ namespace ExprParser
             expr = expr.Optimize();
 
             OptExprWrapper result = expr.IsSame(GetMain()) ? this : CreateWrapper(expr);
+            result.SetMain(expr as OptExprBase);
             result.SetVars(nNames, sNames, oNames, nValues, sValues, oValues);
             result.MainCalcProc = MakeCalcProc(expr.GetCalc());
             return result;
@@ -522,16 +523,23 @@ namespace ExprParser
 
         /// <summary>
         /// Changes this wrapper in place and returns it. Variable kinds are deduced from the
-        /// current name lists only, before vn is substituted, with empty global sets.
+        /// current name lists only, after vn is substituted, with empty global sets; variables of
+        /// the inserted expression count as objects.
         /// </summary>
         public OptExprWrapper ReplaceVar(string vn, OptExprBase oe)
         {
             IOptExpr expr = GetMain().UnFixVarExprs(n_vars_names, s_vars_names, o_vars_names);
 
+            // Substitution happens on named nodes, before binding, so the inserted expression's
+            // own variables are also bound to the new slots.
+            expr = expr.ReplaceVar(vn, oe);
+            var oAll = new HashSet<string>(o_vars_names);
+            AddVarNames(oe, oAll);
+
             var nSet = new HashSet<string>();
             var sSet = new HashSet<string>();
             var oSet = new HashSet<string>();
-            expr.DeduseVarsTypes(new HashSet<string>(n_vars_names), new HashSet<string>(s_vars_names), new HashSet<string>(o_vars_names), new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), nSet, sSet, oSet, true, true);
+            expr.DeduseVarsTypes(new HashSet<string>(n_vars_names), new HashSet<string>(s_vars_names), oAll, new HashSet<string>(), new HashSet<string>(), new HashSet<string>(), nSet, sSet, oSet, true, true);
 
             var nValues = new double[nSet.Count];
             var sValues = Enumerable.Repeat("", sSet.Count).ToArray();
@@ -540,9 +548,6 @@ namespace ExprParser
             var sNames = sSet.ToArray();
             var oNames = oSet.ToArray();
 
-            // Substitution happens on named nodes, before binding, so the inserted expression's
-            // own variables are also bound to the new slots.
-            expr = expr.ReplaceVar(vn, oe);
             expr = expr.FixVarExprs(nValues, sValues, oValues, nNames, sNames, oNames);
             expr = expr.Optimize();
 
@@ -551,6 +556,12 @@ namespace ExprParser
             expr.ClampLists();
             MainCalcProc = MakeCalcProc(expr.GetCalc());
             return this;
+        }
+
+        private static void AddVarNames(IOptExpr e, HashSet<string> names)
+        {
+            if (e is UnOptVarExpr) names.Add(((UnOptVarExpr)e).name);
+            else ((OptExprBase)e).ExecuteOnEverySubExpr(a => AddVarNames(a, names));
         }
 
         public string DebugStr

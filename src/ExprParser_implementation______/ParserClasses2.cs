@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using ExprParser;
 
 namespace ExprParser_implementation______
@@ -97,7 +98,7 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            return this.GetCalcBase();
+            return this.GetCalcBase().Append(Calc);
         }
 
         public override void Save(System.IO.BinaryWriter bw)
@@ -158,7 +159,7 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            return this.GetCalcBase();
+            return this.GetCalcBase().Append(Calc);
         }
 
         public OptFunc_Num(ExprParser.OptExprBase[] par)
@@ -289,7 +290,7 @@ namespace ExprParser_implementation______
 
         public override IEnumerable<Action> GetCalc()
         {
-            return this.GetCalcBase();
+            return this.GetCalcBase().Append(Calc);
         }
 
         public override void Save(System.IO.BinaryWriter bw)
@@ -425,7 +426,7 @@ namespace ExprParser_implementation______
 
         public override System.Collections.Generic.IEnumerable<Action> GetCalc()
         {
-            return this.GetCalcBase();
+            return this.GetCalcBase().Append(Calc);
         }
 
         public override void Save(System.IO.BinaryWriter bw)
@@ -513,7 +514,7 @@ namespace ExprParser_implementation______
 
         public override System.Collections.Generic.IEnumerable<Action> GetCalc()
         {
-            return this.GetCalcBase();
+            return this.GetCalcBase().Append(Calc);
         }
 
         public override void Save(System.IO.BinaryWriter bw)
@@ -566,7 +567,7 @@ namespace ExprParser_implementation______
 
         public override System.Collections.Generic.IEnumerable<Action> GetCalc()
         {
-            return this.GetCalcBase();
+            return this.GetCalcBase().Append(Calc);
         }
 
         public override void Save(System.IO.BinaryWriter bw)

@@ -187,7 +187,7 @@ namespace ExprParser_implementation______
         res.o_vars_names = o_vn;
         // The calc actions are chained into one delegate; with no actions the combine gives null
         // and MainCalcProc stays null.
-        res.MainCalcProc = (Delegate.Combine(opt_e.GetCalc().Cast<Delegate>().ToArray()) as Action) == null ? null : new bb((Delegate.Combine(opt_e.GetCalc().Cast<Delegate>().ToArray()) as Action).Invoke);
+        res.MainCalcProc = (Delegate.Combine(opt_e.GetCalc().Cast<Delegate>().ToArray()) as Action) == null ? null : new CalcAction((Delegate.Combine(opt_e.GetCalc().Cast<Delegate>().ToArray()) as Action).Invoke);
         return res;
       }
     }
@@ -220,6 +220,9 @@ namespace CompArgsData
     {
     }
     
+    public UndefinedCompArgNameException(string name) : base($"undefined arg name \"{name}\"", new KeyValuePair<string, object>("name", name)) =>
+      InitUndefinedName();
+    
     protected internal UndefinedCompArgNameException() => InitUndefinedName();
   }
   
@@ -229,6 +232,9 @@ namespace CompArgsData
     public void InitBoolParseState()
     {
     }
+    
+    public CannotParseBoolArgException(string name, string val) : base($"value \"{val}\" of \"{name}\" is not a boolean", new KeyValuePair<string, object>("name", name), new KeyValuePair<string, object>("val", val)) =>
+      InitBoolParseState();
     
     protected internal CannotParseBoolArgException() => InitBoolParseState();
   }
@@ -657,6 +663,8 @@ namespace StmParser
     };
     
     public virtual bool DoesRewriteVar(string vn) => (false);
+    
+    public virtual StmBlockRef GetBlRef() => null;
     
     public static StmBase FromString(StmBlock sb, string s, string[] par)
     {

@@ -196,7 +196,8 @@ namespace SAC
 			foreach(var elem in Directory.EnumerateDirectories(dir))
 			{
 				dir_name = elem;
-				if (File.Exists(dir_name + @"\Main.sac"))
+				// Joined with the system's separator: Mono's File.Exists ignores MONO_IOMAP.
+				if (File.Exists(Path.Combine(dir_name, "Main.sac")))
 					Scripts.Add(new ScriptFile(dir_name));
 				else
 					SubLibs.Add(new Lib(dir_name, this));
@@ -252,6 +253,74 @@ namespace SAC
 			{
 				Scripts = value;
 			}
+		}
+	}
+	
+	public delegate void ClearLineAction();
+	
+	public static class Program
+	{
+		/// <summary>
+		/// The console window's width and height in characters.
+		/// </summary>
+		public static int WW
+		{
+			get
+			{
+				return Console.WindowWidth;
+			}
+		}
+		
+		public static int WH
+		{
+			get
+			{
+				return Console.WindowHeight;
+			}
+		}
+		
+		/// <summary>
+		/// No arguments: browse the library in "lib" until a script is picked. Otherwise the first
+		/// argument is the script path (optionally with "#label") and the rest are switches.
+		/// </summary>
+		[STAThread]
+		public static void Main(string[] args)
+		{
+			if (args.Length == 0)
+			{
+				object choice = new Lib("lib", null);
+				while (!(choice is ScriptFile))
+					choice = ((Lib)choice).AskUser();
+				((ScriptFile)choice).Start();
+				return;
+			}
+			var fname = args[0];
+			MiscData.ExecParams ep;
+			try
+			{
+				ep = CompArgsData.CompArgsData.ParseArgs(args.Skip(1));
+			}
+			catch (CompArgsData._CompArgException e)
+			{
+				PABCSystem.PABCSystem.Writeln(e.Message);
+				return;
+			}
+			// The dialog gets the command line with every argument quoted, as it strips " \"!conf\""
+			// from it, and gives back the switches chosen there.
+			if (ep.help_conf)
+				ep = new CompArgsData.ArgsHelpForm(ep, fname, string.Join(" ", args.Select(a => "\"" + a + "\""))).ExecParams;
+			if (ep.lib_mode)
+			{
+				var scr = new StmParser.Script(fname, ep);
+				if (ep.debug)
+					PABCSystem.PABCSystem.Writeln(scr.ToString());
+				// "dir\demo.sac" is precompiled into "dir\demo.lib.sac".
+				var lib_fname = Path.ChangeExtension(fname.Split('#')[0], ".lib.sac");
+				scr.Save(File.Create(lib_fname));
+				PABCSystem.PABCSystem.WritelnFormat(LocaleData.LocaleData.Translate("LibSaved"), lib_fname);
+			}
+			else
+				new ScriptExecutor.ScriptExecutionForm(fname, ep);
 		}
 	}
 }

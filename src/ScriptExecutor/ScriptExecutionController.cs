@@ -6,6 +6,12 @@ using static PABCSystem.PABCSystem;
 using System.Windows.Forms;
 
 namespace ScriptExecutor {
+	/// <summary>
+	/// Reads a key's state as GetKeyState does: bit 0x80 set while the key is down.
+	/// </summary>
+	public delegate byte KeyStateReader(byte key);
+	public delegate void KeyListRefresher();
+
 	public class ScriptExecutionController {
 		public ScriptExecutionForm Form;
 		public RichTextBox Output;

@@ -42,6 +42,9 @@ namespace ScriptExecutor
 				var controller = new ScriptExecutionController();
 				controller.Form = this;
 				ScriptInstance = new StmParser.Script(entry_point, ep);
+				// !debug prints the compiled script's listing before the run.
+				if (ep.debug)
+					PABCSystem.PABCSystem.Writeln(ScriptInstance.ToString());
 				ScriptWorker = new Thread(controller.ExecuteScript);
 				form_thr = Thread.CurrentThread;
 				

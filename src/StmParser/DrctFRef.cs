@@ -31,7 +31,7 @@ namespace StmParser {
 				// A file name that does not fold to a literal is rejected, so includes are
 				// resolved before execution.
 				if (!(val is IOptLiteralExpr)) throw new ConstExprExpectedException(fname, val);
-				bl.Script.ReadFile(null, ObjToStr(val.GetRes()));
+				bl.Script.ReadFile(null, Script.CombinePaths(bl.Script.main_path, ObjToStr(val.GetRes())));
 			}
 		}
 	}

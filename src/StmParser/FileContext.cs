@@ -152,6 +152,13 @@ namespace StmParser
     }
     
     /// <summary>
+    /// The part of an expression that a file context area points into.
+    /// </summary>
+    public sealed class ExprContextArea
+    {
+    }
+    
+    /// <summary>
     /// Pairs an optimized expression with the source area it was parsed from, for error reporting.
     /// </summary>
     public sealed class ContextedExpr

@@ -44,31 +44,37 @@ namespace StmParser
     public class VarDefOtherTException : FileCompilingException
     {
         protected internal VarDefOtherTException() {}
+        public /*constructor*/ VarDefOtherTException(object Sender) : base(Sender, "a variable fixed by !SngDef to one type cannot take a value of the other type") {}
     }
     
     public class InvalidVarTypeException : FileCompilingException
     {
         protected internal InvalidVarTypeException() {}
+        public /*constructor*/ InvalidVarTypeException(object Sender, string tname) : base(Sender, $"\"{tname}\" is not a variable type (Num or Str expected)", new KeyValuePair<string,object>("tname",tname)) {}
     }
     
     public class InvalidVarAccessTypeException : FileCompilingException
     {
         protected internal InvalidVarAccessTypeException() {}
+        public /*constructor*/ InvalidVarAccessTypeException(object Sender, string text) : base(Sender, $"\"{text}\" is not an access specifier (readonly or const=... expected)", new KeyValuePair<string,object>("text",text)) {}
     }
     
     public class UndefinedDirectiveNameException : FileCompilingException
     {
         protected internal UndefinedDirectiveNameException() {}
+        public /*constructor*/ UndefinedDirectiveNameException(object Sender, string text) : base(Sender, $"unknown directive in \"{text}\"", new KeyValuePair<string,object>("text",text)) {}
     }
     
     public class UndefinedOperNameException : FileCompilingException
     {
         protected internal UndefinedOperNameException() {}
+        public /*constructor*/ UndefinedOperNameException(object Sender, string name) : base(Sender, $"unknown operator \"{name}\"", new KeyValuePair<string,object>("name",name)) {}
     }
     
     public class RefFileNotFound : FileCompilingException
     {
         protected internal RefFileNotFound() {}
+        public /*constructor*/ RefFileNotFound(object Sender, string fname) : base(Sender, $"file \"{fname}\" not found", new KeyValuePair<string,object>("fname",fname)) {}
     }
     
     public class InvalidLabelCharactersException : FileCompilingException
@@ -79,61 +85,73 @@ namespace StmParser
     public class RecursionTooBig : FileCompilingException
     {
         protected internal RecursionTooBig() {}
+        public /*constructor*/ RecursionTooBig(object Sender, int max) : base(Sender, $"recursion is too deep (more than {max} nested calls)", new KeyValuePair<string,object>("max",max)) {}
     }
     
     public class InsufficientStmParamCount : FileCompilingException
     {
         protected internal InsufficientStmParamCount() {}
+        public /*constructor*/ InsufficientStmParamCount(Script scr, int count, string[] par) : base(scr, $"\"{string.Join(" ", par)}\" has {par.Length} words, {count} expected", new KeyValuePair<string,object>("count",count), new KeyValuePair<string,object>("par",par)) {}
     }
     
     public class InvalidSleepLengthException : FileCompilingException
     {
         protected internal InvalidSleepLengthException() {}
+        public /*constructor*/ InvalidSleepLengthException(object Sender, int ms) : base(Sender, $"sleep length {ms} is negative", new KeyValuePair<string,object>("ms",ms)) {}
     }
     
     public class InvalidKeyCodeException : FileCompilingException
     {
         protected internal InvalidKeyCodeException() {}
+        public /*constructor*/ InvalidKeyCodeException(object Sender, int code) : base(Sender, $"{code} is not a valid key code", new KeyValuePair<string,object>("code",code)) {}
     }
     
     public class InvalidMouseKeyCodeException : FileCompilingException
     {
         protected internal InvalidMouseKeyCodeException() {}
+        public /*constructor*/ InvalidMouseKeyCodeException(object Sender, int code) : base(Sender, $"{code} is not a valid mouse button code", new KeyValuePair<string,object>("code",code)) {}
     }
     
     public class InvalidCompNameException : FileCompilingException
     {
         protected internal InvalidCompNameException() {}
+        public /*constructor*/ InvalidCompNameException(object Sender, string name) : base(Sender, $"\"{name}\" is not a comparison (< > <= >= = <> expected)", new KeyValuePair<string,object>("name",name)) {}
     }
     
     public class InvalidUseStartPosException : FileCompilingException
     {
         protected internal InvalidUseStartPosException() {}
+        public /*constructor*/ InvalidUseStartPosException(object Sender) : base(Sender, "!StartPos must be the first line of a labelled block, once") {}
     }
     
     public class ConstExprExpectedException : FileCompilingException
     {
         protected internal ConstExprExpectedException() {}
+        public /*constructor*/ ConstExprExpectedException(string text, OptExprBase expr) : base(null, $"\"{text}\" must be a constant expression", new KeyValuePair<string,object>("text",text), new KeyValuePair<string,object>("expr",expr)) {}
     }
     
     public class DuplicateLabelNameException : FileCompilingException
     {
         protected internal DuplicateLabelNameException() {}
+        public /*constructor*/ DuplicateLabelNameException(object Sender, string lbl) : base(Sender, $"label \"{lbl}\" is defined more than once", new KeyValuePair<string,object>("lbl",lbl)) {}
     }
     
     public class EntryPointNotFoundException : FileCompilingException
     {
         protected internal EntryPointNotFoundException() {}
+        public /*constructor*/ EntryPointNotFoundException(object Sender) : base(Sender, "the label to start from was not found") {}
     }
     
     public class CanOnlyStartFromStartPosException : FileCompilingException
     {
         protected internal CanOnlyStartFromStartPosException() {}
+        public /*constructor*/ CanOnlyStartFromStartPosException(object Sender) : base(Sender, "the script uses !StartPos, so it can only start at a block marked with it") {}
     }
     
     public class LabelNotFoundException : FileCompilingException
     {
         protected internal LabelNotFoundException() {}
+        public /*constructor*/ LabelNotFoundException(object Sender, string lbl) : base(Sender, $"label \"{lbl}\" not found", new KeyValuePair<string,object>("lbl",lbl)) {}
     }
     
     public class OutputStreamEmptyException : InnerException
@@ -145,7 +163,7 @@ namespace StmParser
     
     public class InvalidStmBlIdException : LoadException
     {
-        public /*constructor*/ InvalidStmBlIdException(int id) : base($"Unknown StmBlock ID: {id}") {}
+        public /*constructor*/ InvalidStmBlIdException(int id, int count) : base($"Unknown StmBlock ID: {id} (of {count})") {}
     }
     
     public class InvalidComprTException : LoadException
@@ -203,15 +221,23 @@ namespace StmParser
     
     public class CannotSerializeInExecModeException : WrongSettingsException
     {
-        public /*constructor*/ CannotSerializeInExecModeException(object Sender, DExecutionMode m) : base(Sender, $"cannot serialize a Script in {m} execution mode") {}
+        public /*constructor*/ CannotSerializeInExecModeException(object Sender, DExecutionMode m = DExecutionMode.Normal) : base(Sender, $"cannot serialize a Script in {m} execution mode") {}
     }
     
     public class CannotExecInLibModeException : WrongSettingsException
     {
-        public /*constructor*/ CannotExecInLibModeException(object Sender, DLoadingMode m) : base(Sender, $"cannot execute a Script in {m} loading mode") {}
+        public /*constructor*/ CannotExecInLibModeException(object Sender, DLoadingMode m = DLoadingMode.Library) : base(Sender, $"cannot execute a Script in {m} loading mode") {}
     }
 
+    public enum DExecutionMode { Normal }
+    public enum DLoadingMode { Library }
+
     // Исполнение
+
+    public delegate void OutputHandler(string s);
+    public delegate void SuspendedHandler();
+    public delegate void StopHandler();
+    public enum VarAccessT: byte { none, read_only, init_only }
 
     public sealed class SuppressedIOData: object
     {
@@ -784,5 +810,191 @@ namespace StmParser
             Result = $@"""{this.res}""";
             return Result;
         }
+    }
+    
+    /// <summary>
+    /// Text given as an expression, computed into res by the action GetCalc returns.
+    /// </summary>
+    public sealed class DInputSValue: InputSValue
+    {
+        public OptSExprWrapper e;
+        public /*constructor*/ DInputSValue(string text) { this.e = OptExprWrapper.FromExpr(Expr.FromString(text), OptExprBase.AsStrExpr) as OptSExprWrapper; }
+        public /*constructor*/ DInputSValue(OptSExprWrapper e) { this.e = e; }
+        
+        internal void Calc(ExecutingContext ec)
+        {
+            this.res = this.e.CalcS(ec.NumericVars, ec.StringVars);
+        }
+        public override Action<ExecutingContext> GetCalc()
+        {
+            return this.Calc;
+        }
+        
+        /// <summary>
+        /// A constant expression becomes static text; an unchanged one keeps this instance.
+        /// </summary>
+        public InputSValue Simplify(OptExprWrapper ne)
+        {
+            if (ne.GetMain() is IOptLiteralExpr)
+                return new SInputSValue(StmBase.ObjToStr(ne.GetMain().GetRes()));
+            if (ne == this.e) return this;
+            return new DInputSValue(ne as OptSExprWrapper);
+        }
+        public override InputSValue Optimize(HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(this.e.Optimize(nvn, svn));
+        }
+        public override InputSValue FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(this.e.FinalOptimize(nvn, svn, ovn));
+        }
+        public override OptExprWrapper FindVarUsages(string vn)
+        {
+            return this.e.DoesUseVar(vn) ? this.e : null;
+        }
+        
+        public override void Save(BinaryWriter bw)
+        {
+            bw.Write((byte)2);
+            this.e.Save(bw);
+        }
+        
+        public override String ToString()
+        {
+            return this.e.ToString();
+        }
+    }
+    
+    // InputNValue and its descendants
+    
+    public abstract class InputNValue: object
+    {
+        public double res;
+        /// <summary>
+        /// A null result means nothing has to be computed at run time, as with a static number.
+        /// </summary>
+        public virtual Action<ExecutingContext> GetCalc()
+        {
+            return null;
+        }
+        
+        public virtual InputNValue Optimize(HashSet<string> nvn, HashSet<string> svn)
+        {
+            return this;
+        }
+        public virtual InputNValue FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return this;
+        }
+        public virtual OptExprWrapper FindVarUsages(string vn)
+        {
+            return null;
+        }
+
+        public abstract void Save(BinaryWriter bw);
+        /// <summary>
+        /// Tag 1 is a static number, tag 2 a numeric expression.
+        /// </summary>
+        public static InputNValue Load(BinaryReader br)
+        {
+            byte b = br.ReadByte();
+            switch(b) {
+                case 1: // StaticInputNValue
+                    return new SInputNValue(br.ReadDouble());
+                case 2: // DynamicInputNValue
+                    return new DInputNValue(OptExprWrapper.Load(br) as OptNExprWrapper);
+                default: // Invalid input type
+                    throw new InvalidInpTException(b);
+            }
+        }
+    }
+    
+    /// <summary>
+    /// A fixed number known when the script is compiled.
+    /// </summary>
+    public sealed class SInputNValue: InputNValue
+    {
+        public /*constructor*/ SInputNValue(double res) { this.res = res; }
+        public override void Save(BinaryWriter bw)
+        {
+            bw.Write((byte)1);
+            bw.Write(this.res);
+        }
+        
+        public override String ToString()
+        {
+            return this.res.ToString(StmBase.NumberFormat);
+        }
+    }
+    
+    /// <summary>
+    /// A number given as an expression, computed into res by the action GetCalc returns; a string
+    /// result is an error.
+    /// </summary>
+    public sealed class DInputNValue: InputNValue
+    {
+        public OptNExprWrapper e;
+        public /*constructor*/ DInputNValue(string text) { this.e = OptExprWrapper.FromExpr(Expr.FromString(text), a => OptExprBase.AsDefinitelyNumExpr(a, null)) as OptNExprWrapper; }
+        public /*constructor*/ DInputNValue(OptNExprWrapper e) { this.e = e; }
+        
+        internal void Calc(ExecutingContext ec)
+        {
+            this.res = this.e.CalcN(ec.NumericVars, ec.StringVars);
+        }
+        public override Action<ExecutingContext> GetCalc()
+        {
+            return this.Calc;
+        }
+        
+        /// <summary>
+        /// A constant expression becomes a static number; an unchanged one keeps this instance.
+        /// </summary>
+        public InputNValue Simplify(OptExprWrapper ne)
+        {
+            if (ne.GetMain() is IOptLiteralExpr)
+                return new SInputNValue(StmBase.ObjToNum(ne.GetMain().GetRes()));
+            if (ne == this.e) return this;
+            return new DInputNValue(ne as OptNExprWrapper);
+        }
+        public override InputNValue Optimize(HashSet<string> nvn, HashSet<string> svn)
+        {
+            return Simplify(this.e.Optimize(nvn, svn));
+        }
+        public override InputNValue FinalOptimize(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn)
+        {
+            return Simplify(this.e.FinalOptimize(nvn, svn, ovn));
+        }
+        public override OptExprWrapper FindVarUsages(string vn)
+        {
+            return this.e.DoesUseVar(vn) ? this.e : null;
+        }
+        
+        public override void Save(BinaryWriter bw)
+        {
+            bw.Write((byte)2);
+            this.e.Save(bw);
+        }
+        
+        public override String ToString()
+        {
+            return this.e.ToString();
+        }
+    }
+    
+    /// <summary>
+    /// A statement that ends its block: the rest of the block is read into the next block, where
+    /// control resumes (the return point of a call, or the way on when a conditional jump is not
+    /// taken).
+    /// </summary>
+    public interface ICallOper: IContextJumpOper
+    {
+    }
+    
+    /// <summary>
+    /// A statement that decides itself where control goes next; after it nothing in the block
+    /// runs, so ReadFile skips the lines up to the next label.
+    /// </summary>
+    public interface IContextJumpOper
+    {
     }
 }

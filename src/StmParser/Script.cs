@@ -55,10 +55,10 @@ namespace StmParser
         public static char[] Separators9;
         internal Boolean ReadFile(Object context, String lbl)
         {
-            // Anything after the first '#' is a label, so the file is loaded once per path
+            // Anything after the first '#' is a label, so the file is loaded once per full path
             // whatever label was asked for; a second request returns false and reads nothing.
             lbl = lbl.Split(new char[] { '#' })[0];
-            if (!LoadedFiles.Add(lbl))
+            if (!LoadedFiles.Add(new FileInfo(lbl).FullName))
             {
                 return false;
             }
@@ -135,7 +135,7 @@ namespace StmParser
                         else if (first_word != "" & !ctx_jmp)
                         {
                             var words = ExprParser.ExprParser.SmartSplit(line, " ", -1);
-                            var stm = StmBase.FromString(blk, first_word, words);
+                            var stm = StmBase.FromString(blk, line, words);
                             if (stm == null) continue;
                             blk.stms.Add(stm);
                             // A call statement ends its block: the remaining statements go into an
@@ -182,8 +182,8 @@ namespace StmParser
         {
             String res = "";
             var sb = new StringBuilder();
-            var parts1 = p1.Split(new char[] { '\\' });
-            var parts2 = p2.Split(new char[] { '\\' });
+            var parts1 = p1.Split(new char[] { '\\', '/' });
+            var parts2 = p2.Split(new char[] { '\\', '/' });
             // Counts the leading path parts both sides share; comparison is case-sensitive.
             var common = parts1.Zip(parts2, (x, y) => Tuple.Create(x, y)).TakeWhile(AreEqualPair).Count();
             // One "..\" per remaining part of p1, e.g. p1 "C:\a\b", p2 "C:\a\c\d.txt" gives
@@ -334,16 +334,19 @@ namespace StmParser
                     {
                         var fst_sec = new List<Tuple<StmBase, ExprParser.OptExprWrapper>>();
                         // Collects uses of the assigned variable in later statements of the same
-                        // block, stopping at the first statement that overwrites it.
+                        // block, stopping at the first statement that overwrites it or a variable
+                        // the expression reads. Unless the variable itself is overwritten, other
+                        // blocks (after a jump, call, return or the block's end) may still read it.
+                        var in_loop = true;
                         foreach (var b in a.stms.SkipWhile(c => c != ld_expr_stm).Skip(1))
                         {
                             fst_sec.AddRange(from c in b.FindVarUsages(ld_expr_stm.vname)
                                              where c != null
                                              select Tuple.Create(b, c));
-                            if (b.DoesRewriteVar(ld_expr_stm.vname)) break;
+                            in_loop = !b.DoesRewriteVar(ld_expr_stm.vname);
+                            if (!in_loop || ld_expr_stm.Expression.n_vars_names.Concat(ld_expr_stm.Expression.s_vars_names).Concat(ld_expr_stm.Expression.o_vars_names).Any(b.DoesRewriteVar)) break;
                         }
 
-                        var in_loop = false;
                         if (a.next != null)
                         {
                             var stms_set = new HashSet<StmBase>(a.stms);
@@ -363,8 +366,7 @@ namespace StmParser
                         }
                         var ld_unfx_e = ld_expr_stm.Expression.GetMain().UnFixVarExprs(ld_expr_stm.Expression.n_vars_names, ld_expr_stm.Expression.s_vars_names, ld_expr_stm.Expression.o_vars_names)
                             as ExprParser.OptExprBase;
-                        // An unused assignment is dropped, or moved to the start of the next block
-                        // when only a loop reads it. A self-looping next block is left alone.
+                        // An assignment that nothing can read is dropped.
                         if (fst_sec.Count == 0)
                         {
                             if (!in_loop)
@@ -372,23 +374,15 @@ namespace StmParser
                                 a.stms.Remove(ld_expr_stm);
                                 need_opt = true;
                             }
-                            else if (a.next.next != a.next)
-                            {
-                                a.stms.Remove(ld_expr_stm);
-                                a.next.stms.Insert(0, ld_expr_stm);
-                                need_opt = true;
-                            }
                             continue;
                         }
-                        // Simple expressions are inlined into every use; the assignment is kept at
-                        // the start of the loop block if the loop still needs it.
+                        // Simple expressions are inlined into every use; the assignment is kept if
+                        // other blocks may still read it.
                         if (ld_unfx_e is ExprParser.IOptSimpleExpr)
                         {
-                            a.stms.Remove(ld_expr_stm);
+                            if (!in_loop) a.stms.Remove(ld_expr_stm);
                             foreach (var b in fst_sec)
                                 b.Item2.ReplaceVar(ld_expr_stm.vname, ld_unfx_e);
-                            if (in_loop && a.next.next != a.next)
-                                a.next.stms.Insert(0, ld_expr_stm);
                             need_opt = true;
                         }
                         else if (fst_sec.Count == 1 && !in_loop)
@@ -436,6 +430,9 @@ namespace StmParser
             if (settings.lib_mode) throw new CannotExecInLibModeException(null);
             // A bare file path means the first block of that file, whose label is "#".
             if (!entry_point.Contains("#")) entry_point += "#";
+            // Blocks are keyed by FileInfo.FullName, which can spell the path differently (Mono
+            // turns the backslashes of a full path into slashes).
+            entry_point = new FileInfo(entry_point.Remove(entry_point.IndexOf('#'))).FullName + entry_point.Substring(entry_point.IndexOf('#'));
             if (!StatementBlocks.ContainsKey(entry_point)) throw new EntryPointNotFoundException(null);
             // The 10000 passed here is used as-is; its meaning depends on ExecutingContext.
             var ec = new ExecutingContext(this, StatementBlocks[entry_point], 10000);

@@ -41,15 +41,15 @@ namespace StmParser {
 			// or reuse a typed name.
 			if (this.Access == VarAccessT.init_only) {
 				if (Script.SngDefConsts.ContainsKey(vname) || Script.SngDefNums.ContainsKey(vname) || Script.SingleDefStrings.ContainsKey(vname))
-					throw new CannotOverrideConstException(null);
+					throw new CannotOverrideConstException(Script, vname);
 				Script.SngDefConsts[vname] = val;
 			}
 			else {
 				// A non-const name may be declared again with the same type, but not with the
 				// other type and never over a constant.
-				if (Script.SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(null);
+				if (Script.SngDefConsts.ContainsKey(vname)) throw new CannotOverrideConstException(Script, vname);
 				if ((IsNum ? Script.SingleDefStrings : Script.SngDefNums).ContainsKey(vname))
-					throw new ConflictingVarTypesException(null);
+					throw new ConflictingVarTypesException(null, vname);
 				(IsNum ? Script.SngDefNums : Script.SingleDefStrings)[vname] = Tuple.Create(Access == VarAccessT.read_only, Block.fname);
 			}
 		}
@@ -77,8 +77,8 @@ namespace StmParser {
 				// The first "=" after "const" separates the value, so "const=5" gives ["const",
 				// "5"]; without it the directive is rejected.
 				a1 = SmartSplit(a1[1], "=", 2);
-				if (a1[0].ToLower() != "const") throw new InvalidUseOfConstDefException(null);
-				if (a1.Length != 2) throw new InvalidUseOfConstDefException(null);
+				if (a1[0].ToLower() != "const") throw new InvalidUseOfConstDefException(null, par[1]);
+				if (a1.Length != 2) throw new InvalidUseOfConstDefException(null, par[1]);
 				var expr = Expr.FromString(a1[1]);
 				var val = OptExprWrapper.FromExpr(expr, null);
 				var res = val.Optimize(new HashSet<string>(), new HashSet<string>()).GetMain();
@@ -87,6 +87,7 @@ namespace StmParser {
 				// For a constant, the value's runtime type overrides the declared type: a double
 				// means numeric.
 				this.IsNum = this.val is double;
+				this.Access = VarAccessT.init_only;
 			}
 			else throw new InvalidVarAccessTypeException(null, a1[1]);
 		}
@@ -109,6 +110,7 @@ namespace StmParser {
 			bw.Write((byte)1);
 			bw.Write((byte)1);
 			bw.Write(vname);
+			bw.Write(IsNum);
 			{
 				// Value tag: 0 is null, 1 a double, 2 a string; Load must read the same tags in
 				// the same order.
@@ -136,6 +138,7 @@ namespace StmParser {
 		public static DrctStmBase Load(BinaryReader br) {
 			SingleDefinitionDirective res = new SingleDefinitionDirective();
 			res.vname = br.ReadString();
+			res.IsNum = br.ReadBoolean();
 			var n1 = br.ReadByte();
 			switch (n1) {
 				case 0: {
@@ -151,7 +154,7 @@ namespace StmParser {
 					break;
 				}
 				default:
-					throw new InvalidSngDefValTException(null);
+					throw new InvalidSngDefValTException(n1);
 			}
 			var n2 = br.ReadByte();
 			switch (n2) {
@@ -168,7 +171,7 @@ namespace StmParser {
 					break;
 				}
 				default:
-					throw new InvalidSngDefAccessTException(null);
+					throw new InvalidSngDefAccessTException(n2);
 			}
 			return res;
 		}

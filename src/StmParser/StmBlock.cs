@@ -6,6 +6,7 @@ using System.Text;
 using PABCAdapterLib;
 using PABCSystem;
 using PABCAdapter;
+using PABCExtension;
 using ExprParser;
 
 namespace StmParser
@@ -23,6 +24,7 @@ namespace StmParser
 		
 		//нужно для Load, чтобы Execute генерировался правильно
 		public Script scr;
+		public Script Script => scr;
 		
 		public void ResetDefaults()
 		{
@@ -102,9 +104,9 @@ namespace StmParser
 		
 		public void SaveId(BinaryWriter bw)
 		{
-			// The index is the block's position in StatementBlocks, so that collection's order
-			// must match the sbs array used when loading.
-			var number = scr.StatementBlocks.Values.Numerate(0).First(a => a.Item2 == this).Item1;
+			// The index is the block's position among its file's blocks in StatementBlocks, which
+			// is the order of the sbs array used when loading that file.
+			var number = scr.StatementBlocks.Values.Where(a => a.fname == fname).Numerate(0).First(a => a.Item2 == this).Item1;
 			bw.Write(number);
 		}
 		
@@ -121,6 +123,7 @@ namespace StmParser
 				//не забываем записать ссылку на блок и ссылку на скрипт
 				tmps.Block = this;
 				tmps.Script = scr;
+				tmps.PostInit();
 				stms.Add(tmps);
 			}
 			var next_id = br.ReadInt32();
@@ -128,9 +131,9 @@ namespace StmParser
 			else if(next_id == -2)
 			{
 				next = new StmBlock(scr);
-				next.Load(br, sbs);
 				// An inline block has no file name of its own, so it takes this block's name.
 				next.fname = fname;
+				next.Load(br, sbs);
 			}
 			else
 			{
@@ -171,8 +174,8 @@ namespace StmParser
 			//если блок не заканчивается переходом, то добавляем выход или переход к следующему блоку
 			if(last_stm is ICallOper || !(last_stm is IContextJumpOper))
 			{
-				if(next == null) fstr.Append("Return //Const");
-				else fstr.AppendFormat("Jump \"{0}\" //Const", Script.GetRelativePath(scr.main_path, next.fname + next.lbl));
+				if(curr == null) fstr.Append("Return //Const");
+				else fstr.AppendFormat("Jump \"{0}\" //Const", Script.GetRelativePath(scr.main_path, curr.fname + curr.lbl));
 				fstr.Append("\n");
 			}
 			res = fstr.ToString();
