@@ -91,7 +91,7 @@ namespace StmParser
     public class InsufficientStmParamCount : FileCompilingException
     {
         protected internal InsufficientStmParamCount() {}
-        public /*constructor*/ InsufficientStmParamCount(Script scr, int count, string[] par) : base(scr, $"\"{string.Join(" ", par)}\" has {par.Length} words, {count} expected", new KeyValuePair<string,object>("count",count), new KeyValuePair<string,object>("par",par)) {}
+        public /*constructor*/ InsufficientStmParamCount(Script scr, int count, string[] par) : base(scr, $"\"{string.Join(" ", par)}\" has {par.Length} words, at least {count} expected", new KeyValuePair<string,object>("count",count), new KeyValuePair<string,object>("par",par)) {}
     }
     
     public class InvalidSleepLengthException : FileCompilingException
