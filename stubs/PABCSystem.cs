@@ -15,7 +15,7 @@ namespace PABCSystem
 		public static void Writeln(params object[] a) { Write(a); Console.WriteLine(); }
 		public static void WritelnFormat(string f, params object[] a) { Console.WriteLine(f, a); }
 		public static string Readln() { return Console.ReadLine(); }
-		public static string ReadlnString(string prompt) { Console.Write(prompt); return Console.ReadLine() ?? ""; }
+		public static string ReadlnString(string prompt) { Console.Write(prompt); return Console.ReadLine() ?? throw new EndOfStreamException(); }
 		public static void Halt() { Environment.Exit(0); }
 		public static void Sleep(int ms) { System.Threading.Thread.Sleep(ms); }
 		static readonly System.Random rnd = new System.Random();

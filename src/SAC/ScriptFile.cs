@@ -23,9 +23,9 @@ namespace SAC
 		internal void Start()
 		{
 			FreeConsole();
-			// The entry point is always "main.sac" inside the script's folder, and default
-			// execution parameters are used.
-			new ScriptExecutor.ScriptExecutionForm(path + @"\main.sac", default(MiscData.ExecParams));
+			// The entry point is always "Main.sac" (the name Lib looks for) inside the script's
+			// folder, and default execution parameters are used.
+			new ScriptExecutor.ScriptExecutionForm(path + @"\Main.sac", default(MiscData.ExecParams));
 			PABCSystem.PABCSystem.Halt();
 		}
 		

@@ -220,7 +220,7 @@ namespace StmParser
                 main_path = read_start_lbl_name.Remove(read_start_lbl_name.IndexOf('#'));
             }
             else main_path = read_start_lbl_name;
-            main_path = main_path.Remove(main_path.LastIndexOf('\\'));
+            main_path = main_path.Remove(main_path.LastIndexOfAny(new[] { '\\', '/' }));
             ReadFile(null, read_start_lbl_name);
             Optimize();
         }

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("SAC")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+c55a7f3a78295c6e0e45519f857bfb22fc5fa5ad")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+372b242f47abe1fb640be4fd64f40af7f8273b57")]
 [assembly: System.Reflection.AssemblyProductAttribute("SAC")]
 [assembly: System.Reflection.AssemblyTitleAttribute("SAC")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
