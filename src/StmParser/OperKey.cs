@@ -173,14 +173,15 @@ namespace StmParser {
 			// A static action turns Key/Mouse into the operator of that action, which is then
 			// simplified in turn.
 			if (na is SInputNValue) {
-				OperButtonBase res = Placed(Create(mouse, ActionKind(Script, na.res)));
+				OperButtonBase res = Placed(Create(mouse, ActionKind(null, na.res)));
 				res.Code = nc;
 				return res.Simplify(nc, null);
 			}
-			// A static code is checked once here and turned into the constant kind.
+			// A static code is checked once here and turned into the constant kind, so a wrong
+			// literal fails during optimization, not at run time.
 			if (kind != 1 && nc is SInputNValue) {
 				OperConstButtonBase res = Placed(CreateConst(mouse, kind));
-				res.Code = mouse ? MouseCode(Script, nc.res) : KeyCode(Script, nc.res);
+				res.Code = mouse ? MouseCode(null, nc.res) : KeyCode(null, nc.res);
 				return res;
 			}
 			if (nc == Code && na == Action) return this;

@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("SAC")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+372b242f47abe1fb640be4fd64f40af7f8273b57")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+475a88525c1d286c22a7a7bd2ea23b2c5d9242a0")]
 [assembly: System.Reflection.AssemblyProductAttribute("SAC")]
 [assembly: System.Reflection.AssemblyTitleAttribute("SAC")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]
