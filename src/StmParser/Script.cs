@@ -394,13 +394,15 @@ namespace StmParser
                         }
                         else
                         {
-                            // Otherwise the assignment is moved to just before its first use. The
+                            // Otherwise the assignment is moved to just before its first use,
+                            // unless only assignments stand between them (two assignments read by
+                            // one statement would otherwise swap places on every pass). The
                             // list is taken from the using statement's block, which can differ
                             // from the assignment's block.
                             var fst_sec_s = fst_sec[0];
                             var fst_stms = fst_sec_s.Item1.Block.stms;
                             var fst_indx = fst_stms.IndexOf(fst_sec_s.Item1);
-                            if (fst_stms.IndexOf(ld_expr_stm) + 1 != fst_indx)
+                            if (fst_stms.Skip(fst_stms.IndexOf(ld_expr_stm) + 1).TakeWhile(c => c != fst_sec_s.Item1).Any(c => !(c is ExprStm)))
                             {
                                 fst_stms.Remove(ld_expr_stm);
                                 fst_stms.Insert(fst_indx - 1, ld_expr_stm);
