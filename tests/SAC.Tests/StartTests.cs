@@ -1,0 +1,126 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using CompArgsData;
+using Xunit;
+
+namespace SAC.Tests
+{
+	public class StartTests
+	{
+		[Fact]
+		public void BrowserListsPicksAndGoesBack()
+		{
+			var lib = Path.Combine(Sac.Dir("lib/A/Main.sac", "Output \"A\"", "lib/B/C/Main.sac", "Output \"C\""), "lib");
+			var output = new StringWriter();
+			var (stdin, stdout) = (Console.In, Console.Out);
+			Console.SetIn(new StringReader("B\n7\nzzz\n-1\n1\n"));
+			Console.SetOut(output);
+			try
+			{
+				var root = new Lib(lib, null);
+				var b = (Lib)root.AskUser();
+				Assert.Equal("C", b.Scripts.Single().name);
+				Assert.Same(root, b.AskUser());
+				Assert.Equal("A", ((ScriptFile)root.AskUser()).name);
+			}
+			finally
+			{
+				Console.SetIn(stdin);
+				Console.SetOut(stdout);
+			}
+			var text = output.ToString();
+			Assert.Contains("0. B", text);
+			Assert.Contains("1. A", text);
+			Assert.Contains("There is no entry number 7.", text);
+			Assert.Contains("\"zzz\" is no name or number in this list.", text);
+		}
+
+		[Fact]
+		public void ParsesSwitches()
+		{
+			var ep = CompArgsData.CompArgsData.ParseArgs(new[] { "!debug", "\"!supr\"", "!lib_m=false" });
+			Assert.True(ep.debug && ep.SupprIO && !ep.lib_mode && !ep.help_conf);
+			Assert.Throws<UndefinedCompArgNameException>(() => CompArgsData.CompArgsData.ParseArgs(new[] { "!fast" }));
+			Assert.Throws<CannotParseBoolArgException>(() => CompArgsData.CompArgsData.ParseArgs(new[] { "!conf=maybe" }));
+		}
+
+		static Process Start(string dir, params string[] args)
+		{
+			var psi = new ProcessStartInfo("mono", "\"" + typeof(Program).Assembly.Location + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
+			{
+				WorkingDirectory = dir,
+				UseShellExecute = false,
+				RedirectStandardOutput = true,
+			};
+			psi.EnvironmentVariables["MONO_IOMAP"] = "all";
+			return Process.Start(psi);
+		}
+
+		static string Sac_exe(string dir, params string[] args)
+		{
+			using (var p = Start(dir, args))
+			{
+				var text = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return text;
+			}
+		}
+
+		[Fact]
+		public void LibModeWritesAPrecompiledScriptThatRunsTheSame()
+		{
+			var dir = Sac.Dir("s/demo.sac", "!FRef \"sub.sac\"\ni=0\n#loop\ni=i+1\nCall \"sub.sac#show\"\nJumpIf i < 3 \"#loop\"", "s/sub.sac", "#show\nOutput \"i=\"+Str(i)");
+			var text = Sac_exe(dir, "s\\demo.sac", "!lib_m", "!debug");
+			Assert.Contains("#loop", text);
+			Assert.Contains("demo.lib.sac", text);
+			var lib = Path.Combine(dir, "s", "demo.lib.sac");
+			Assert.StartsWith("!PreComp=", File.ReadAllText(lib));
+			Assert.Equal(new[] { "i=1", "i=2", "i=3" }, Sac.Run(Path.Combine(dir, "s", "demo.sac")));
+			Assert.Equal(new[] { "i=1", "i=2", "i=3" }, Sac.Run(lib));
+			Assert.Contains("Error parsing compiller arg", Sac_exe(dir, "s\\demo.sac", "!fast"));
+		}
+
+		static string Xdotool(string args)
+		{
+			using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+			{
+				var text = p.StandardOutput.ReadToEnd();
+				p.WaitForExit();
+				return text.Trim();
+			}
+		}
+
+		/// <summary>
+		/// Clicks and keys go to the dialog through the X server (xdotool), as a user's would.
+		/// </summary>
+		[Fact]
+		public void SwitchesDialogTicksTypesAndRuns()
+		{
+			var dir = Sac.Dir("s/demo.sac", "Output \"hi\"");
+			using (var sac = Start(dir, "s\\demo.sac", "!conf"))
+			{
+				var window = "";
+				for (var i = 0; i < 200 && (window = Xdotool("search --name \"^SAC: switches$\"")) == ""; i++)
+					Thread.Sleep(100);
+				Thread.Sleep(1000);
+				// Tick !debug; type !lib_m at the end of the command line; Tab to Run and press it.
+				Xdotool($"mousemove --window {window} 16 46 click 1");
+				Thread.Sleep(300);
+				Xdotool($"mousemove --window {window} 40 130 click 1");
+				Xdotool("key End");
+				Xdotool("type \" !lib_m\"");
+				Thread.Sleep(300);
+				Xdotool("key Tab");
+				Xdotool("key space");
+				Assert.True(sac.WaitForExit(20000));
+				var text = sac.StandardOutput.ReadToEnd();
+				Assert.Contains("Output \"hi\" //Const", text);
+				Assert.Contains("demo.lib.sac", text);
+				Assert.True(File.Exists(Path.Combine(dir, "s", "demo.lib.sac")));
+			}
+		}
+	}
+}
