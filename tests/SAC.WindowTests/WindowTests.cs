@@ -54,7 +54,7 @@ namespace SAC.Tests
 		static void Chord(params byte[] keys)
 		{
 			Press(true, keys);
-			Thread.Sleep(50);
+			Thread.Sleep(200);
 			Press(false, keys);
 		}
 
@@ -86,11 +86,12 @@ namespace SAC.Tests
 			// SetKey takes the next chord, and the key list names its keys.
 			On(form, () => { form.Controls.OfType<Button>().Single().PerformClick(); return 0; });
 			Until(() => !On(form, () => running.Enabled));
-			// The chord is held until the list shows it, as a user would.
+			// The chord is held a moment; the list is read once SetKey is done with it.
 			Press(true, 17, 65);
-			Until(() => key_list() == "17 : Ctrl\n65 : A\n");
+			Thread.Sleep(300);
 			Press(false, 17, 65);
 			Until(() => On(form, () => running.Enabled));
+			Assert.Equal("17 : Ctrl\n65 : A\n", key_list());
 			// The script pressing the new chord pauses itself; the box resumes it.
 			Click(form, running);
 			Until(() => !is_running());
