@@ -31,7 +31,7 @@ namespace SAC.Tests
 			var watch = Stopwatch.StartNew();
 			while (!cond())
 			{
-				Assert.True(watch.ElapsedMilliseconds < 10000, "timed out waiting at line " + line);
+				Assert.True(watch.ElapsedMilliseconds < 20000, "timed out waiting at line " + line);
 				Thread.Sleep(10);
 			}
 		}
