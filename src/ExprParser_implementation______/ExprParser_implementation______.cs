@@ -22,21 +22,29 @@ namespace ExprParser_implementation______
                 if (ch == c)
                     return i;
                 if (c != '"')
-                    switch (ch)
-                    {
-                        case '"':
-                            i = FindNext(text, i + 1, '"');
-                            break;
-                        case '(':
-                            i = FindNext(text, i + 1, ')');
-                            break;
-                        case '[':
-                            i = FindNext(text, i + 1, ']');
-                            break;
-                    }
+                    i = SkipGroup(text, i);
                 i += 1;
             }
             throw new ReadingOutOfRangeException(text, i);
+        }
+
+        /// <summary>
+        /// If a quote or an opening bracket stands at the 1-based position i, the position of its
+        /// closer; else i.
+        /// </summary>
+        internal static int SkipGroup(string text, int i)
+        {
+            switch (text[i - 1])
+            {
+                case '"':
+                    return FindNext(text, i + 1, '"');
+                case '(':
+                    return FindNext(text, i + 1, ')');
+                case '[':
+                    return FindNext(text, i + 1, ']');
+                default:
+                    return i;
+            }
         }
 
         /// <summary>
@@ -62,19 +70,7 @@ namespace ExprParser_implementation______
                     start = i;
                     continue;
                 }
-                switch (text[i - 1])
-                {
-                    case '"':
-                        i = FindNext(text, i + 1, '"');
-                        break;
-                    case '(':
-                        i = FindNext(text, i + 1, ')');
-                        break;
-                    case '[':
-                        i = FindNext(text, i + 1, ']');
-                        break;
-                }
-                i += 1;
+                i = SkipGroup(text, i) + 1;
             }
             res.Add(text.Substring(start - 1));
             return res.ToArray();
