@@ -131,7 +131,7 @@ namespace SAC
 					PABCSystem.PABCSystem.Write(PABCSystem.PABCSystem.amg('-', Program.WW));
 				}
 				PABCSystem.PABCSystem.Writeln(LocaleData.LocaleData.Translate("LibView|LibBack"));
-				disk_pos.CursorRow += empty ? 2 : 3;
+				disk_pos.CursorRow += empty ? 1 : 2;
 				empty = false;
 			}
 			if (!empty)

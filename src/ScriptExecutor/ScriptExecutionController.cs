@@ -93,10 +93,14 @@ namespace ScriptExecutor {
 					{
 						lock (n_pause_keys)
 						{
-							SetKey.Enabled = false;
-							Running.Enabled = false;
-							Running.AutoCheck = false;
-							KeyList.Focus();
+							// The controls are changed through Invoke because this thread is not the UI
+							// thread.
+							Running.Invoke(new Action(() => {
+								SetKey.Enabled = false;
+								Running.Enabled = false;
+								Running.AutoCheck = false;
+								KeyList.Focus();
+							}));
 							// Pause monitoring is suspended so the keys pressed now do not toggle
 							// the script.
 							Form.pause_thr.Suspend();
@@ -115,14 +119,16 @@ namespace ScriptExecutor {
 								npk.UnionWith(pk);
 								n_pause_keys.Clear();
 								n_pause_keys.AddRange(npk.OrderBy(k => k));
-								UpdateKeyList();
+								KeyList.Invoke(UpdateKeyList);
 								Sleep(10);
 								pk = pressed_keys.ToList();
 							}
 							Form.pause_thr.Resume();
-							Running.AutoCheck = true;
-							SetKey.Enabled = true;
-							Running.Enabled = true;
+							Running.Invoke(new Action(() => {
+								Running.AutoCheck = true;
+								SetKey.Enabled = true;
+								Running.Enabled = true;
+							}));
 						}
 					}
 				}).Start();

@@ -43,8 +43,8 @@ namespace SAC.Tests
 			return form;
 		}
 
-		/// <summary>A click on a check box, as the mouse gives it.</summary>
-		static void Click(Form form, CheckBox box) => On(form, () => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(box, new object[] { EventArgs.Empty }));
+		/// <summary>A click, as the mouse gives it.</summary>
+		static void Click(Form form, Control control) => On(form, () => typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { EventArgs.Empty }));
 
 		static void Press(bool down, params byte[] keys)
 		{
@@ -58,39 +58,58 @@ namespace SAC.Tests
 			Press(false, keys);
 		}
 
+		/// <summary>
+		/// Waits until the script's thread is paused, as it is long before a user's next click: Mono's
+		/// Suspend takes effect a little after it returns, and a Resume before then is lost.
+		/// </summary>
+		static void Paused(ScriptExecutionForm form, Func<bool> is_running, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
+		{
+			Until(() => !is_running() && (form.ScriptWorker.ThreadState & System.Threading.ThreadState.Suspended) != 0, line);
+		}
+
 		[Fact]
 		public void RunningBoxPauseKeysSetKeyAndSusp()
 		{
-			var path = Path.Combine(Sac.Dir("main.sac", "Output \"one\"\nSusp\nOutput \"two\"\nSusp\nKeyD 17\nKeyD 65\nSleep 50\nKeyU 65\nKeyU 17\nOutput \"three\"\n#idle\nSleep 10\nJump \"#idle\""), "main.sac");
+			// The test moves the cursor to x = 1, 2, 3 to let the script go on past each #wait.
+			var wait = "Sleep 10\nGetMousePos x y\nJumpIf x <> {0} \"#wait{0}\"\n";
+			var chord = "KeyD 17\nKeyD 65\nSleep 200\nKeyU 65\nKeyU 17\n";
+			var path = Path.Combine(Sac.Dir("main.sac", "Output \"one\"\nSusp\nOutput \"two\"\n" +
+				"#wait1\n" + string.Format(wait, 1) + chord + "#wait2\n" + string.Format(wait, 2) + chord +
+				"#wait3\n" + string.Format(wait, 3) + "Output \"three\"\n#idle\nSleep 10\nJump \"#idle\""), "main.sac");
+			OperInputBase.SetCursorPos(0, 0);
 			var ui = new Thread(() => Program.Main(new[] { path })) { IsBackground = true };
 			ui.SetApartmentState(ApartmentState.STA);
 			ui.Start();
 
 			var form = Opened<ScriptExecutionForm>();
 			form.ScriptWorker.IsBackground = form.pause_thr.IsBackground = true;
-			Until(() => (form.ScriptWorker.ThreadState & System.Threading.ThreadState.Suspended) != 0);
 			var running = On(form, () => form.Controls.OfType<CheckBox>().Single());
+			var set_key = On(form, () => form.Controls.OfType<Button>().Single());
 			Func<string> output = () => On(form, () => form.Controls.OfType<RichTextBox>().First().Text);
 			Func<string> key_list = () => On(form, () => form.Controls.OfType<RichTextBox>().Last().Text);
 			Func<bool> is_running = () => On(form, () => running.Checked);
+			Paused(form, is_running);
 			Assert.Equal("192 : ~\n", key_list());
-			Assert.False(is_running());
 			Assert.Equal("", output());
 
 			// The Running box starts the script; Susp pauses it and clears the box.
 			Click(form, running);
-			Until(() => output() == "one\n" && !is_running());
+			Until(() => output() == "one\n");
+			Paused(form, is_running);
 			// The pause chord resumes it.
 			Chord(192);
-			Until(() => output() == "one\ntwo\n" && !is_running());
-			// A new chord (as SetKey leaves it; SetKey's own capture thread races Mono's text boxes
-			// too often to be driven here): the key list names its keys.
-			var controller = (ScriptExecutionController)form.ScriptInstance.OutputSink.Target;
-			On(form, () => { form.pause_keys.Clear(); form.pause_keys.AddRange(new byte[] { 17, 65 }); controller.UpdateKeyList(); return 0; });
-			Assert.Equal("17 : Ctrl\n65 : A\n", key_list());
+			Until(() => output() == "one\ntwo\n" && is_running());
+			// SetKey takes the chord that the script presses next; the key list names its keys.
+			Click(form, set_key);
+			Until(() => !On(form, () => set_key.Enabled));
+			OperInputBase.SetCursorPos(1, 0);
+			Until(() => key_list() == "17 : Ctrl\n65 : A\n" && On(form, () => set_key.Enabled && running.Enabled));
 			// The script pressing the new chord pauses itself; the box resumes it.
-			Click(form, running);
-			Until(() => !is_running());
+			OperInputBase.SetCursorPos(2, 0);
+			Paused(form, is_running);
+			OperInputBase.SetCursorPos(3, 0);
+			Thread.Sleep(300);
+			Assert.Equal("one\ntwo\n", output());
 			Click(form, running);
 			Until(() => output() == "one\ntwo\nthree\n");
 		}
