@@ -83,13 +83,48 @@ namespace SAC.Tests
 			Assert.Contains("Error parsing compiller arg", Sac_exe(dir, "s\\demo.sac", "!fast"));
 		}
 
-		static string Xdotool(string args)
+		static string Tool(string name, string args)
 		{
-			using (var p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+			using (var p = Process.Start(new ProcessStartInfo(name, args) { UseShellExecute = false, RedirectStandardOutput = true }))
 			{
 				var text = p.StandardOutput.ReadToEnd();
 				p.WaitForExit();
 				return text.Trim();
+			}
+		}
+
+		static string Xdotool(string args) => Tool("xdotool", args);
+
+		/// <summary>
+		/// The browser in a terminal (tmux): in a sub-library, a wrong answer's message takes the place
+		/// of the prompt line, as at the top level.
+		/// </summary>
+		[Fact]
+		public void BrowserClearsTheWrongAnswerInASubLibrary()
+		{
+			var dir = Sac.Dir("lib/Games/A/Main.sac", "Output \"A\"", "lib/Games/B/Main.sac", "Output \"B\"");
+			var tmux = "-L sac-test-" + Guid.NewGuid().ToString("N");
+			Tool("tmux", $"{tmux} new-session -d -x 100 -y 30 -c {dir} \"MONO_IOMAP=all mono '{typeof(Program).Assembly.Location}'\"");
+			Func<string, string> shown = text =>
+			{
+				var screen = "";
+				for (var i = 0; i < 200 && !(screen = Tool("tmux", tmux + " capture-pane -p")).Contains(text); i++)
+					Thread.Sleep(100);
+				return screen;
+			};
+			try
+			{
+				shown("Name or number:");
+				Tool("tmux", tmux + " send-keys games Enter");
+				shown("-1. back");
+				Tool("tmux", tmux + " send-keys 9 Enter");
+				shown("There is no entry number 9.");
+				Tool("tmux", tmux + " send-keys 7 Enter");
+				Assert.DoesNotContain("Name or number: 9", shown("There is no entry number 7."));
+			}
+			finally
+			{
+				Tool("tmux", tmux + " kill-server");
 			}
 		}
 

@@ -101,7 +101,8 @@ namespace SAC.Tests
 			Until(() => output() == "one\ntwo\n" && is_running());
 			// SetKey takes the chord that the script presses next; the key list names its keys.
 			Click(form, set_key);
-			Until(() => !On(form, () => set_key.Enabled));
+			// Once the capture has paused the pause-key monitor, it is watching for the chord.
+			Until(() => !On(form, () => set_key.Enabled) && (form.pause_thr.ThreadState & System.Threading.ThreadState.Suspended) != 0);
 			OperInputBase.SetCursorPos(1, 0);
 			Until(() => key_list() == "17 : Ctrl\n65 : A\n" && On(form, () => set_key.Enabled && running.Enabled));
 			// The script pressing the new chord pauses itself; the box resumes it.
