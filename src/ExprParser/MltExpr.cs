@@ -140,7 +140,7 @@ namespace ExprParser
                 // Preallocating the exact length means the StringBuilder never has to grow inside
                 // the append loop.
                 var sb = new StringBuilder((int)len);
-                for (int i = 1, _to93 = (int)cnt; i <= _to93; i++)
+                for (int i = 1, _to93 = str.Length == 0 ? 0 : (int)cnt; i <= _to93; i++)
                     sb.Append(str);
 
                 ans = new OptSLiteralExpr(sb.ToString());
@@ -237,7 +237,7 @@ namespace ExprParser
                     sb = new StringBuilder((int)len);
                 };
 
-                for (int i = 1, _to92 = (int)cnt; i <= _to92; i++)
+                for (int i = 1, _to92 = str.Length == 0 ? 0 : (int)cnt; i <= _to92; i++)
                     yield return
                     () =>
                     {
@@ -302,7 +302,7 @@ namespace ExprParser
                 throw new TooBigStringException(this, len);
 
             var sb = new StringBuilder((int)len);
-            for (int i = 1, _to94 = (int)cnt; i <= _to94; i++)
+            for (int i = 1, _to94 = str.Length == 0 ? 0 : (int)cnt; i <= _to94; i++)
                 sb.Append(str);
 
             res = sb.ToString();
@@ -721,7 +721,7 @@ namespace ExprParser
                 if (is_empty)
                     yield break;
 
-                for (int i = 1, _to208 = (int)cnt; i <= _to208; i++)
+                for (int i = 1, _to208 = str.Length == 0 ? 0 : (int)cnt; i <= _to208; i++)
                     yield return
                     () =>
                     {
@@ -843,7 +843,7 @@ namespace ExprParser
                     throw new TooBigStringException(this, len);
 
                 var sb = new StringBuilder((int)len);
-                for (int i = 1, _to97 = (int)cnt; i <= _to97; i++)
+                for (int i = 1, _to97 = str.Length == 0 ? 0 : (int)cnt; i <= _to97; i++)
                     sb.Append(str);
 
                 res = sb.ToString();

@@ -86,7 +86,7 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 			pe = npowe;
 		// Drops literal 1 exponents, since x^1 = x; the base itself is never dropped, even when it
 		// is 1.
-		pe.Positive.RemoveAll(this.IsOneLiteralFactor);
+		pe.Positive.RemoveAll(pe.IsOneLiteralFactor);
 		double tmp_res;
 		OptNExprBase o_;
 		OptNLiteralExpr fblt_res;

@@ -26,8 +26,7 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 		NormalizeName();
 		this.name = name;
 		par = new OptExprBase[br.ReadInt32()];
-		// The stored count comes first; zero gives an empty par, for which ToString would fail on
-		// par[0].
+		// The stored count comes first; zero gives an empty par.
 		foreach (var ff in PABCSystem.PABCSystem.Range(0, par.Length - 1))
 		{
 			par[ff] = OptExprBase.Load(br, nv, sv, ov);
@@ -127,7 +126,7 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 	{
 		var o = oe as OptSFuncExpr;
 		if (o == null) return false ;
-		return (o.par.Length == par.Length) && PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(o.par, par).All(IsSameArgPair);
+		return (o.name == name) && (o.par.Length == par.Length) && PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(o.par, par).All(IsSameArgPair);
 	}
 	/// <summary>
 	/// Only the count and the arguments are written; the name and any tag are not written here.
@@ -144,7 +143,8 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 		StringBuilder sb = new StringBuilder();
 		sb.Append(name);
 		sb.Append("(");
-		sb.Append(par[0].ToString(nvn, svn, ovn));
+		if (par.Length > 0)
+			sb.Append(par[0].ToString(nvn, svn, ovn));
 		var ii1 = par.Length - 1;
 		for (int i = 1; i <= ii1; i++)
 		{

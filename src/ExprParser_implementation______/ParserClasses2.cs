@@ -252,7 +252,7 @@ namespace ExprParser_implementation______
         /// </summary>
         internal static void LoadKeys(string fname)
         {
-            var sr = new System.IO.StreamReader(PABCSystem.PABCSystem.GetResourceStream(fname));
+            using var sr = new System.IO.StreamReader(PABCSystem.PABCSystem.GetResourceStream(fname));
             while (!sr.EndOfStream)
             {
                 string line;

@@ -207,8 +207,12 @@ namespace CompArgsData
     public void InitExtraInfo() => 
       ExtraInfo = new Dictionary<string, object>();
     
-    public _CompArgException(string text, params System.Collections.Generic.KeyValuePair<string, object>[] d) : base("Error parsing compiller arg: " + text) =>
+    public _CompArgException(string text, params System.Collections.Generic.KeyValuePair<string, object>[] d) : base("Error parsing compiller arg: " + text)
+    {
       InitExtraInfo();
+      foreach (var kv in d)
+        ExtraInfo[kv.Key] = kv.Value;
+    }
     
     protected internal _CompArgException() => InitExtraInfo();
   }
@@ -541,10 +545,10 @@ namespace CompArgsData_implementation______
       var sender = a;
       var e = b;
       // Clearing the static registry and form reference lets a later ArgsHelpForm start with an
-      // empty box list; GetBox would throw after this, so nothing may query boxes once Run is
+      // empty box list; GetBox finds no box after this, so nothing may query boxes once Run is
       // clicked.
       ArgBox.HelpForm = null;
-      ArgBox.All = null;
+      ArgBox.All = new List<System.Tuple<string, ArgBox>>();
       // done must be set before Close, because OnFormClosing halts the whole program when it is
       // false.
       Context.OwnerForm.done = true;
@@ -566,7 +570,8 @@ namespace CompArgsData_implementation______
         // Resize the box to fit one more character than the text, measured with 'W' as a wide
         // glyph, then add about 3% slack; with 40 characters the width fits 41 'W's plus a
         // thirtieth of that.
-        Context.OwnerForm.ResBox.Size = Context.OwnerForm.ResBox.CreateGraphics().MeasureString(PABCSystem.PABCSystem.amg('W', Context.OwnerForm.ResBox.Text.Length + 1), Context.OwnerForm.ResBox.Font).ToSize();
+        using (var graphics = Context.OwnerForm.ResBox.CreateGraphics())
+          Context.OwnerForm.ResBox.Size = graphics.MeasureString(PABCSystem.PABCSystem.amg('W', Context.OwnerForm.ResBox.Text.Length + 1), Context.OwnerForm.ResBox.Font).ToSize();
         Context.OwnerForm.ResBox.Width += Context.OwnerForm.ResBox.Width / 30;
         try
         {

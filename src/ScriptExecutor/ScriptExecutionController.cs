@@ -117,7 +117,9 @@ namespace ScriptExecutor {
 							// is every key pressed before all were released, sorted.
 							while (pk.Any()) {
 								npk.UnionWith(pk);
-								n_pause_keys.Clear();
+								// A new list is filled, since the suspended pause thread may be
+								// enumerating the old one.
+								n_pause_keys = Form.pause_keys = new List<byte>();
 								n_pause_keys.AddRange(npk.OrderBy(k => k));
 								KeyList.Invoke(UpdateKeyList);
 								Sleep(10);

@@ -56,6 +56,7 @@ namespace ScriptExecutor
 				controller.Output.Multiline = true;
 				var graphics = controller.Form.CreateGraphics();
 				var char_size = graphics.MeasureString(" ", controller.Output.Font);
+				graphics.Dispose();
 				var output_width = PABCSystem.PABCSystem.Ceil(char_size.Width * 80.000000f);
 				var output_height = PABCSystem.PABCSystem.Ceil(char_size.Height * 30.000000f);
 				// Sized to hold 80 columns by 30 rows of the monospaced font, measured from one

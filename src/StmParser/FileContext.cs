@@ -58,16 +58,16 @@ namespace StmParser
         /// </summary>
         public static bool TryCombine(ref SimpleFileContextArea a1, SimpleFileContextArea a2)
         {
-            // The line test checks only whether an end of a1 lies within a2 widened by one line,
-            // so a1 must be replaced by a new object rather than mutated; callers may still hold
-            // the old one.
+            // The line test checks whether an end of a1 lies within a2 widened by one line, or a2
+            // lies within a1. a1 must be replaced by a new object rather than mutated; callers may
+            // still hold the old one.
             bool Result = a1.fname == a2.fname
                 && a1.Block == a2.Block
                 && a1.left == 0
                 && a2.left == 0
                 && a1.ExprContext == null
                 && a2.ExprContext == null
-                && (a1.StartLine >= a2.StartLine - 1 && a1.StartLine <= a2.EndLine + 1 || a1.EndLine >= a2.StartLine - 1 && a1.EndLine <= a2.EndLine + 1);
+                && (a1.StartLine >= a2.StartLine - 1 && a1.StartLine <= a2.EndLine + 1 || a1.EndLine >= a2.StartLine - 1 && a1.EndLine <= a2.EndLine + 1 || a2.StartLine >= a1.StartLine && a2.EndLine <= a1.EndLine);
                 
 
             // The merged area keeps a1's block; left and ExprContext take their defaults, which

@@ -82,6 +82,7 @@ namespace StmParser
                 fs.Position = head_buf.Length;
                 var bin_reader = new BinaryReader(fs);
                 Load(fname, bin_reader);
+                fs.Close();
             }
             else
             {

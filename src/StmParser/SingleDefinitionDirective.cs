@@ -66,6 +66,7 @@ namespace StmParser {
 			var a2 = SmartSplit(a1[0], "=", 2);
 			// Variable names are lowercased, so lookups do not depend on case.
 			this.vname = a2[0].ToLower();
+			if (a2.Length < 2) throw new InvalidVarTypeException(null, "");
 			if (a2[1].ToLower() == "num") IsNum = true; else if (a2[1].ToLower() == "str") IsNum = false; else
 				throw new InvalidVarTypeException(null, a2[1]);
 			this.val = null;

@@ -45,10 +45,9 @@ namespace StmParser
 					var br = s.GetBlRef();
 					if(br != null) yield return br;
 				}
-				// A labelled block is reached by jumping, so walking stops there and does not
-				// follow its next.
-				if(curr.lbl != "") break;
+				// A labelled block is reached by jumping, so walking stops before the next one.
 				curr = curr.next;
+				if(curr != null && curr.lbl != "") break;
 			}
 		}
 		
@@ -58,8 +57,8 @@ namespace StmParser
 			while(curr != null)
 			{
 				foreach(var s in curr.stms) yield return s;
-				if(curr.lbl != "") break;
 				curr = curr.next;
+				if(curr != null && curr.lbl != "") break;
 			}
 			// A trailing null marks the end of the chain for callers looking ahead.
 			yield return null;
