@@ -72,14 +72,18 @@ namespace SAC.Tests
 		[Fact]
 		public void LibModeWritesAPrecompiledScriptThatRunsTheSame()
 		{
-			var dir = Sac.Dir("s/demo.sac", "!FRef \"sub.sac\"\ni=0\n#loop\ni=i+1\nCall \"sub.sac#show\"\nJumpIf i < 3 \"#loop\"", "s/sub.sac", "#show\nOutput \"i=\"+Str(i)");
+			var dir = Sac.Dir("s/demo.sac", "!FRef \"sub.sac\"\n!SngDef i=Num\ni=0\n#loop\ni=i+1\nCall \"sub.sac#show\"\nJumpIf i < 3 \"#loop\"", "s/sub.sac", "#show\nOutput \"i=\"+Str(i)",
+				"s/two.sac", "Call \"#s\"\nCall \"#s\"\nGetKey 90 k\nJump \"#e\"+Str(k)\n#e0\nOutput \"e\"\nHalt\n#s\nOutput \"s\"\nReturn");
 			var text = Sac_exe(dir, "s\\demo.sac", "!lib_m", "!debug");
-			Assert.Contains("#loop", text);
+			Assert.Contains("JumpIf i < 3 \"demo.sac#loop\"\nReturn //Const", text);
 			Assert.Contains("demo.lib.sac", text);
 			var lib = Path.Combine(dir, "s", "demo.lib.sac");
 			Assert.StartsWith("!PreComp=", File.ReadAllText(lib));
 			Assert.Equal(new[] { "i=1", "i=2", "i=3" }, Sac.Run(Path.Combine(dir, "s", "demo.sac")));
 			Assert.Equal(new[] { "i=1", "i=2", "i=3" }, Sac.Run(lib));
+			// A computed label, reached after two calls, in the file it is read from.
+			Sac_exe(dir, "s\\two.sac", "!lib_m");
+			Assert.Equal(new[] { "s", "s", "e" }, Sac.Run(Path.Combine(dir, "s", "two.lib.sac")));
 			Assert.Contains("Error parsing compiller arg", Sac_exe(dir, "s\\demo.sac", "!fast"));
 		}
 
