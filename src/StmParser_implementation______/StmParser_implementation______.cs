@@ -2,26 +2,6 @@ using System.Collections.Generic;
 using ExprParser;
 using StmParser;
 
-namespace StmParser
-{
-	/// <summary>
-	/// What GetBlockChain found at the end of a block, and so what its next must become.
-	/// </summary>
-	public enum blt
-	{
-		/// <summary>The block goes on to its next as before.</summary>
-		not_changed,
-		/// <summary>It ends jumping back into the chain walked so far: next is not used.</summary>
-		to_loop,
-		/// <summary>It ended jumping to itself: the jump was dropped and next must be the block itself.</summary>
-		inf_loop,
-		/// <summary>It ends with a jump elsewhere: next is not used.</summary>
-		obs_with_jmp,
-		/// <summary>It ends with Return or Halt: next is not used.</summary>
-		obs_without_jmp
-	}
-}
-
 namespace StmParser_implementation______
 {
 	public static class StmParser_implementation______

@@ -715,4 +715,96 @@ namespace ExprParser_implementation______
         {
         }
     }
+
+    public class TextValue
+    {
+        public string str;
+
+        public void EnsureStr()
+        {
+            if (string.IsNullOrEmpty(str)) str = "";
+        }
+
+        /// <summary>
+        /// EnsureStr runs before the assignment, so _str replaces the "" it sets.
+        /// </summary>
+        public TextValue(string _str)
+        {
+            EnsureStr();
+            str = _str;
+        }
+
+        protected internal TextValue()
+        {
+            EnsureStr();
+        }
+    }
+
+    public class MatchWindow
+    {
+        public TextValue Pattern;
+        public int Offset;
+
+        public void Reset()
+        {
+        }
+
+        public MatchWindow()
+        {
+            Reset();
+        }
+    }
+
+    public class SequenceMatcher
+    {
+        public MatchWindow Window;
+        public string self_copy;
+
+        public void EnsureSelfCopy()
+        {
+            if (string.IsNullOrEmpty(self_copy)) self_copy = "";
+        }
+
+        public SequenceMatcher()
+        {
+            EnsureSelfCopy();
+        }
+
+        /// <summary>
+        /// index is 1-based. For example, with Offset 3 and index 1, it compares self_copy[2] with
+        /// Pattern.str[0].
+        /// </summary>
+        public bool MatchesAt(int index)
+        {
+            return self_copy[Window.Offset + index - 2] == Window.Pattern.str[index - 1];
+        }
+    }
+
+    public struct ExprCoord
+    {
+        public ArithOp Op;
+        public int Index1;
+        public int Index2;
+
+        public void Clear()
+        {
+        }
+
+        public void Normalize()
+        {
+        }
+
+        /// <summary>
+        /// Two coordinates are equal only when Op, Index1 and Index2 all match.
+        /// </summary>
+        public static bool operator ==(ExprCoord a, ExprCoord b)
+        {
+            return a.Op == b.Op && a.Index1 == b.Index1 && a.Index2 == b.Index2;
+        }
+
+        public static bool operator !=(ExprCoord a, ExprCoord b)
+        {
+            return !(a == b);
+        }
+    }
 }
