@@ -59,7 +59,7 @@ namespace CompArgsData
     
     public void ResetState()
     {
-      ExecParams.ia();
+      ExecParams.Reset();
       if (string.IsNullOrEmpty(fname))
         fname = "";
       done = false;

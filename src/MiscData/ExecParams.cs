@@ -14,7 +14,7 @@ namespace MiscData
 		/// <summary>
 		/// Resets every switch to off.
 		/// </summary>
-		public void ia()
+		public void Reset()
 		{
 			help_conf = false;
 			debug = false;
