@@ -24,9 +24,7 @@ namespace CompArgsData_implementation______
     
     public bool MatchesName(System.Tuple<string, ArgBox> a)
     {
-      var name = this.name;
-      var t = a;
-      var res = t.Item1 == name;
+      var res = a.Item1 == name;
       return res;
     }
     
@@ -189,8 +187,6 @@ namespace CompArgsData_implementation______
     
     public void OnRunClick(object a, System.EventArgs b)
     {
-      var sender = a;
-      var e = b;
       // Clearing the static registry and form reference lets a later ArgsHelpForm start with an
       // empty box list; GetBox finds no box after this, so nothing may query boxes once Run is
       // clicked.
@@ -261,8 +257,6 @@ namespace CompArgsData_implementation______
     
     public void OnFormClosing(object a, System.ComponentModel.CancelEventArgs b)
     {
-      var sender = a;
-      var e = b;
       // Closing the dialog any way other than Run ends the program instead of continuing with the
       // old arguments.
       if (!Context.OwnerForm.done)
@@ -271,8 +265,6 @@ namespace CompArgsData_implementation______
     
     public void OnFormLoad(object a, System.EventArgs b)
     {
-      var sender = a;
-      var e = b;
       // The " \"!conf\"" switch is removed from the shown command so that restarting from this
       // dialog does not reopen it.
       Context.OwnerForm.ResBox.Text = PABCSystem_implementation______.PABCSystem_implementation______.Remove(Context.curr_command, new string[] { " \"!conf\"" });

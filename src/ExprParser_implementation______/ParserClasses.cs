@@ -18,15 +18,12 @@ namespace ExprParser_implementation______
             text = _text;
         }
         /// <summary>
-        /// Parses the text from a copy of the given coordinate. The returned operator is the one
+        /// Parses the text at the given coordinate. The returned operator is the one
         /// stored in that coordinate.
         /// </summary>
         public Tuple<ArithOp, ExprParser.Expr> ParseSimpleExpr(ExprCoord a)
         {
-            var t = new ExprCoord();
-            t.Clear();
-            t = a;
-            return Tuple.Create<ArithOp, ExprParser.Expr>(t.Op, ExprParser_implementation______.GetSimpleExpr(text, t));
+            return Tuple.Create<ArithOp, ExprParser.Expr>(a.Op, ExprParser_implementation______.GetSimpleExpr(text, a));
         }
         protected internal ExprSource() => EnsureText();
         static ExprSource()
@@ -68,12 +65,11 @@ namespace ExprParser_implementation______
         /// </summary>
         public void Advance(ArithOp a)
         {
-            var t_op = a;
             curr.Index2 = Counter.Value - 1;
             Coords.Add(curr);
             Counter.Value++;
             curr.Index1 = Counter.Value;
-            curr.Op = t_op;
+            curr.Op = a;
         }
         static CoordTracker()
         {
@@ -351,8 +347,7 @@ namespace ExprParser_implementation______
                 else
                     res = named_keys[t.ToLower()];
             else {
-                var expr_res_static_type = pp;
-                throw new InvalidFuncParamTypesException(this, name, 0, typeof(string), expr_res_static_type?.GetType());
+                throw new InvalidFuncParamTypesException(this, name, 0, typeof(string), pp?.GetType());
             }
         }
 
@@ -660,13 +655,11 @@ namespace ExprParser_implementation______
         }
         public bool IsStringName(string a)
         {
-            var k = a;
-            return StringNames.Contains(k);
+            return StringNames.Contains(a);
         }
         public bool IsNumberName(string a)
         {
-            var k = a;
-            return NumberNames.Contains(k);
+            return NumberNames.Contains(a);
         }
         protected internal NameLookup() => InitSets();
         static NameLookup()
@@ -689,26 +682,22 @@ namespace ExprParser_implementation______
         }
         public bool IsStringName(string a)
         {
-            var k = a;
-            return StringNames.Contains(k);
+            return StringNames.Contains(a);
         }
         public bool IsObjectName(string a)
         {
-            var k = a;
-            return ObjectNames.Contains(k);
+            return ObjectNames.Contains(a);
         }
         public bool IsNumberName(string a)
         {
-            var k = a;
-            return NumberNames.Contains(k);
+            return NumberNames.Contains(a);
         }
         /// <summary>
         /// Same test as IsObjectName.
         /// </summary>
         public bool ContainsObjectName(string a)
         {
-            var k = a;
-            return ObjectNames.Contains(k);
+            return ObjectNames.Contains(a);
         }
         protected internal NameLookupTriple() => InitSets();
         static NameLookupTriple()

@@ -192,15 +192,13 @@ namespace SAC
 			path = dir;
 			name = Path.GetFileName(dir);
 			this.root = root;
-			var dir_name = "";
 			foreach(var elem in Directory.EnumerateDirectories(dir))
 			{
-				dir_name = elem;
 				// Joined with the system's separator: Mono's File.Exists ignores MONO_IOMAP.
-				if (File.Exists(Path.Combine(dir_name, "Main.sac")))
-					Scripts.Add(new ScriptFile(dir_name));
+				if (File.Exists(Path.Combine(elem, "Main.sac")))
+					Scripts.Add(new ScriptFile(elem));
 				else
-					SubLibs.Add(new Lib(dir_name, this));
+					SubLibs.Add(new Lib(elem, this));
 			}
 			// Trims spare list capacity because the lists are not grown after the scan.
 			SubLibs.Capacity = SubLibs.Count;

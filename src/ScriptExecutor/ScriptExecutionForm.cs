@@ -25,13 +25,9 @@ namespace ScriptExecutor
 		/// </summary>
 		public void InitPauseKeys()
 		{
-			var _ths = this;
-			var wd = 1;
-			var fe = PauseKeyBytes;
-			System.Array.Resize(ref fe, wd);
-			PauseKeyBytes = fe;
+			System.Array.Resize(ref PauseKeyBytes, 1);
 			PauseKeyBytes[0] = 192;
-			_ths.pause_keys = PABCSystem.PABCSystem.Lst<byte>(PauseKeyBytes);
+			pause_keys = PABCSystem.PABCSystem.Lst<byte>(PauseKeyBytes);
 		}
         
 		internal ScriptExecutionForm(string entry_point, MiscData.ExecParams ep)
