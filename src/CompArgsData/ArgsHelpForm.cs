@@ -81,7 +81,7 @@ namespace CompArgsData
       // before any SimpleArgBox is created below.
       CompArgsData_implementation______.ArgBox.HelpForm = handlers.Context.OwnerForm;
       handlers.Context.OwnerForm.FormBorderStyle = FormBorderStyle.Fixed3D;
-      ((Form)(handlers.Context.OwnerForm)).Text = LocaleData.LocaleData.Translate("ArgsHelpFormTitle");
+      handlers.Context.OwnerForm.Text = LocaleData.LocaleData.Translate("ArgsHelpFormTitle");
       handlers.Context.OwnerForm.Load += handlers.OnFormLoad;
       handlers.Context.OwnerForm.Closing += handlers.OnFormClosing;
       ResBox = new System.Windows.Forms.RichTextBox();
@@ -93,8 +93,8 @@ namespace CompArgsData
       ResBox.TextChanged += handlers.OnResTextChanged;
       RunButton = new System.Windows.Forms.Button();
       handlers.Context.OwnerForm.Controls.Add(RunButton);
-      ((ButtonBase)RunButton).Text = LocaleData.LocaleData.Translate("RunWithNewArgs");
-      ((ButtonBase)RunButton).AutoSize = true;
+      RunButton.Text = LocaleData.LocaleData.Translate("RunWithNewArgs");
+      RunButton.AutoSize = true;
       RunButton.Click += handlers.OnRunClick;
       new CompArgsData_implementation______.SimpleArgBox("!conf", LocaleData.LocaleData.Translate("!conf descr"), ep.help_conf);
       new CompArgsData_implementation______.SimpleArgBox("!debug", LocaleData.LocaleData.Translate("!debug descr"), ep.debug);

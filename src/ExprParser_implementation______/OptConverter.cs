@@ -37,7 +37,7 @@ namespace ExprParser_implementation______
     
     public static IOptFuncExpr CreateKeyCodeFunc(OptExprBase[] a) => new OptFunc_KeyCode(a);
     
-    public static IOptFuncExpr CreateDeflyNumFunc(OptExprBase[] a) => new OptFunc_DeflyNum(a, (ActionHandler)null);
+    public static IOptFuncExpr CreateDeflyNumFunc(OptExprBase[] a) => new OptFunc_DeflyNum(a, null);
     
     public static IOptFuncExpr CreateStrFunc(OptExprBase[] a) => new OptFunc_Str(a);
     
@@ -134,19 +134,19 @@ namespace ExprParser_implementation______
     
     internal IOptExpr GetOptExpr(Expr e)
     {
-      if (e is NLiteralExpr  &&  (NLiteralExpr)e is NLiteralExpr ne0)
+      if (e is NLiteralExpr ne0)
         return GetOptLiteralExpr(ne0);
-      if (e is SLiteralExpr  &&  (SLiteralExpr)e is SLiteralExpr se0)
+      if (e is SLiteralExpr se0)
         return GetOptLiteralExpr(se0);
-      if (e is PlusExpr  &&  (PlusExpr)e is PlusExpr pe0)
+      if (e is PlusExpr pe0)
         return GetOptPlusExpr(pe0);
-      if (e is MltExpr  &&  (MltExpr)e is MltExpr me0)
+      if (e is MltExpr me0)
         return GetOptMltExpr(me0);
-      if (e is PowExpr  &&  (PowExpr)e is PowExpr pwe0)
+      if (e is PowExpr pwe0)
         return GetOptPowExpr(pwe0);
-      if (e is FuncExpr  &&  (FuncExpr)e is FuncExpr fe0)
+      if (e is FuncExpr fe0)
         return GetOptFuncExpr(fe0);
-      if (e is VarExpr  &&  (VarExpr)e is VarExpr ve0)
+      if (e is VarExpr ve0)
         return GetOptVarExpr(ve0);
       throw new UnexpectedExprTypeException(e, e?.GetType());
     }
