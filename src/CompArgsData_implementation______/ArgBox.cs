@@ -101,12 +101,12 @@ namespace CompArgsData_implementation______
       ValueTextBox.ReadOnly = true;
       ValueTextBox.AutoSize = true;
       HelpForm.Controls.Add(ValueTextBox);
-      var ttt = new System.Windows.Forms.ToolTip();
-      ttt.AutomaticDelay = 0;
+      var tool_tip = new System.Windows.Forms.ToolTip();
+      tool_tip.AutomaticDelay = 0;
       // 32767 is the largest value the tooltip accepts, keeping the description shown as long as
       // possible.
-      ttt.AutoPopDelay = 32767;
-      ttt.SetToolTip(ValueTextBox, descr);
+      tool_tip.AutoPopDelay = 32767;
+      tool_tip.SetToolTip(ValueTextBox, descr);
       // Registration order is layout order: UpdatePosAll stacks boxes top to bottom in this list's
       // order.
       All.Add(Tuple.Create(name, this));

@@ -82,7 +82,7 @@ namespace SAC
 		internal object AskUser()
 		{
 			object ret = null;
-			var disk_pos = new ConsoleLine();
+			var prompt_area = new ConsoleLine();
 			Console.Clear();
 			var l = LocaleData.LocaleData.Translate("LibView|CurrLib");
 			PABCSystem.PABCSystem.WritelnFormat(l, name);
@@ -94,7 +94,7 @@ namespace SAC
 			PABCSystem.PABCSystem.Write(PABCSystem.PABCSystem.amg('=', Program.WW));
 			// CursorRow counts the header lines printed so far, so ClearLine erases only the
 			// prompt area below the listing.
-			disk_pos.CursorRow = root != null ? 3 : 2;
+			prompt_area.CursorRow = root != null ? 3 : 2;
 			var empty = true;
 			if (SubLibs.Count > 0)
 			{
@@ -104,7 +104,7 @@ namespace SAC
 					var ss = LocaleData.LocaleData.Translate("LibView|LibElement");
 					PABCSystem.PABCSystem.WritelnFormat(ss, i, SubLibs[i].name);
 				}
-				disk_pos.CursorRow += 1 + SubLibs.Count;
+				prompt_area.CursorRow += 1 + SubLibs.Count;
 				empty = false;
 			}
 			if (Scripts.Count > 0)
@@ -121,7 +121,7 @@ namespace SAC
 					// lists.
 					PABCSystem.PABCSystem.WritelnFormat(ss, i + SubLibs.Count, Scripts[i].name);
 				}
-				disk_pos.CursorRow += Scripts.Count + (empty ? 1 : 2);
+				prompt_area.CursorRow += Scripts.Count + (empty ? 1 : 2);
 				empty = false;
 			}
 			if (root != null)
@@ -131,15 +131,15 @@ namespace SAC
 					PABCSystem.PABCSystem.Write(PABCSystem.PABCSystem.amg('-', Program.WW));
 				}
 				PABCSystem.PABCSystem.Writeln(LocaleData.LocaleData.Translate("LibView|LibBack"));
-				disk_pos.CursorRow += empty ? 1 : 2;
+				prompt_area.CursorRow += empty ? 1 : 2;
 				empty = false;
 			}
 			if (!empty)
 			{
 				PABCSystem.PABCSystem.Write(PABCSystem.PABCSystem.amg('=', Program.WW));
-				disk_pos.CursorRow += 1;
+				prompt_area.CursorRow += 1;
 			}
-			var clear_line = new ClearLineAction(disk_pos.ClearLine);
+			var clear_line = new ClearLineAction(prompt_area.ClearLine);
 			while(
 				ret == null
 			)

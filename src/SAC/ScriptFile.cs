@@ -32,9 +32,9 @@ namespace SAC
 		internal ScriptFile(string fname)
 		{
 			InitFields();
-			var aqu = new FileInfo(fname);
-			path = aqu.FullName;
-			name = aqu.Name;
+			var file_info = new FileInfo(fname);
+			path = file_info.FullName;
+			name = file_info.Name;
 		}
 		
 		protected internal ScriptFile()
