@@ -105,16 +105,16 @@ namespace CompArgsData
       System.Windows.Forms.Application.Run(handlers.Context.OwnerForm);
     }
     
-    internal void ResetPos(int w, int h)
+    internal void ResetPos(int w, int top)
     {
       ResBox.Left = 10;
-      ResBox.Top = h;
+      ResBox.Top = top;
       RunButton.Left = ResBox.Right + 10;
       RunButton.Top = ResBox.Top;
       // Width is the larger of the requested width and the Run button's right edge plus a 10 px
       // margin, with the frame (Width minus ClientSize.Width) added back.
       Width = PABCSystem.PABCSystem.Max(w, RunButton.Right + 10 + (Width - ClientSize.Width));
-      Height = h + ResBox.Height + 10 + (Height - ClientSize.Height);
+      Height = top + ResBox.Height + 10 + (Height - ClientSize.Height);
     }
     
     internal void ResetRes()
