@@ -20,11 +20,9 @@ namespace StmParser {
 		///Создает экземпляр блок(-а/-ов) программы по его/их имени/именам, а также формирует тело файла/файлов, указанных в параметрах.
 		///</summary>
 		public static void Create(StmBlock bl, string[] par) {
-			string fname = "";
 			// Parameter 0 is the directive name; every later parameter must be a constant
 			// expression naming a file.
-			foreach (var strm in par.Skip(1)) {
-				fname = strm;
+			foreach (var fname in par.Skip(1)) {
 				Expr expr = Expr.FromString(fname);
 				OptExprBase val = OptExprWrapper.FromExpr(expr, null).GetMain();
 				val = val.Optimize() as OptExprBase;

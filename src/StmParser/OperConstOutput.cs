@@ -71,9 +71,7 @@ namespace StmParser {
 		///Переводит оператор в строку.
 		///</summary>
 		public override string ToString() {
-			string res = "";
-			res = $"Output \"{Message}\" //Const";
-			return res;
+			return $"Output \"{Message}\" //Const";
 		}
 	}
 }

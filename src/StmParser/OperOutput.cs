@@ -105,9 +105,7 @@ namespace StmParser {
 		///Переводит оператор в строку.
 		///</summary>
 		public override string ToString() {
-			string res = "";
-			res = $"Output {Value}";
-			return res;
+			return $"Output {Value}";
 		}
 	}
 }

@@ -39,7 +39,6 @@ namespace StmParser {
 		///</summary>
 		public StmBase Simplify(HashSet<string> nvn, HashSet<string> svn, HashSet<string> ovn) {
 			// The statement itself never changes; only the sets of variables are updated.
-			StmBase res = this;
 			// After a random write the variable holds a number: it joins the numeric set and
 			// leaves the string set.
 			nvn.Add(vname);
@@ -47,7 +46,7 @@ namespace StmParser {
 			// ovn is null when this is called from Optimize, so it is touched only in the final
 			// pass.
 			if (ovn != null) ovn.Remove(vname);
-			return res;
+			return this;
 		}
 		///<summary>
 		///Производит оптимизацию операторов конкретного типа в процессе компиляции программы, заменяя данный оператор более эффективным аналогом, или возвращает данный экземпляр.
@@ -91,9 +90,7 @@ namespace StmParser {
 		///Переводит оператор в строку.
 		///</summary>
 		public override string ToString() {
-			string res = "";
-			res = $"Random {vname} //Const";
-			return res;
+			return $"Random {vname} //Const";
 		}
 	}
 }

@@ -113,9 +113,7 @@ namespace StmParser {
 		///Переводит оператор в строку.
 		///</summary>
 		public override string ToString() {
-			string res = "";
-			res = $"Sleep {Length}";
-			return res;
+			return $"Sleep {Length}";
 		}
 	}
 }

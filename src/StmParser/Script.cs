@@ -167,7 +167,6 @@ namespace StmParser
 
         internal static String CombinePaths(String p1, String p2)
         {
-            String res = "";
             // Each leading "..\" removes one directory from p1, e.g. ("C:\a\b", "..\c.txt") gives
             // "C:\a\c.txt". Only backslash separators are handled.
             while (p2.StartsWith("..\\"))
@@ -175,13 +174,11 @@ namespace StmParser
                 p1 = Path.GetDirectoryName(p1);
                 p2 = p2.Remove(0, 3);
             }
-            res = Path.Combine(p1, p2);
-            return res;
+            return Path.Combine(p1, p2);
         }
 
         internal static String GetRelativePath(String p1, String p2)
         {
-            String res = "";
             var sb = new StringBuilder();
             var parts1 = p1.Split(new char[] { '\\', '/' });
             var parts2 = p2.Split(new char[] { '\\', '/' });
@@ -193,18 +190,15 @@ namespace StmParser
             {
                 sb.Append("..\\");
             }
-            String part = "";
             foreach (var p in parts2.Skip(common))
             {
-                part = p;
-                sb.Append(part);
+                sb.Append(p);
                 sb.Append("\\");
             }
             // Drops the trailing backslash. If p2 adds no parts and p1 has none left, the builder
             // is empty and this throws.
             sb.Length--;
-            res = sb.ToString();
-            return res;
+            return sb.ToString();
         }
 
         public Script(String fname,
@@ -539,7 +533,6 @@ namespace StmParser
 
         public override string ToString()
         {
-            var tmp_s = "";
             var tmp_bf = new StringBuilder();
             var fnms_grps = from a in StatementBlocks.Values
                             group a by a.fname;
@@ -555,47 +548,46 @@ namespace StmParser
                     tmp_bf.Append("\n");
                 }
             }
-            tmp_s = tmp_bf.ToString();
-            return tmp_s;
+            return tmp_bf.ToString();
         }
 
-        internal protected static Boolean AreEqualPair(Tuple<String, String> a) { var v = a; return v.Item1 == v.Item2; }
+        internal protected static Boolean AreEqualPair(Tuple<String, String> a) { return a.Item1 == a.Item2; }
 
         internal protected String BasePath { get { return main_path; } set { main_path = value; } }
 
-        internal protected String GetBlockFileName(StmBlock a) { var res = ""; var blk = a; res = blk.fname; return res; }
+        internal protected String GetBlockFileName(StmBlock a) { return a.fname; }
 
-        public Boolean BlockStartsAtPos(StmBlock a) { var v = a; return v.StartPos; }
+        public Boolean BlockStartsAtPos(StmBlock a) { return a.StartPos; }
 
-        public IEnumerable<StmBlockRef> GetBlockRefs(StmBlock a) { var v = a; return v.GetAllFRefs(); }
+        public IEnumerable<StmBlockRef> GetBlockRefs(StmBlock a) { return a.GetAllFRefs(); }
 
-        public Boolean IsStaticRef(StmBlockRef a) { var v = a; return v is StaticStmBlockRef; }
+        public Boolean IsStaticRef(StmBlockRef a) { return a is StaticStmBlockRef; }
 
-        public Boolean IsStartBlock(StmBlock a) { var v = a; return v.StartPos; }
+        public Boolean IsStartBlock(StmBlock a) { return a.StartPos; }
 
-        public IEnumerable<StmBlockRef> GetBlockRefsAll(StmBlock a) { var v = a; return v.GetAllFRefs(); }
+        public IEnumerable<StmBlockRef> GetBlockRefsAll(StmBlock a) { return a.GetAllFRefs(); }
 
-        public Boolean IsDynamicRef(StmBlockRef a) { var v = a; return v is DynamicStmBlockRef; }
+        public Boolean IsDynamicRef(StmBlockRef a) { return a is DynamicStmBlockRef; }
 
-        public StaticStmBlockRef AsStaticRef(StmBlockRef a) { var v = a; return v as StaticStmBlockRef; }
+        public StaticStmBlockRef AsStaticRef(StmBlockRef a) { return a as StaticStmBlockRef; }
 
-        public Boolean HasStaticBlock(StaticStmBlockRef a) { var v = a; return v != null; }
+        public Boolean HasStaticBlock(StaticStmBlockRef a) { return a != null; }
 
-        public StmBlock GetStaticTarget(StaticStmBlockRef a) { var v = a; return v.bl; }
+        public StmBlock GetStaticTarget(StaticStmBlockRef a) { return a.bl; }
 
-        public Boolean HasDynamicRef(StmBlock a) { var v = a; return v.GetAllFRefs().Any(r => r is DynamicStmBlockRef); }
+        public Boolean HasDynamicRef(StmBlock a) { return a.GetAllFRefs().Any(r => r is DynamicStmBlockRef); }
 
-        public ExprStm AsExprStm(StmBase a) { var v = a; return v as ExprStm; }
+        public ExprStm AsExprStm(StmBase a) { return a as ExprStm; }
 
-        public Boolean IsExprStmPresent(ExprStm a) { var v = a; return v != null; }
+        public Boolean IsExprStmPresent(ExprStm a) { return a != null; }
 
-        public Boolean HasUsage(ExprParser.OptExprWrapper a) { var v = a; return v != null; }
+        public Boolean HasUsage(ExprParser.OptExprWrapper a) { return a != null; }
 
-        public Boolean HasUsageWrapper(ExprParser.OptExprWrapper a) { var v = a; return v != null; }
+        public Boolean HasUsageWrapper(ExprParser.OptExprWrapper a) { return a != null; }
 
-        public IEnumerable<StmBlockRef> GetBlockRefList(StmBlock a) { var v = a; return v.GetAllFRefs(); }
+        public IEnumerable<StmBlockRef> GetBlockRefList(StmBlock a) { return a.GetAllFRefs(); }
 
-        public Boolean IsStaticBlockRef(StmBlockRef a) { var v = a; return v is StaticStmBlockRef; }
+        public Boolean IsStaticBlockRef(StmBlockRef a) { return a is StaticStmBlockRef; }
 
         public string RootPath { get { return main_path; } set { main_path = value; } }
 

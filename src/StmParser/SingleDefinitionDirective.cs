@@ -181,7 +181,6 @@ namespace StmParser {
 		///Переводит директиву в строку.
 		///</summary>
 		public override string ToString() {
-			string res = "";
 			StringBuilder sb = new StringBuilder();
 			sb.Append("!SngDef "); sb.Append(vname);
 			sb.Append("=");
@@ -209,8 +208,7 @@ namespace StmParser {
 				}
 				}
 			}
-			res = sb.ToString();
-			return res;
+			return sb.ToString();
 		}
 	}
 }

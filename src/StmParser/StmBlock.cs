@@ -111,7 +111,6 @@ namespace StmParser
 		
 		public void Load(BinaryReader br, StmBlock[] sbs)
 		{
-			var cth = this;
 			//Load
 			StartPos = br.ReadBoolean();
 			var cnt = br.ReadInt32();
@@ -140,20 +139,17 @@ namespace StmParser
 				else next = sbs[next_id];
 			}
 			//Seal
-			cth.Seal();
+			Seal();
 		}
 		
 		public string GetBodyString()
 		{
-			string res = "";
 			//сначала указание на необходимость вызова в ExecutingContext
-			res = (StartPos ? "!StartPos //Const\n" : "") + stms.JoinIntoString("\n");
-			return res;
+			return (StartPos ? "!StartPos //Const\n" : "") + stms.JoinIntoString("\n");
 		}
 		
 		public override string ToString()
 		{
-			var res = "";
 			var fstr = new StringBuilder();
 			StmBase last_stm = null;
 			//подготовка тела блока
@@ -177,8 +173,7 @@ namespace StmParser
 				else fstr.AppendFormat("Jump \"{0}\" //Const", Script.GetRelativePath(scr.main_path, curr.fname + curr.lbl));
 				fstr.Append("\n");
 			}
-			res = fstr.ToString();
-			return res;
+			return fstr.ToString();
 		}
 		
 		protected internal IEnumerable<Action<ExecutingContext>> SelectCalcs(StmBase stm)

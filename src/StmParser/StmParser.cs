@@ -806,9 +806,7 @@ namespace StmParser
         
         public override String ToString()
         {
-            var Result = "";
-            Result = $@"""{this.res}""";
-            return Result;
+            return $@"""{this.res}""";
         }
     }
     

@@ -10,8 +10,7 @@ namespace StmParser_implementation______ {
 		/// Reference comparison: only the exact ExprStatement instance is filtered out.
 		/// </summary>
 		public bool IsNotTarget(StmBase a) {
-			var e1 = a;
-			return e1 != ExprStatement;
+			return a != ExprStatement;
 		}
 		public ExprStatementFilter() { ResetState(); }
 	}
@@ -23,8 +22,7 @@ namespace StmParser_implementation______ {
 		/// Pairs each expression with the one Statement held in the field.
 		/// </summary>
 		public Tuple<StmBase, OptExprWrapper> CreateBinding(OptExprWrapper a) {
-			var e = a;
-			return Tuple.Create(Statement, e);
+			return Tuple.Create(Statement, a);
 		}
 		public StatementBinding() { ResetState(); }
 	}
