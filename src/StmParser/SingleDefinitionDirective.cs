@@ -159,15 +159,15 @@ namespace StmParser {
 			}
 			var n2 = br.ReadByte();
 			switch (n2) {
-				case 0: {
+				case (byte)VarAccessT.none: {
 					res.Access = VarAccessT.none;
 					break;
 				}
-				case 1: {
+				case (byte)VarAccessT.read_only: {
 					res.Access = VarAccessT.read_only;
 					break;
 				}
-				case 2: {
+				case (byte)VarAccessT.init_only: {
 					res.Access = VarAccessT.init_only;
 					break;
 				}
