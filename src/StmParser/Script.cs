@@ -445,12 +445,12 @@ namespace StmParser
             if (!settings.lib_mode) throw new CannotSerializeInExecModeException(null);
             if (LoadedFiles != null)
             {
-                Boolean vv;
+                Boolean nothing_loaded;
                 // Before saving, files named by dynamic references that resolve to constant
                 // strings are loaded, repeating until a pass loads nothing new.
                 do
                 {
-                    vv = true;
+                    nothing_loaded = true;
 
                     foreach (var a in (from b in StatementBlocks.Values
                                        from c in b.GetAllFRefs()
@@ -459,9 +459,9 @@ namespace StmParser
                     {
                         var res = a.Optimize(new HashSet<String>(), new HashSet<String>());
                         if (res is SInputSValue)
-                            if (ReadFile(null, res.res)) vv = false;
+                            if (ReadFile(null, res.res)) nothing_loaded = false;
                     }
-                } while (!vv);
+                } while (!nothing_loaded);
             }
             var sw = new StreamWriter(str);
             // The header is written as text and flushed before binary data, matching the check in
@@ -497,7 +497,7 @@ namespace StmParser
 
         public void Load(String main_path, BinaryReader br)
         {
-            var fm = br.ReadString();
+            var saved_main_fname = br.ReadString();
             var fname = main_path.Split('\\').Last();
             main_path = Path.GetDirectoryName(main_path);
             // The stored main file name is replaced by the name of the file actually opened, so a
@@ -505,7 +505,7 @@ namespace StmParser
             for (var b = br.ReadInt32(); b >= 1; b--)
             {
                 var fname_is_main = br.ReadString();
-                if (fname_is_main == fm)
+                if (fname_is_main == saved_main_fname)
                     fname_is_main = fname;
                 fname_is_main = CombinePaths(main_path, fname_is_main);
                 var sbs_buf = new StmBlock[br.ReadInt32()];
@@ -533,22 +533,22 @@ namespace StmParser
 
         public override string ToString()
         {
-            var tmp_bf = new StringBuilder();
+            var sb = new StringBuilder();
             var fnms_grps = from a in StatementBlocks.Values
                             group a by a.fname;
             foreach (var grp in fnms_grps)
             {
-                tmp_bf.Append(string.Format(" (file {0})", GetRelativePath(main_path, grp.Key)));
-                tmp_bf.Append("\n");
+                sb.Append(string.Format(" (file {0})", GetRelativePath(main_path, grp.Key)));
+                sb.Append("\n");
                 foreach (var b in grp)
                 {
-                    tmp_bf.Append(b.lbl);
-                    tmp_bf.Append("\n");
-                    tmp_bf.Append(b.ToString());
-                    tmp_bf.Append("\n");
+                    sb.Append(b.lbl);
+                    sb.Append("\n");
+                    sb.Append(b.ToString());
+                    sb.Append("\n");
                 }
             }
-            return tmp_bf.ToString();
+            return sb.ToString();
         }
 
         internal protected static Boolean AreEqualPair(Tuple<String, String> a) { return a.Item1 == a.Item2; }

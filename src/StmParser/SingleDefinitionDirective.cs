@@ -140,8 +140,8 @@ namespace StmParser {
 			SingleDefinitionDirective res = new SingleDefinitionDirective();
 			res.vname = br.ReadString();
 			res.IsNum = br.ReadBoolean();
-			var n1 = br.ReadByte();
-			switch (n1) {
+			var val_t = br.ReadByte();
+			switch (val_t) {
 				case 0: {
 					res.val = null;
 					break;
@@ -155,10 +155,10 @@ namespace StmParser {
 					break;
 				}
 				default:
-					throw new InvalidSngDefValTException(n1);
+					throw new InvalidSngDefValTException(val_t);
 			}
-			var n2 = br.ReadByte();
-			switch (n2) {
+			var access_t = br.ReadByte();
+			switch (access_t) {
 				case (byte)VarAccessT.none: {
 					res.Access = VarAccessT.none;
 					break;
@@ -172,7 +172,7 @@ namespace StmParser {
 					break;
 				}
 				default:
-					throw new InvalidSngDefAccessTException(n2);
+					throw new InvalidSngDefAccessTException(access_t);
 			}
 			return res;
 		}

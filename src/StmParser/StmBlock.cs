@@ -117,12 +117,12 @@ namespace StmParser
 			stms = new List<StmBase>(cnt);
 			for(int i=0; i<cnt; i++)
 			{
-				var tmps = StmBase.Load(br, sbs);
+				var stm = StmBase.Load(br, sbs);
 				//не забываем записать ссылку на блок и ссылку на скрипт
-				tmps.Block = this;
-				tmps.Script = scr;
-				tmps.PostInit();
-				stms.Add(tmps);
+				stm.Block = this;
+				stm.Script = scr;
+				stm.PostInit();
+				stms.Add(stm);
 			}
 			var next_id = br.ReadInt32();
 			if(next_id == -1) { }
