@@ -182,8 +182,7 @@ namespace ExprParser
 
 		public override string ToString()
 		{
-			string result = null;
-			result = val.ToString(Expr.nfi); return result;
+			return val.ToString(Expr.nfi);
 		}
 	}
 	
@@ -197,8 +196,7 @@ namespace ExprParser
 
 		public override string ToString()
 		{
-			string result = null;
-			result = string.Format("\"{0}\"", val); return result;
+			return string.Format("\"{0}\"", val);
 		}
 	}
 	
@@ -220,9 +218,8 @@ namespace ExprParser
 	{
 		public override string ToString()
 		{
-			string result = null;
 			// Subtracted terms are printed after one '-', so (a-b-c) means a - b - c.
-			result = string.Format("({0}-{1})", Positive.JoinIntoString("+"), Negative.JoinIntoString("-")); return result;
+			return string.Format("({0}-{1})", Positive.JoinIntoString("+"), Negative.JoinIntoString("-"));
 		}
 	}
 	
@@ -230,9 +227,8 @@ namespace ExprParser
 	{
 		public override string ToString()
 		{
-			string result = null;
 			// Divisors are printed after one '/', so (a/b/c) means a / b / c.
-			result = string.Format("({0}/{1})", Positive.JoinIntoString("*"), Negative.JoinIntoString("/")); return result;
+			return string.Format("({0}/{1})", Positive.JoinIntoString("*"), Negative.JoinIntoString("/"));
 		}
 	}
 	
@@ -240,10 +236,9 @@ namespace ExprParser
 	{
 		public override string ToString()
 		{
-			string result = null;
 			// The first Positive item is the base and the rest are exponents, so Positive must
 			// hold at least one item or First() throws.
-			result = string.Format("({0}^{1})", this.Positive.First(), this.Positive.Skip(1).JoinIntoString("^")); return result;
+			return string.Format("({0}^{1})", this.Positive.First(), this.Positive.Skip(1).JoinIntoString("^"));
 		}
 	}
 	
@@ -262,8 +257,7 @@ namespace ExprParser
 
 		public override string ToString()
 		{
-			string result = null;
-			result = string.Format("{0}({1})", name, par.JoinIntoString(",")); return result;
+			return string.Format("{0}({1})", name, par.JoinIntoString(","));
 		}
 	}
 	
@@ -278,8 +272,7 @@ namespace ExprParser
 
 		public override string ToString()
 		{
-			string result = null;
-			result = name; return result;
+			return name;
 		}
 	}
 }

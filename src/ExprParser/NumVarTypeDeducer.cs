@@ -28,10 +28,9 @@ lovn = _lovn;
 		
 		public void DeduceNumVarTypes(IOptExpr a)
 		{
-			var tt = a;
 			// The last flags allow a number result and forbid a string one, so a top-level string
 			// expression throws ConflictingExprTypesException.
-			tt.DeduseVarsTypes(this.anvn, this.AllStrVarNames, this.AllObjVarNames, this.GlobalNumVarNames, this.GlobalStrVarNames, this.GlobalObjVarNames, this.LocalNumVarNames, this.LocalStrVarNames, this.lovn, true, false);
+			a.DeduseVarsTypes(this.anvn, this.AllStrVarNames, this.AllObjVarNames, this.GlobalNumVarNames, this.GlobalStrVarNames, this.GlobalObjVarNames, this.LocalNumVarNames, this.LocalStrVarNames, this.lovn, true, false);
 		}
 	}
 	

@@ -188,9 +188,7 @@ namespace ExprParser
 		
 		public virtual string ToString(string[] nvn, string[] svn, string[] ovn)
 		{
-			string result = null;
-			var val = this;
-			result = string.Format("{0}(.ToString not found)", val.GetType()); return result;
+			return string.Format("{0}(.ToString not found)", GetType());
 		}
 		
 		public virtual IOptExpr Optimize()
@@ -200,16 +198,14 @@ namespace ExprParser
 		
 		internal Type GetRuntimeType()
 		{
-			var val = this;
-			return val.GetType();
+			return GetType();
 		}
 		
 		internal Type DebugType
 		{
 			get
 			{
-				var val = this;
-				return val.GetRuntimeType();
+				return GetRuntimeType();
 			}
 		}
 		
@@ -339,8 +335,7 @@ namespace ExprParser
 		
 		public override string ToString(string[] nvn, string[] svn, string[] ovn)
 		{
-			string result = null;
-			result = res.ToString(nfi); return result;
+			return res.ToString(nfi);
 		}
 	}
 	
@@ -371,11 +366,10 @@ namespace ExprParser
 		
 		public override string ToString(string[] nvn, string[] svn, string[] ovn)
 		{
-			string result = null;
 			// Strings of 100 or more characters are cut to 100 and followed by the full length,
 			// for example "…"[250].
-			result = res.Length >= 100 ? string.Format("\"{0}...\"[{1}]", res.Substring(0, 100), res.Length) :
-				                 string.Format("\"{0}\"", res); return result;
+			return res.Length >= 100 ? string.Format("\"{0}...\"[{1}]", res.Substring(0, 100), res.Length) :
+				                 string.Format("\"{0}\"", res);
 		}
 	}
 	
@@ -399,8 +393,7 @@ namespace ExprParser
 		
 		public override string ToString(string[] nvn, string[] svn, string[] ovn)
 		{
-			string result = null;
-			result = "null"; return result;
+			return "null";
 		}
 	}
 	

@@ -189,12 +189,6 @@ namespace ExprParser
         /// </summary>
         public override IEnumerable<Action> GetCalc()
         {
-            #region Locals
-
-            var rh = this;
-
-            #endregion Locals
-
             {
                 #region Locals
 
@@ -210,16 +204,16 @@ namespace ExprParser
 
                 #endregion Locals
 
-                foreach (var c in rh.Base.GetCalc().Concat(rh.Positive.GetCalc())) yield return c;
+                foreach (var c in Base.GetCalc().Concat(Positive.GetCalc())) yield return c;
 
                 yield return
                 () =>
                 {
-                    l = rh.Base.res;
-                    k = rh.Positive.res;
+                    l = Base.res;
+                    k = Positive.res;
 
                     if (double.IsNaN(k) || bw || double.IsInfinity(k))
-                        throw new CannotConvertToIntException(rh, k);
+                        throw new CannotConvertToIntException(this, k);
 
                     j = k + 0.5;
                     str = l;
@@ -227,12 +221,12 @@ namespace ExprParser
                     cnt = new System.Numerics.BigInteger(count);
 
                     if (cnt < 0)
-                        throw new CanNotMltNegStringException(rh, cnt);
+                        throw new CanNotMltNegStringException(this, cnt);
 
                     len = cnt * str.Length;
 
                     if (len > Int32.MaxValue)
-                        throw new TooBigStringException(rh, len);
+                        throw new TooBigStringException(this, len);
 
                     sb = new StringBuilder((int)len);
                 };
@@ -247,7 +241,7 @@ namespace ExprParser
                 yield return
                 () =>
                 {
-                    rh.res = sb.ToString();
+                    res = sb.ToString();
                 };
             }
         }
@@ -268,15 +262,13 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var s = "";
             var sb = new StringBuilder();
             sb.Append("(");
             sb.Append(Base.ToString(nvn, svn, ovn));
             sb.Append("*");
             sb.Append(Positive.ToString(nvn, svn, ovn));
             sb.Append(")");
-            s = sb.ToString();
-            return s;
+            return sb.ToString();
         }
 
         internal void Calc()
@@ -341,12 +333,11 @@ namespace ExprParser
         {
             OptExprBase new_a;
 
-            var a_ = a;
-            new_a = Mapper.Transform(a_) as OptExprBase;
+            new_a = Mapper.Transform(a) as OptExprBase;
 
             // Identity comparison is used on purpose here: an equal but new object still counts as
             // a change.
-            if (!(a_ == new_a))
+            if (!(a == new_a))
                 need_copy = true;
             return new_a;
         }
@@ -355,10 +346,9 @@ namespace ExprParser
         {
             OptExprBase new_a;
 
-            var a_ = a;
-            new_a = Mapper.Transform(a_) as OptExprBase;
+            new_a = Mapper.Transform(a) as OptExprBase;
 
-            if (!(a_ == new_a))
+            if (!(a == new_a))
                 need_copy = true;
             return new_a;
         }
@@ -376,11 +366,11 @@ namespace ExprParser
         public OptOMltExpr(System.IO.BinaryReader br, double[] nv, string[] sv, object[] ov)
         {
             var cntp = br.ReadInt32();
-            for (int i = 1, _to95 = (int)cntp; i <= _to95; i++)
+            for (int i = 1; i <= cntp; i++)
                 Positive.Add(OptExprBase.Load(br, nv, sv, ov));
 
             var cntn = br.ReadInt32();
-            for (int i = 1, _to96 = (int)cntn; i <= _to96; i++)
+            for (int i = 1; i <= cntn; i++)
                 Negative.Add(OptExprBase.Load(br, nv, sv, ov));
         }
 
@@ -621,12 +611,6 @@ namespace ExprParser
 
         public override IEnumerable<Action> GetCalc()
         {
-            #region Locals
-
-            var qv = this;
-
-            #endregion Locals
-
             {
                 #region Locals
 
@@ -639,7 +623,7 @@ namespace ExprParser
 
                 #endregion Locals
 
-                foreach (var c in qv.Positive.Concat(qv.Negative).SelectMany(a => a.GetCalc())) yield return c;
+                foreach (var c in Positive.Concat(Negative).SelectMany(a => a.GetCalc())) yield return c;
 
                 // Whether the result is text is only known from the operands' current values, so
                 // it is decided in the first step. The branch below reads is_str only after this
@@ -647,12 +631,12 @@ namespace ExprParser
                 yield return
                 () =>
                 {
-                    is_str = qv.Positive.Concat(qv.Negative).Any(qv.IsStringResult);
+                    is_str = Positive.Concat(Negative).Any(IsStringResult);
                 };
 
                 if (!is_str)
                 {
-                    yield return qv.Calc;
+                    yield return Calc;
                     yield break;
                 }
 
@@ -662,7 +646,7 @@ namespace ExprParser
                     double count = 1;
                     str = null;
 
-                    foreach (var a in qv.Positive)
+                    foreach (var a in Positive)
                     {
                         var k = a.GetRes();
 
@@ -673,14 +657,14 @@ namespace ExprParser
                                 str = k as string;
                                 continue;
                             }
-                            throw new CannotMltALotStringsException(qv, qv.Positive.Select(qv.GetResultObject).Where(qv.IsStringObject));
+                            throw new CannotMltALotStringsException(this, Positive.Select(GetResultObject).Where(IsStringObject));
                         }
 
                         // A null factor makes the whole result an empty string, and the remaining
                         // factors are not evaluated.
                         if (k == null)
                         {
-                            qv.res = "";
+                            res = "";
                             is_empty = true;
                             return;
                         }
@@ -690,28 +674,28 @@ namespace ExprParser
 
                     // A text value among the divisors is reported as a division error, not as the
                     // too-many-strings error.
-                    foreach (var a in qv.Negative)
+                    foreach (var a in Negative)
                     {
                         var o = a.GetRes();
 
                         if (o is string)
-                            throw new CannotDivStringExprException(qv, null, null);
+                            throw new CannotDivStringExprException(this, null, null);
 
                         count /= OptExprBase.ObjToNumUnsafe(o);
                     }
 
                     if (double.IsNaN(count) || bw || double.IsInfinity(count))
-                        throw new CannotConvertToIntException(qv, count);
+                        throw new CannotConvertToIntException(this, count);
 
                     cnt = new System.Numerics.BigInteger(count + 0.5);
 
                     if (cnt < 0)
-                        throw new CanNotMltNegStringException(qv, cnt);
+                        throw new CanNotMltNegStringException(this, cnt);
 
                     var len = cnt * str.Length;
 
                     if (len > Int32.MaxValue)
-                        throw new TooBigStringException(qv, len);
+                        throw new TooBigStringException(this, len);
 
                     sb = new StringBuilder((int)len);
                 };
@@ -731,7 +715,7 @@ namespace ExprParser
                 yield return
                 () =>
                 {
-                    qv.res = sb.ToString();
+                    res = sb.ToString();
                 };
             }
         }
@@ -753,7 +737,6 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var s = "";
             var sb = new StringBuilder();
             sb.Append("(");
 
@@ -776,8 +759,7 @@ namespace ExprParser
             }
 
             sb.Append(")");
-            s = sb.ToString();
-            return s;
+            return sb.ToString();
         }
 
         protected internal bool IsStringResult(OptExprBase a) => (a).GetRes() is string;
@@ -907,10 +889,9 @@ namespace ExprParser
         {
             OptNExprBase new_a;
 
-            var a_ = a;
-            new_a = Mapper.Transform(a_) as OptNExprBase;
+            new_a = Mapper.Transform(a) as OptNExprBase;
 
-            if (!(a_ == new_a))
+            if (!(a == new_a))
                 need_copy = true;
             return new_a;
         }

@@ -64,22 +64,19 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 	}
 	protected internal bool IsLiteralArg(OptExprBase a)
 	{
-		OptExprBase b = a as OptExprBase;
-		return b is IOptLiteralExpr;
+		return a is IOptLiteralExpr;
 	}
 	public override IEnumerable<Action> GetCalc()
 	{
 		return par.SelectMany(a =>
 		{
-			OptExprBase h = a;
-			return h.GetCalc();
+			return a.GetCalc();
 		}
 		);
 	}
 	public override IOptExpr Optimize()
 	{
-		var TransformAllSubExprs_rez = TransformAllSubExprs(OptimizeOperand);
-		var nfe = TransformAllSubExprs_rez as OptNFuncExpr;
+		var nfe = TransformAllSubExprs(OptimizeOperand) as OptNFuncExpr;
 		// Checks this node's arguments rather than those of nfe, the rebuilt copy.
 		CheckParams();
 		// With all arguments literal, the call is run once at optimize time and replaced by its
@@ -95,20 +92,18 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 	}
 	public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
 	{
-		var slf = this;
 		if (!CB_N) throw new ConflictingExprTypesException(null, null);
-			var tps = slf.GetTps();
+			var tps = GetTps();
 			foreach (var ii in PABCSystem.PABCSystem.Range(0, tps.Length - 1))
 			{
 				// Each argument is told which kinds it may take: a string parameter bars numbers
 				// and a double parameter bars text; any other type allows both.
-				slf.par[ii].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, CB_N: tps[ii] != typeof(string), CB_S: tps[ii] != typeof(double));
+				par[ii].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, CB_N: tps[ii] != typeof(string), CB_S: tps[ii] != typeof(double));
 			}
 	}
 	protected internal bool IsSameArgPair(Tuple<OptExprBase, OptExprBase> a)
 	{
-		var tmp = a as Tuple<OptExprBase, OptExprBase>;
-		return tmp.Item1.IsSame(tmp.Item2);
+		return a.Item1.IsSame(a.Item2);
 	}
 	public override bool IsSame(IOptExpr oe)
 	{
@@ -127,7 +122,6 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 	}
 	public override string ToString(string[] nvn, string[] svn, string[] ovn)
 	{
-		var res = "";
 		StringBuilder sb = new StringBuilder();
 		sb.Append(name);
 		sb.Append("(");
@@ -141,8 +135,7 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 		}
 		;
 		sb.Append(")");
-		res = sb.ToString();
-		return res;
+		return sb.ToString();
 	}
 	protected internal void CheckParamsBase()
 	{

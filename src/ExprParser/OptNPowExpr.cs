@@ -48,7 +48,7 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 	}
 	public IEnumerable<OptExprBase> GetPositive()
 	{
-		return Positive.Select(a => { OptNExprBase tmp = a; return tmp as OptExprBase; });
+		return Positive.Select(a => a as OptExprBase);
 	}
 	protected internal IOptExpr OptimizeOperand(IOptExpr a)
 	{
@@ -56,29 +56,24 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 	}
 	protected internal bool IsOneLiteralFactor(OptNExprBase a)
 	{
-		OptNExprBase b = a as OptNExprBase;
-		return (b != Positive[0]) && (b is OptNLiteralExpr) && (b.res == 1.0);
+		return (a != Positive[0]) && (a is OptNLiteralExpr) && (a.res == 1.0);
 	}
 	protected internal bool IsLiteral(OptNExprBase a)
 	{
-		OptNExprBase b = a as OptNExprBase;
-		return b is IOptLiteralExpr;
+		return a is IOptLiteralExpr;
 	}
 	public override IOptExpr Optimize()
 	{
-		var TransformAllSubExprs_rez = TransformAllSubExprs(this.OptimizeOperand);
-		var npowe = TransformAllSubExprs_rez as OptNPowExpr;
+		var npowe = TransformAllSubExprs(this.OptimizeOperand) as OptNPowExpr;
 		OptNPowExpr pe;
 		// A nested power as the base is flattened: ((a^b)^c) becomes one chain a,b,c, which is the
 		// same value under left-to-right evaluation.
 		if ((npowe.Positive[0] is IOptPowExpr) ? true : false)
 		{
 			pe = new OptNPowExpr();
-			OptExprBase o;
 			foreach (var opta in (npowe.Positive[0] as IOptPowExpr).GetPositive())
 			{
-				o = opta;
-				(pe.Positive).Add((OptExprBase.AsDefinitelyNumExpr(o, null).Optimize() as OptNExprBase));
+				(pe.Positive).Add((OptExprBase.AsDefinitelyNumExpr(opta, null).Optimize() as OptNExprBase));
 			}
 			(pe.Positive).AddRange(npowe.Positive.Skip(1));
 		}
@@ -88,7 +83,6 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 		// is 1.
 		pe.Positive.RemoveAll(pe.IsOneLiteralFactor);
 		double tmp_res;
-		OptNExprBase o_;
 		OptNLiteralExpr fblt_res;
 		if (pe.Positive.Count == 1)
 			return pe.Positive[0];
@@ -99,8 +93,7 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 			tmp_res = pe.Positive[0].res;
 			foreach (var o0 in (pe.Positive).Skip(1))
 			{
-				o_ = o0;
-				tmp_res = (System.Math.Pow(tmp_res, o_.res));
+				tmp_res = (System.Math.Pow(tmp_res, o0.res));
 			}
 			return new OptNLiteralExpr(tmp_res);
 		}
@@ -117,11 +110,10 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 				(npe0.Positive).Add(fblt_res);
 				foreach (var o1 in (pe.Positive).Skip(1))
 				{
-					o_ = o1;
-					if ((o_ is IOptLiteralExpr))
-						fblt_res.res = (System.Math.Pow(fblt_res.res, o_.res));
+					if ((o1 is IOptLiteralExpr))
+						fblt_res.res = (System.Math.Pow(fblt_res.res, o1.res));
 					else
-						(npe0.Positive).Add(o_);
+						(npe0.Positive).Add(o1);
 				}
 				return npe0;
 			}
@@ -134,11 +126,10 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 				(npe0.Positive).Add(pe.Positive[0]);
 				foreach (var o2 in (pe.Positive).Skip(1))
 				{
-					o_ = o2;
-					if ((o_ is IOptLiteralExpr) && (!System.Double.IsInfinity(o_.res)))
-						skip00_n *= o_.res;
+					if ((o2 is IOptLiteralExpr) && (!System.Double.IsInfinity(o2.res)))
+						skip00_n *= o2.res;
 					else
-						(npe0.Positive).Add(o_);
+						(npe0.Positive).Add(o2);
 				}
 				// A product of 1 would be a no-op exponent, so it is not appended.
 				if (!(skip00_n == 1.0))
@@ -159,15 +150,13 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
     }
 	public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
 	{
-		var slf = this;
 		// A power is always numeric, so a context that forbids numbers is a type conflict.
 		if (!CB_N) throw new ConflictingExprTypesException(null, null);
-		slf.ExecuteOnEverySubExpr(a => a.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn));
+		ExecuteOnEverySubExpr(a => a.DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn));
 	}
 	protected internal bool IsSameItemPair(Tuple<OptNExprBase, OptNExprBase> a)
 	{
-		var tmp = a as Tuple<OptNExprBase, OptNExprBase>;
-		return tmp.Item1.IsSame(tmp.Item2);
+		return a.Item1.IsSame(a.Item2);
 	}
 	public override bool IsSame(IOptExpr oe)
 	{
@@ -197,7 +186,6 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 	}
 	public override string ToString(string[] nvn, string[] svn, string[] ovn)
 	{
-		var res = "";
 		StringBuilder sb = new StringBuilder();
 		sb.Append("(");
 		sb.Append(Positive[0].ToString(nvn, svn, ovn));
@@ -209,18 +197,16 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 		}
 		;
 		sb.Append(")");
-		res = sb.ToString();
-		return res;
+		return sb.ToString();
 	}
     internal void Calc()
 	{
-		var slf = this;
-		slf.res = slf.Positive[0].res;
-		var ii1 = slf.Positive.Count - 1;
+		res = Positive[0].res;
+		var ii1 = Positive.Count - 1;
 		for (int i = 1; i <= ii1; i++)
 		{
 			{
-				slf.res = System.Math.Pow(slf.res, slf.Positive[i].res);;
+				res = System.Math.Pow(res, Positive[i].res);;
 			}
 		}
 	}

@@ -162,7 +162,6 @@ namespace ExprParser
 
         public override string ToString(string[] nvn, string[] svn, string[] ovn)
         {
-            var res = "";
             var b = new StringBuilder();
             b.Append("(");
             if (Positive.Count != 0)
@@ -182,8 +181,7 @@ namespace ExprParser
                 b.Append(Negative[i].ToString(nvn, svn, ovn));
             }
             b.Append(")");
-            res = b.ToString();
-            return res;
+            return b.ToString();
         }
 
         /// <summary>

@@ -207,12 +207,10 @@ namespace ExprParser
         }
         
         protected internal bool PositivePairSame(Tuple<OptNExprBase, OptNExprBase> a) {
-            var pa = a;
-            return ((OptExprBase)(pa.Item1)).IsSame((IOptExpr)(pa.Item2));
+            return ((OptExprBase)(a.Item1)).IsSame((IOptExpr)(a.Item2));
         }
         protected internal bool NegativePairSame(Tuple<OptNExprBase, OptNExprBase> a) {
-            var pa = a;
-            return ((OptExprBase)(pa.Item1)).IsSame((IOptExpr)(pa.Item2));
+            return ((OptExprBase)(a.Item1)).IsSame((IOptExpr)(a.Item2));
         }
         /// <summary>
         /// Comparison is by position, so x + y and y + x are not the same. Optimize can reorder
@@ -353,11 +351,10 @@ namespace ExprParser
         public OptSExprBase ConvertStringSubExpr(OptSExprBase opex)
         {
             OptSExprBase result;
-            OptSExprBase source = opex;
-            result = this.Mapper.Transform(source) as OptSExprBase;
+            result = this.Mapper.Transform(opex) as OptSExprBase;
             // need_copy is only ever set and never cleared here. One converter therefore reports
             // whether any child in the whole pass changed.
-            if (!ReferenceEquals(source,result))
+            if (!ReferenceEquals(opex,result))
                 need_copy = true;
             return (result);
         }
@@ -399,10 +396,9 @@ namespace ExprParser
         
         public void DeduceVarsTypesOn(IOptExpr opex)
         {
-            var expr = opex;
             // Children of a concatenation are checked in a string-only context, with numbers not
             // allowed and strings allowed.
-            expr.DeduseVarsTypes(anvn,ArgStringNames,ArgObjectNames,GlobalNumericNames,GlobalStringNames,GlobalObjectNames,LocalNumericNames,LocalStringNames,lovn,false,true);
+            opex.DeduseVarsTypes(anvn,ArgStringNames,ArgObjectNames,GlobalNumericNames,GlobalStringNames,GlobalObjectNames,LocalNumericNames,LocalStringNames,lovn,false,true);
         }
         protected internal StringVarTypeCollector() {
             InitFields();
@@ -570,8 +566,7 @@ namespace ExprParser
         }
         
         protected internal bool PairSame(Tuple<OptSExprBase, OptSExprBase> a) {
-            var pa = a;
-            return ((OptExprBase)(pa.Item1)).IsSame((IOptExpr)(pa.Item2));
+            return ((OptExprBase)(a.Item1)).IsSame((IOptExpr)(a.Item2));
         }
         public override bool IsSame(IOptExpr oe)
         {
@@ -672,11 +667,10 @@ namespace ExprParser
         public OptExprBase ConvertExpr(OptExprBase opex)
         {
             OptExprBase result;
-            OptExprBase source = opex;
-            result = this.Mapper.Transform(source) as OptExprBase;
+            result = this.Mapper.Transform(opex) as OptExprBase;
             // Reference comparison, not IsSame, decides whether a copy is needed. A transform that
             // returns an equal but new node still forces a copy.
-            if (!ReferenceEquals(source,result))
+            if (!ReferenceEquals(opex,result))
                 need_copy = true;
             return (result);
         }
@@ -684,9 +678,8 @@ namespace ExprParser
         public OptExprBase ConvertExprRef(OptExprBase opex)
         {
             OptExprBase result;
-            OptExprBase source = opex;
-            result = this.Mapper.Transform(source) as OptExprBase;
-            if (!ReferenceEquals(source,result))
+            result = this.Mapper.Transform(opex) as OptExprBase;
+            if (!ReferenceEquals(opex,result))
                 need_copy = true;
             return (result);
         }

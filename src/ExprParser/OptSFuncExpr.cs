@@ -70,22 +70,19 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 	}
 	protected internal bool IsLiteralArg(OptExprBase a)
 	{
-		OptExprBase b = a as OptExprBase;
-		return b is IOptLiteralExpr;
+		return a is IOptLiteralExpr;
 	}
 	public override IEnumerable<Action> GetCalc()
 	{
 		return par.SelectMany(a =>
 		{
-			OptExprBase h = a;
-			return h.GetCalc();
+			return a.GetCalc();
 		}
 		);
 	}
 	public override IOptExpr Optimize()
 	{
-		var TransformAllSubExprs_rez = TransformAllSubExprs(OptimizeOperand);
-		var sfe = TransformAllSubExprs_rez as OptSFuncExpr;
+		var sfe = TransformAllSubExprs(OptimizeOperand) as OptSFuncExpr;
 		// Checks this node's arguments rather than those of sfe, the rebuilt copy.
 		CheckParams();
 		// With all arguments literal, the call is run once at optimize time and replaced by its
@@ -106,21 +103,19 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
     }
 	public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
 	{
-		var slf = this;
 		// A text function in a context that forbids text is a type conflict.
 		if (!CB_S) throw new ConflictingExprTypesException(null, null);
-			var tps = slf.GetTps();
+			var tps = GetTps();
 			foreach (var ii in PABCSystem.PABCSystem.Range(0, tps.Length - 1))
 			{
 				// Each argument is told which kinds it may take: a string parameter bars numbers
 				// and a double parameter bars text.
-				slf.par[ii].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, CB_N: tps[ii] != typeof(string), CB_S: tps[ii] != typeof(double));
+				par[ii].DeduseVarsTypes(anvn, asvn, aovn, gnvn, gsvn, govn, lnvn, lsvn, lovn, CB_N: tps[ii] != typeof(string), CB_S: tps[ii] != typeof(double));
 			}
 	}
 	protected internal bool IsSameArgPair(Tuple<OptExprBase, OptExprBase> a)
 	{
-		var tmp = a as Tuple<OptExprBase, OptExprBase>;
-		return tmp.Item1.IsSame(tmp.Item2);
+		return a.Item1.IsSame(a.Item2);
 	}
 	public override bool IsSame(IOptExpr oe)
 	{
@@ -139,7 +134,6 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 	}
 	public override string ToString(string[] nvn, string[] svn, string[] ovn)
 	{
-		var res = "";
 		StringBuilder sb = new StringBuilder();
 		sb.Append(name);
 		sb.Append("(");
@@ -153,7 +147,6 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 		}
 		;
 		sb.Append(")");
-		res = sb.ToString();
-		return res;
+		return sb.ToString();
 	}
 }

@@ -25,18 +25,16 @@ namespace ExprParser
 		public OptNExprBase ApplyNumTransform(OptNExprBase a)
 		{
 			OptNExprBase ret;
-			var tt = a;
-			ret = Transformer.Transform(tt) as OptNExprBase;
-			if (tt != ret) need_copy = true;
+			ret = Transformer.Transform(a) as OptNExprBase;
+			if (a != ret) need_copy = true;
 			return ret;
 		}
 		
 		public OptNExprBase ApplyNumTransformCopy(OptNExprBase a)
 		{
 			OptNExprBase ret;
-			var tt = a;
-			ret = Transformer.Transform(tt) as OptNExprBase;
-			if (tt != ret) need_copy = true;
+			ret = Transformer.Transform(a) as OptNExprBase;
+			if (a != ret) need_copy = true;
 			return ret;
 		}
 	}
