@@ -59,7 +59,7 @@ namespace ExprParser
         /// </summary>
         public override IOptExpr ReplaceVar(string vn, OptExprBase oe)
         {
-            return vn == name ? (IOptExpr)oe : this;
+            return vn == name ? oe : this;
         }
 
         /// <summary>

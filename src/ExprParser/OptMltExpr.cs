@@ -62,7 +62,7 @@ namespace ExprParser
         public override IOptExpr Optimize()
         {
             var bw = false;
-            var res = (IOptExpr)TransformAllSubExprs(a => (a).Optimize()) as OptSNMltExpr;
+            var res = TransformAllSubExprs(a => (a).Optimize()) as OptSNMltExpr;
 
             OptSNMltExpr e;
 
@@ -430,7 +430,7 @@ namespace ExprParser
 
         public override IOptExpr Optimize()
         {
-            var res = (IOptExpr)TransformAllSubExprs(OptimizeSubExpr) as OptOMltExpr;
+            var res = TransformAllSubExprs(OptimizeSubExpr) as OptOMltExpr;
 
             OptOMltExpr e;
 

@@ -208,7 +208,7 @@ namespace ExprParser
         /// </summary>
         public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
         {
-            if(!CB_N) throw new ConflictingExprTypesException((Type)null,(Type)null);
+            if(!CB_N) throw new ConflictingExprTypesException(null,null);
             ExecuteOnEverySubExpr(a=>a.DeduseVarsTypes(anvn,asvn,aovn,gnvn,gsvn,govn,lnvn,lsvn,lovn,true,false));
         }
 

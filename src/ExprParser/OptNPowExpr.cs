@@ -33,7 +33,7 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 		bool need_copy = false;
 		var ppositive = Positive.ConvertAll(a =>
 		{
-			var res = f(a as OptExprBase);
+			var res = f(a);
 			if (a != res) need_copy = true;
 			return res as OptNExprBase;
 		}
@@ -180,7 +180,7 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 		// expects to be positioned after these tags.
 		bw.Write((byte)4);
 		bw.Write((byte)1);
-		bw.Write((int)Positive.Count);
+		bw.Write(Positive.Count);
 		foreach (var npoe in Positive)
 			npoe.Save(bw);
 	}

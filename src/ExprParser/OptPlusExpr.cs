@@ -73,7 +73,7 @@ namespace ExprParser
         {
             var new_self = TransformAllSubExprs((a) => {return a.Optimize();}) as OptNNPlusExpr;
             OptNNPlusExpr opt_self;
-            if ((Enumerable.Any<OptNExprBase>(Enumerable.Concat<OptNExprBase>(new_self.Positive, new_self.Negative), (a) => {return((object)a is IOptPlusExpr);}))) 
+            if ((Enumerable.Any<OptNExprBase>(Enumerable.Concat<OptNExprBase>(new_self.Positive, new_self.Negative), (a) => {return(a is IOptPlusExpr);}))) 
             {
                 opt_self = new OptNNPlusExpr();
                 foreach (var a in new_self.Positive)
@@ -110,8 +110,8 @@ namespace ExprParser
             }
             // Literal zeros are dropped from both sides because adding or subtracting them has no
             // effect. -0.0 also compares equal to 0 and is dropped. NaN literals stay.
-            opt_self.Positive.RemoveAll((a) => {return(((object)a is IOptLiteralExpr) && (a.res == 0d));});
-            opt_self.Negative.RemoveAll((a) => {return(((object)a is IOptLiteralExpr) && (a.res == 0d));});
+            opt_self.Positive.RemoveAll((a) => {return((a is IOptLiteralExpr) && (a.res == 0d));});
+            opt_self.Negative.RemoveAll((a) => {return((a is IOptLiteralExpr) && (a.res == 0d));});
             // A lone positive term is returned on its own, so the caller may get back any numeric
             // node and not a sum.
             if (((opt_self.Positive.Count == 1) && (opt_self.Negative.Count == 0))) 
@@ -119,8 +119,8 @@ namespace ExprParser
                 return opt_self.Positive[0];
             } else
             {
-                var pos_lexs = Enumerable.Count<OptNExprBase>(opt_self.Positive, (a) => {return((object)a is IOptLiteralExpr);});
-                var neg_lexs = Enumerable.Count<OptNExprBase>(opt_self.Negative, (a) => {return((object)a is IOptLiteralExpr);});
+                var pos_lexs = Enumerable.Count<OptNExprBase>(opt_self.Positive, (a) => {return(a is IOptLiteralExpr);});
+                var neg_lexs = Enumerable.Count<OptNExprBase>(opt_self.Negative, (a) => {return(a is IOptLiteralExpr);});
                 // This branch also covers the case where both lists are empty after the zeros are
                 // removed. Then 0 == 0 holds for both counts and the result is a literal 0.
                 if (((pos_lexs == opt_self.Positive.Count) && (neg_lexs == opt_self.Negative.Count))) 
@@ -147,7 +147,7 @@ namespace ExprParser
                     var lit_val = 0.0;
                     foreach (var a in opt_self.Positive)
                     {
-                        if ((object)a is IOptLiteralExpr)
+                        if (a is IOptLiteralExpr)
                         {
                             lit_val += a.res;
                         } else
@@ -157,7 +157,7 @@ namespace ExprParser
                     }
                     foreach (var a in opt_self.Negative)
                     {
-                        if ((object)a is IOptLiteralExpr)
+                        if (a is IOptLiteralExpr)
                         {
                             lit_val -= a.res;
                         } else
@@ -201,16 +201,16 @@ namespace ExprParser
             // before any variable is recorded.
             if (!CB_N) 
             {
-                throw new ConflictingExprTypesException((Type)null, (Type)null);
+                throw new ConflictingExprTypesException(null, null);
             }
             ExecuteOnEverySubExpr(deducer.DeduceNumVarTypes);
         }
         
         protected internal bool PositivePairSame(Tuple<OptNExprBase, OptNExprBase> a) {
-            return ((OptExprBase)(a.Item1)).IsSame((IOptExpr)(a.Item2));
+            return a.Item1.IsSame(a.Item2);
         }
         protected internal bool NegativePairSame(Tuple<OptNExprBase, OptNExprBase> a) {
-            return ((OptExprBase)(a.Item1)).IsSame((IOptExpr)(a.Item2));
+            return a.Item1.IsSame(a.Item2);
         }
         /// <summary>
         /// Comparison is by position, so x + y and y + x are not the same. Optimize can reorder
@@ -459,7 +459,7 @@ namespace ExprParser
         {
             var new_self = TransformAllSubExprs((a) => {return a.Optimize();}) as OptSSPlusExpr;
             OptSSPlusExpr opt_self;
-            if ((Enumerable.Any<OptSExprBase>(new_self.Positive, (a) => {return((object)a is IOptPlusExpr);}))) 
+            if ((Enumerable.Any<OptSExprBase>(new_self.Positive, (a) => {return(a is IOptPlusExpr);}))) 
             {
                 opt_self = new OptSSPlusExpr();
                 foreach (var a in new_self.Positive)
@@ -479,13 +479,13 @@ namespace ExprParser
                 opt_self = new_self;
             }
             // Empty string literals are removed since they add nothing to a concatenation.
-            opt_self.Positive.RemoveAll((a) => {return(((object)a is IOptLiteralExpr) && (a.res == ""));});
+            opt_self.Positive.RemoveAll((a) => {return((a is IOptLiteralExpr) && (a.res == ""));});
             if (opt_self.Positive.Count == 1) 
             {
                 return opt_self.Positive[0];
             } else
             {
-                var lexs = Enumerable.Count<OptSExprBase>(opt_self.Positive, (a) => {return((object)a is IOptLiteralExpr);});
+                var lexs = Enumerable.Count<OptSExprBase>(opt_self.Positive, (a) => {return(a is IOptLiteralExpr);});
                 // This also covers an empty list, which folds into the literal "".
                 if (lexs == opt_self.Positive.Count) 
                 {
@@ -509,10 +509,10 @@ namespace ExprParser
                     var need_clear = false;
                     foreach (var a in opt_self.Positive)
                     {
-                        if ((object)a is IOptLiteralExpr)
+                        if (a is IOptLiteralExpr)
                         {
                             need_clear = true;
-                            sb.Append(((OptSLiteralExpr)a).res);
+                            sb.Append(a.res);
                         } else
                         {
                             // need_clear marks a pending run of literals. That run is flushed
@@ -560,13 +560,13 @@ namespace ExprParser
             // A string concatenation is only valid where a string is allowed.
             if (!CB_S) 
             {
-                throw new ConflictingExprTypesException((Type)null, (Type)null);
+                throw new ConflictingExprTypesException(null, null);
             }
             ExecuteOnEverySubExpr(collector.DeduceVarsTypesOn);
         }
         
         protected internal bool PairSame(Tuple<OptSExprBase, OptSExprBase> a) {
-            return ((OptExprBase)(a.Item1)).IsSame((IOptExpr)(a.Item2));
+            return a.Item1.IsSame(a.Item2);
         }
         public override bool IsSame(IOptExpr oe)
         {
