@@ -231,7 +231,7 @@ namespace ExprParser
         {
             // Tag bytes for this node kind, followed by the factor and divisor lists in the order
             // the reading constructor reads them.
-            bw.Write((byte)3);
+            bw.Write((byte)OptExprLabel.M);
             bw.Write((byte)1);
             bw.Write(Positive.Count);
             foreach (var res in Positive) res.Save(bw);

@@ -152,7 +152,7 @@ namespace ExprParser
         {
             // Two tag bytes identify this node kind for Load, then the term lists follow in the
             // order the reading constructor expects.
-            bw.Write((byte)2);
+            bw.Write((byte)OptExprBase.EBaseType.BinAriphm);
             bw.Write((byte)4);
             bw.Write(Positive.Count);
             foreach (var ex in Positive) ex.Save(bw);
