@@ -140,7 +140,7 @@ namespace ExprParser
                 // Preallocating the exact length means the StringBuilder never has to grow inside
                 // the append loop.
                 var sb = new StringBuilder((int)len);
-                for (int i = 1, _to93 = str.Length == 0 ? 0 : (int)cnt; i <= _to93; i++)
+                for (int i = 1, repeats = str.Length == 0 ? 0 : (int)cnt; i <= repeats; i++)
                     sb.Append(str);
 
                 ans = new OptSLiteralExpr(sb.ToString());
@@ -231,7 +231,7 @@ namespace ExprParser
                     sb = new StringBuilder((int)len);
                 };
 
-                for (int i = 1, _to92 = str.Length == 0 ? 0 : (int)cnt; i <= _to92; i++)
+                for (int i = 1, repeats = str.Length == 0 ? 0 : (int)cnt; i <= repeats; i++)
                     yield return
                     () =>
                     {
@@ -294,7 +294,7 @@ namespace ExprParser
                 throw new TooBigStringException(this, len);
 
             var sb = new StringBuilder((int)len);
-            for (int i = 1, _to94 = str.Length == 0 ? 0 : (int)cnt; i <= _to94; i++)
+            for (int i = 1, repeats = str.Length == 0 ? 0 : (int)cnt; i <= repeats; i++)
                 sb.Append(str);
 
             res = sb.ToString();
@@ -483,16 +483,16 @@ namespace ExprParser
             if (e.Positive.Count == 1 && e.Negative.Count == 0)
                 return e.Positive[0];
             
-            var a_ = e.Positive.Concat(e.Negative);
-            var ss = a_.Count(IsStringTerm);
+            var operands = e.Positive.Concat(e.Negative);
+            var string_count = operands.Count(IsStringTerm);
 
             // At most one text operand is allowed across both the factors and the divisors.
-            if (ss > 1)
-                throw new CannotMltALotStringsException(this, a_.Where(IsStringOperand));
+            if (string_count > 1)
+                throw new CannotMltALotStringsException(this, operands.Where(IsStringOperand));
 
             // With exactly one text operand, the rest becomes the numeric repeat count, with
             // divisors kept as divisors, and the result is simplified again as a text repetition.
-            if (ss == 1)
+            if (string_count == 1)
             {
                 f = new OptSNMltExpr();
                 n = new OptNNMltExpr();
@@ -514,7 +514,7 @@ namespace ExprParser
 
                 return f.Optimize();
             }
-            else if (a_.All(IsNumberOrNull))
+            else if (operands.All(IsNumberOrNull))
             {
                 n = new OptNNMltExpr();
                 n.Positive = e.Positive.ConvertAll(AsPositiveNumber);
@@ -525,11 +525,11 @@ namespace ExprParser
             
             else
             {
-                var l_ = a_.Count(IsLiteral);
+                var literal_count = operands.Count(IsLiteral);
 
                 // With fewer than two literals there is nothing to fold, so the node is kept as it
                 // is.
-                if (l_ < 2)
+                if (literal_count < 2)
                 {
                     return e;
                 }
@@ -705,7 +705,7 @@ namespace ExprParser
                 if (is_empty)
                     yield break;
 
-                for (int i = 1, _to208 = str.Length == 0 ? 0 : (int)cnt; i <= _to208; i++)
+                for (int i = 1, repeats = str.Length == 0 ? 0 : (int)cnt; i <= repeats; i++)
                     yield return
                     () =>
                     {
@@ -825,7 +825,7 @@ namespace ExprParser
                     throw new TooBigStringException(this, len);
 
                 var sb = new StringBuilder((int)len);
-                for (int i = 1, _to97 = str.Length == 0 ? 0 : (int)cnt; i <= _to97; i++)
+                for (int i = 1, repeats = str.Length == 0 ? 0 : (int)cnt; i <= repeats; i++)
                     sb.Append(str);
 
                 res = sb.ToString();

@@ -16,8 +16,8 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 {
 	public override void ClampLists()
     {
-        foreach (var slf in par)
-		    slf.ClampLists();
+        foreach (var a in par)
+		    a.ClampLists();
     }
 	public string name;
 	public OptExprBase[] par;
@@ -32,9 +32,9 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 		this.name = name;
 		par = new OptExprBase[br.ReadInt32()];
 		// The stored count comes first; zero gives an empty par.
-		foreach (var ff in PABCSystem.PABCSystem.Range(0, par.Length - 1))
+		foreach (var i in PABCSystem.PABCSystem.Range(0, par.Length - 1))
 		{
-			par[ff] = OptExprBase.Load(br, nv, sv, ov);
+			par[i] = OptExprBase.Load(br, nv, sv, ov);
 		}
 	}
 	protected internal OptNFuncExpr()
@@ -44,7 +44,7 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 	protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
 	{
 		bool need_copy = false;
-		var ppositive = PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll(par, a =>
+		var new_par = PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll(par, a =>
 		{
 			var res = f(a);
 			if (a != res) need_copy = true;
@@ -53,7 +53,7 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 		);
 		// A new node is built only when some argument changed, so an unchanged tree keeps its
 		// identity.
-		return (need_copy ? Copy(ppositive) : this);
+		return (need_copy ? Copy(new_par) : this);
 	}
 	public abstract Type[] GetTps();
 	public abstract IOptFuncExpr Copy(OptExprBase[] par);
@@ -127,8 +127,8 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 		sb.Append("(");
 		if (par.Length > 0)
 			sb.Append(par[0].ToString(nvn, svn, ovn));
-		var ii1 = par.Length - 1;
-		for (int i = 1; i <= ii1; i++)
+		var last = par.Length - 1;
+		for (int i = 1; i <= last; i++)
 		{
 			sb.Append(",");
 			sb.Append(par[i].ToString(nvn, svn, ovn));

@@ -22,10 +22,10 @@ namespace ExprParser
         public OptNNMltExpr(BinaryReader br, double[] nv, string[] sv, object[] ov)
         {
             InitLists();
-            var q = br.ReadInt32();
-            for (int i = 1; i <= q; i++) Positive.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
-            var q2 = br.ReadInt32();
-            for (int i = 1; i <= q2; i++) Negative.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
+            var positive_count = br.ReadInt32();
+            for (int i = 1; i <= positive_count; i++) Positive.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
+            var negative_count = br.ReadInt32();
+            for (int i = 1; i <= negative_count; i++) Negative.Add((OptNExprBase)OptExprBase.Load(br, nv, sv, ov));
         }
 
         protected internal OptNNMltExpr() => InitLists();
@@ -37,12 +37,12 @@ namespace ExprParser
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
             var need_copy = false;
-            var x_1 = Positive.ConvertAll(a => {
+            var new_Positive = Positive.ConvertAll(a => {
                 var opt = f(a) as OptNExprBase;
                 if (a != opt) need_copy = true;
                 return opt;
                 });
-            var x_2 = Negative.ConvertAll(a => {
+            var new_Negative = Negative.ConvertAll(a => {
                 var opt = f(a) as OptNExprBase;
                 if (a != opt) need_copy = true;
                 return opt;
@@ -50,8 +50,8 @@ namespace ExprParser
             if (need_copy)
             {
                 var res = new OptNNMltExpr();
-                res.Positive = x_1;
-                res.Negative = x_2;
+                res.Positive = new_Positive;
+                res.Negative = new_Negative;
                 return res;
             }
             else
@@ -94,44 +94,44 @@ namespace ExprParser
             {
                 ex2 = new OptNNMltExpr();
 
-                foreach (var ex_1 in ex.Positive)
+                foreach (var factor in ex.Positive)
                 {
                     var need_to_change_1 = false;
-                    IOptMltExpr exm1 = null;
-                    if (ex_1 is IOptMltExpr v1)
+                    IOptMltExpr nested = null;
+                    if (factor is IOptMltExpr mlt)
                     {
                         need_to_change_1 = true;
-                        exm1 = v1;
+                        nested = mlt;
                     }
 
                     if(need_to_change_1)
                     {
-                        ex2.Positive.AddRange(exm1.GetPositive().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
-                        ex2.Negative.AddRange(exm1.GetNegative().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
+                        ex2.Positive.AddRange(nested.GetPositive().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
+                        ex2.Negative.AddRange(nested.GetNegative().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
                         continue;
                     }
 
-                    ex2.Positive.Add(ex_1);
+                    ex2.Positive.Add(factor);
                 }
 
-                foreach (var ex_2 in ex.Negative)
+                foreach (var divisor in ex.Negative)
                 {
                     var need_to_change_2 = false;
-                    IOptMltExpr exm2 = null;
-                    if (ex_2 is IOptMltExpr v2)
+                    IOptMltExpr nested = null;
+                    if (divisor is IOptMltExpr mlt)
                     {
                         need_to_change_2 = true;
-                        exm2 = v2;
+                        nested = mlt;
                     }
 
                     if(need_to_change_2)
                     {
-                        ex2.Negative.AddRange(exm2.GetPositive().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
-                        ex2.Positive.AddRange(exm2.GetNegative().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
+                        ex2.Negative.AddRange(nested.GetPositive().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
+                        ex2.Positive.AddRange(nested.GetNegative().Select(a => OptExprBase.AsDefinitelyNumExpr(a, null).Optimize() as OptNExprBase));
                         continue;
                     }
 
-                    ex2.Negative.Add(ex_2);
+                    ex2.Negative.Add(divisor);
                 }
             }
             else ex2 = ex;
@@ -155,8 +155,8 @@ namespace ExprParser
                 if (nlp == ex2.Positive.Count && nln == ex2.Negative.Count)
                 {
                     var res1 = new OptNLiteralExpr(1);
-                    foreach(var ex_3 in ex2.Positive) res1.res *= ex_3.res;
-                    foreach(var ex_4 in ex2.Negative) res1.res /= ex_4.res;
+                    foreach(var factor in ex2.Positive) res1.res *= factor.res;
+                    foreach(var divisor in ex2.Negative) res1.res /= divisor.res;
                     res = res1;
                 }
                 else if (nlp < 2 && nln == 0) res = ex2;
@@ -166,24 +166,24 @@ namespace ExprParser
                     // items keep their order, e.g. 2*x*3/4 gives x*1.5; r equal to 1 is left out.
                     var res1 = new OptNNMltExpr();
                     var r = 1.0;
-                    foreach (var ex_3 in ex2.Positive)
+                    foreach (var factor in ex2.Positive)
                     {
-                        if (ex_3 is IOptLiteralExpr)
+                        if (factor is IOptLiteralExpr)
                         {
-                            r *= ex_3.res;
+                            r *= factor.res;
                         }
                         else
-                            res1.Positive.Add(ex_3);
+                            res1.Positive.Add(factor);
                     }
 
-                    foreach (var ex_4 in ex2.Negative)
+                    foreach (var divisor in ex2.Negative)
                     {
-                        if (ex_4 is IOptLiteralExpr)
+                        if (divisor is IOptLiteralExpr)
                         {
-                            r /= ex_4.res;
+                            r /= divisor.res;
                         }
                         else
-                            res1.Negative.Add(ex_4);
+                            res1.Negative.Add(divisor);
                     }
 
                     if (r != 1) res1.Positive.Add(new OptNLiteralExpr(r));
@@ -215,9 +215,9 @@ namespace ExprParser
         public override bool IsSame(IOptExpr oe)
         {
             var same = false;
-            var ieoe = oe as OptNNMltExpr;
-            if (ieoe != null && ieoe.Positive.Count == Positive.Count && ieoe.Negative.Count == Negative.Count)
-                same = ieoe.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2)) && ieoe.Negative.ZipTuple(Negative).All(a => a.Item1.IsSame(a.Item2));
+            var other = oe as OptNNMltExpr;
+            if (other != null && other.Positive.Count == Positive.Count && other.Negative.Count == Negative.Count)
+                same = other.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2)) && other.Negative.ZipTuple(Negative).All(a => a.Item1.IsSame(a.Item2));
             return same;
         }
 

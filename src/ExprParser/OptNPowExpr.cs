@@ -31,7 +31,7 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 	protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
 	{
 		bool need_copy = false;
-		var ppositive = Positive.ConvertAll(a =>
+		var new_Positive = Positive.ConvertAll(a =>
 		{
 			var res = f(a);
 			if (a != res) need_copy = true;
@@ -41,7 +41,7 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 		if (need_copy)
 		{
 			var res = new OptNPowExpr();
-			res.Positive = ppositive;
+			res.Positive = new_Positive;
 			return res;
 		}
 		return this;
@@ -82,22 +82,22 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 		// Drops literal 1 exponents, since x^1 = x; the base itself is never dropped, even when it
 		// is 1.
 		pe.Positive.RemoveAll(pe.IsOneLiteralFactor);
-		double tmp_res;
-		OptNLiteralExpr fblt_res;
+		double value;
+		OptNLiteralExpr base_literal;
 		if (pe.Positive.Count == 1)
 			return pe.Positive[0];
-		var cnt_slt = (pe.Positive).Count(this.IsLiteral);
+		var literal_count = (pe.Positive).Count(this.IsLiteral);
 		// Every item is a literal, so the whole chain folds to one number, e.g. 2,3,2 gives 64.
-		if (cnt_slt == pe.Positive.Count)
+		if (literal_count == pe.Positive.Count)
 		{
-			tmp_res = pe.Positive[0].res;
-			foreach (var o0 in (pe.Positive).Skip(1))
+			value = pe.Positive[0].res;
+			foreach (var exponent in (pe.Positive).Skip(1))
 			{
-				tmp_res = (System.Math.Pow(tmp_res, o0.res));
+				value = (System.Math.Pow(value, exponent.res));
 			}
-			return new OptNLiteralExpr(tmp_res);
+			return new OptNLiteralExpr(value);
 		}
-		else if (cnt_slt < 2)
+		else if (literal_count < 2)
 			return pe;
 		else
 		{
@@ -105,39 +105,39 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 			// in order; this reorders powers, which holds because (a^b)^c = (a^c)^b.
 			if ((pe.Positive[0] is OptNLiteralExpr))
 			{
-				fblt_res = pe.Positive[0] as OptNLiteralExpr;
-				var npe0 = new OptNPowExpr();
-				(npe0.Positive).Add(fblt_res);
-				foreach (var o1 in (pe.Positive).Skip(1))
+				base_literal = pe.Positive[0] as OptNLiteralExpr;
+				var folded = new OptNPowExpr();
+				(folded.Positive).Add(base_literal);
+				foreach (var exponent in (pe.Positive).Skip(1))
 				{
-					if ((o1 is IOptLiteralExpr))
-						fblt_res.res = (System.Math.Pow(fblt_res.res, o1.res));
+					if ((exponent is IOptLiteralExpr))
+						base_literal.res = (System.Math.Pow(base_literal.res, exponent.res));
 					else
-						(npe0.Positive).Add(o1);
+						(folded.Positive).Add(exponent);
 				}
-				return npe0;
+				return folded;
 			}
 			else
 			{
-				var npe0 = new OptNPowExpr();
+				var folded = new OptNPowExpr();
 				// Literal exponents are multiplied into one, since (x^2)^3 = x^6; infinite
 				// exponents are kept apart so they are never multiplied with others.
-				var skip00_n = 1.0;
-				(npe0.Positive).Add(pe.Positive[0]);
-				foreach (var o2 in (pe.Positive).Skip(1))
+				var exponent_product = 1.0;
+				(folded.Positive).Add(pe.Positive[0]);
+				foreach (var exponent in (pe.Positive).Skip(1))
 				{
-					if ((o2 is IOptLiteralExpr) && (!System.Double.IsInfinity(o2.res)))
-						skip00_n *= o2.res;
+					if ((exponent is IOptLiteralExpr) && (!System.Double.IsInfinity(exponent.res)))
+						exponent_product *= exponent.res;
 					else
-						(npe0.Positive).Add(o2);
+						(folded.Positive).Add(exponent);
 				}
 				// A product of 1 would be a no-op exponent, so it is not appended.
-				if (!(skip00_n == 1.0))
-					(npe0.Positive).Add(new OptNLiteralExpr(skip00_n));
-				if ((npe0.Positive).Count == 1)
-					return npe0.Positive[0];
+				if (!(exponent_product == 1.0))
+					(folded.Positive).Add(new OptNLiteralExpr(exponent_product));
+				if ((folded.Positive).Count == 1)
+					return folded.Positive[0];
 				else
-					return npe0;
+					return folded;
 			}
 		}
 	}
@@ -145,8 +145,8 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
     {
         Positive.Capacity = Positive.Count;
 
-		foreach (var slf in Positive)
-		    slf.ClampLists();
+		foreach (var a in Positive)
+		    a.ClampLists();
     }
 	public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
 	{
@@ -189,8 +189,8 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
 		StringBuilder sb = new StringBuilder();
 		sb.Append("(");
 		sb.Append(Positive[0].ToString(nvn, svn, ovn));
-		var ii1 = Positive.Count - 1;
-		for (int i = 1; i <= ii1; i++)
+		var last = Positive.Count - 1;
+		for (int i = 1; i <= last; i++)
 		{
 			sb.Append("^");
 			sb.Append(Positive[i].ToString(nvn, svn, ovn));
@@ -202,8 +202,8 @@ public sealed class OptNPowExpr : OptNExprBase, IOptPowExpr
     internal void Calc()
 	{
 		res = Positive[0].res;
-		var ii1 = Positive.Count - 1;
-		for (int i = 1; i <= ii1; i++)
+		var last = Positive.Count - 1;
+		for (int i = 1; i <= last; i++)
 		{
 			{
 				res = System.Math.Pow(res, Positive[i].res);;

@@ -31,10 +31,10 @@ namespace ExprParser
         public OptOPlusExpr(BinaryReader br, double[] nv, string[] sv, object[] ov)
         {
             InitLists();
-            var q = br.ReadInt32();
-            for (int i = 1; i <= q; i++) Positive.Add(OptExprBase.Load(br, nv, sv, ov));
-            var q2 = br.ReadInt32();
-            for (int i = 1; i <= q2; i++) Negative.Add(OptExprBase.Load(br, nv, sv, ov));
+            var positive_count = br.ReadInt32();
+            for (int i = 1; i <= positive_count; i++) Positive.Add(OptExprBase.Load(br, nv, sv, ov));
+            var negative_count = br.ReadInt32();
+            for (int i = 1; i <= negative_count; i++) Negative.Add(OptExprBase.Load(br, nv, sv, ov));
         }
 
         protected internal OptOPlusExpr() => InitLists();
@@ -46,12 +46,12 @@ namespace ExprParser
         protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
         {
             var need_copy = false;
-            var x_1 = Positive.ConvertAll(a => {
+            var new_Positive = Positive.ConvertAll(a => {
                 var opt = f(a) as OptExprBase;
                 if (a != opt) need_copy = true;
                 return opt;
                 });
-            var x_2 = Negative.ConvertAll(a => {
+            var new_Negative = Negative.ConvertAll(a => {
                 var opt = f(a) as OptExprBase;
                 if (a != opt) need_copy = true;
                 return opt;
@@ -59,8 +59,8 @@ namespace ExprParser
             if (need_copy)
             {
                 var res = new OptOPlusExpr();
-                res.Positive = x_1;
-                res.Negative = x_2;
+                res.Positive = new_Positive;
+                res.Negative = new_Negative;
                 return res;
             }
             else
@@ -135,10 +135,10 @@ namespace ExprParser
         public override bool IsSame(IOptExpr oe)
         {
             var same = false;
-            var ieoe = oe as OptOPlusExpr;
+            var other = oe as OptOPlusExpr;
             // Terms are compared in order, so a+b and b+a are not the same node.
-            if (ieoe != null && ieoe.Positive.Count == Positive.Count && ieoe.Negative.Count == Negative.Count)
-                same = ieoe.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2)) && ieoe.Negative.ZipTuple(Negative).All(a => a.Item1.IsSame(a.Item2));
+            if (other != null && other.Positive.Count == Positive.Count && other.Negative.Count == Negative.Count)
+                same = other.Positive.ZipTuple(Positive).All(a => a.Item1.IsSame(a.Item2)) && other.Negative.ZipTuple(Negative).All(a => a.Item1.IsSame(a.Item2));
             return same;
         }
 

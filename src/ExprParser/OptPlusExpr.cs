@@ -52,13 +52,13 @@ namespace ExprParser
             var applier = new TransformApplier();
             applier.Transformer = holder;
             applier.need_copy = false;
-            var plexs = Positive.ConvertAll(applier.ApplyNumTransform);
-            var mnexs = Negative.ConvertAll(applier.ApplyNumTransformCopy);
+            var new_Positive = Positive.ConvertAll(applier.ApplyNumTransform);
+            var new_Negative = Negative.ConvertAll(applier.ApplyNumTransformCopy);
             if (applier.need_copy)
             {
                 var Result = new OptNNPlusExpr();
-                Result.Positive = plexs;
-                Result.Negative = mnexs;
+                Result.Positive = new_Positive;
+                Result.Negative = new_Negative;
                 return Result;
             } else
             {
@@ -242,16 +242,16 @@ namespace ExprParser
             // reads it.
             foreach (var a in Positive)
             {
-                foreach (var a2 in a.GetCalc())
+                foreach (var c in a.GetCalc())
                 {
-                    yield return a2;
+                    yield return c;
                 }
             }
             foreach (var a in Negative)
             {
-                foreach (var a2 in a.GetCalc())
+                foreach (var c in a.GetCalc())
                 {
-                    yield return a2;
+                    yield return c;
                 }
             }
             yield return () => {Calc();};
@@ -361,7 +361,7 @@ namespace ExprParser
     }
     public class StringVarTypeCollector {
         
-        public HashSet<string> anvn;
+        public HashSet<string> ArgNumericNames;
         
         public HashSet<string> ArgStringNames;
         
@@ -377,13 +377,13 @@ namespace ExprParser
         
         public HashSet<string> LocalStringNames;
         
-        public HashSet<string> lovn;
+        public HashSet<string> LocalObjectNames;
         
         public void InitFields() {
         }
         public StringVarTypeCollector(HashSet<string> _anvn, HashSet<string> _asvn, HashSet<string> _aovn, HashSet<string> _gnvn, HashSet<string> _gsvn, HashSet<string> _govn, HashSet<string> _lnvn, HashSet<string> _lsvn, HashSet<string> _lovn) {
             InitFields();
-            anvn = _anvn;
+            ArgNumericNames = _anvn;
             ArgStringNames = _asvn;
             ArgObjectNames = _aovn;
             GlobalNumericNames = _gnvn;
@@ -391,14 +391,14 @@ namespace ExprParser
             GlobalObjectNames = _govn;
             LocalNumericNames = _lnvn;
             LocalStringNames = _lsvn;
-            lovn = _lovn;
+            LocalObjectNames = _lovn;
         }
         
         public void DeduceVarsTypesOn(IOptExpr opex)
         {
             // Children of a concatenation are checked in a string-only context, with numbers not
             // allowed and strings allowed.
-            opex.DeduseVarsTypes(anvn,ArgStringNames,ArgObjectNames,GlobalNumericNames,GlobalStringNames,GlobalObjectNames,LocalNumericNames,LocalStringNames,lovn,false,true);
+            opex.DeduseVarsTypes(ArgNumericNames,ArgStringNames,ArgObjectNames,GlobalNumericNames,GlobalStringNames,GlobalObjectNames,LocalNumericNames,LocalStringNames,LocalObjectNames,false,true);
         }
         protected internal StringVarTypeCollector() {
             InitFields();
@@ -432,12 +432,12 @@ namespace ExprParser
             var converter = new StringSubExprConverter();
             converter.Mapper = mapper;
             converter.need_copy = false;
-            var plexs = Positive.ConvertAll(converter.ConvertStringSubExpr);
+            var new_Positive = Positive.ConvertAll(converter.ConvertStringSubExpr);
             // The original node is kept unless some child was replaced, checked by reference.
             if (converter.need_copy)
             {
                 var Result = new OptSSPlusExpr();
-                Result.Positive = plexs;
+                Result.Positive = new_Positive;
                 return Result;
             } else
             {
@@ -586,9 +586,9 @@ namespace ExprParser
         {
             foreach (var a in Positive)
             {
-                foreach (var a2 in a.GetCalc())
+                foreach (var c in a.GetCalc())
                 {
-                    yield return a2;
+                    yield return c;
                 }
             }
             yield return () => {Calc();};

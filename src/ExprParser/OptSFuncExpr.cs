@@ -27,9 +27,9 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 		this.name = name;
 		par = new OptExprBase[br.ReadInt32()];
 		// The stored count comes first; zero gives an empty par.
-		foreach (var ff in PABCSystem.PABCSystem.Range(0, par.Length - 1))
+		foreach (var i in PABCSystem.PABCSystem.Range(0, par.Length - 1))
 		{
-			par[ff] = OptExprBase.Load(br, nv, sv, ov);
+			par[i] = OptExprBase.Load(br, nv, sv, ov);
 		}
 	}
 	public abstract Type[] GetTps();
@@ -53,7 +53,7 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 	protected internal override IOptExpr TransformAllSubExprs(Func<IOptExpr, IOptExpr> f)
 	{
 		bool need_copy = false;
-		var ppositive = PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll(par, a =>
+		var new_par = PABCSystem_implementation______.PABCSystem_implementation______.ConvertAll(par, a =>
 		{
 			var res = f(a);
 			if (a != res) need_copy = true;
@@ -62,7 +62,7 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 		);
 		// A new node is built only when some argument changed, so an unchanged tree keeps its
 		// identity.
-		return (need_copy ? Copy(ppositive) : this);
+		return (need_copy ? Copy(new_par) : this);
 	}
 	protected internal IOptExpr OptimizeOperand(IOptExpr a)
 	{
@@ -98,8 +98,8 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 	}
     public override void ClampLists()
     {
-        foreach (var slf in par)
-		    slf.ClampLists();
+        foreach (var a in par)
+		    a.ClampLists();
     }
 	public override void DeduseVarsTypes(HashSet<string> anvn, HashSet<string> asvn, HashSet<string> aovn, HashSet<string> gnvn, HashSet<string> gsvn, HashSet<string> govn, HashSet<string> lnvn, HashSet<string> lsvn, HashSet<string> lovn, bool CB_N, bool CB_S)
 	{
@@ -139,8 +139,8 @@ public abstract class OptSFuncExpr : OptSExprBase, IOptFuncExpr
 		sb.Append("(");
 		if (par.Length > 0)
 			sb.Append(par[0].ToString(nvn, svn, ovn));
-		var ii1 = par.Length - 1;
-		for (int i = 1; i <= ii1; i++)
+		var last = par.Length - 1;
+		for (int i = 1; i <= last; i++)
 		{
 			sb.Append(",");
 			sb.Append(par[i].ToString(nvn, svn, ovn));

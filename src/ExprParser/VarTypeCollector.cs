@@ -12,7 +12,7 @@ namespace ExprParser
     /// </summary>
     public class VarTypeCollector
     {
-        public HashSet<string> anvn;
+        public HashSet<string> AllNumVars;
         public HashSet<string> AllStrVars;
         public HashSet<string> AllObjVars;
         public HashSet<string> GlobalNumVars;
@@ -20,11 +20,11 @@ namespace ExprParser
         public HashSet<string> GlobalObjVars;
         public HashSet<string> LocalNumVars;
         public HashSet<string> LocalStrVars;
-        public HashSet<string> lovn;
+        public HashSet<string> LocalObjVars;
 
         public VarTypeCollector(HashSet<string> _anvn, HashSet<string> _asvn, HashSet<string> _aovn, HashSet<string> _gnvn, HashSet<string> _gsvn, HashSet<string> _govn, HashSet<string> _lnvn, HashSet<string> _lsvn, HashSet<string> _lovn)
         {
-            anvn = _anvn;
+            AllNumVars = _anvn;
             AllStrVars = _asvn;
             AllObjVars = _aovn;
             GlobalNumVars = _gnvn;
@@ -32,7 +32,7 @@ namespace ExprParser
             GlobalObjVars = _govn;
             LocalNumVars = _lnvn;
             LocalStrVars = _lsvn;
-            lovn = _lovn;
+            LocalObjVars = _lovn;
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace ExprParser
         /// </summary>
         public void CollectVarTypes(IOptExpr a)
         {
-            a.DeduseVarsTypes(anvn, AllStrVars, AllObjVars, GlobalNumVars, GlobalStrVars, GlobalObjVars, LocalNumVars, LocalStrVars, lovn, true, false);
+            a.DeduseVarsTypes(AllNumVars, AllStrVars, AllObjVars, GlobalNumVars, GlobalStrVars, GlobalObjVars, LocalNumVars, LocalStrVars, LocalObjVars, true, false);
         }
 
         protected internal VarTypeCollector()
