@@ -98,13 +98,13 @@ namespace ExprParser
 					}
 					
 					break;
-				case 2:
+				case (byte)EBaseType.BinAriphm:
 					switch (subtype)
 					{
-						case 1:
+						case (byte)BinAriphmType.NbN:
 							result = new OptNNPlusExpr(br, nv, sv, ov);
 							break;
-						case 2:
+						case (byte)BinAriphmType.SnS:
 							result = new OptSSPlusExpr(br, nv, sv, ov);
 							break;
 						// Subtype 3 is not accepted for sums or products.
@@ -116,16 +116,16 @@ namespace ExprParser
 					}
 					
 					break;
-				case 3:
+				case (byte)OptExprLabel.M:
 					switch (subtype)
 					{
 						case 1:
 							result = new OptNNMltExpr(br, nv, sv, ov);
 							break;
-						case 2:
+						case (byte)OptMTypeLabel.SN:
 							result = new OptSNMltExpr(br, nv, sv, ov);
 							break;
-						case 4:
+						case (byte)OptMTypeLabel.O:
 							result = new OptOMltExpr(br, nv, sv, ov);
 							break;
 						default:
@@ -144,7 +144,7 @@ namespace ExprParser
 					}
 					
 					break;
-				case 5:
+				case (byte)OptExprType.NFunc:
 					result = Parser.LoadFunc(br, subtype, nv, sv, ov) as OptExprBase;
 					break;
 				case 6:
