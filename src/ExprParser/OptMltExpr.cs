@@ -61,7 +61,6 @@ namespace ExprParser
 
         public override IOptExpr Optimize()
         {
-            var bw = false;
             var res = TransformAllSubExprs(a => (a).Optimize()) as OptSNMltExpr;
 
             OptSNMltExpr e;
@@ -116,7 +115,7 @@ namespace ExprParser
 
                 // NaN and infinities are rejected before the BigInteger conversion, which cannot
                 // represent them.
-                if (double.IsNaN(count) || bw || double.IsInfinity(count))
+                if (double.IsNaN(count) || double.IsInfinity(count))
                     throw new CannotConvertToIntException(this, count);
 
                 // Adding 0.5 before the truncating BigInteger conversion rounds to the nearest
@@ -174,11 +173,10 @@ namespace ExprParser
 
         public override bool IsSame(IOptExpr oe)
         {
-            var d = true;
             if (!(oe is OptSNMltExpr b))
                 return false;
             else
-                return (b.Base).IsSame(Base) && d && (b.Positive).IsSame(Positive);
+                return (b.Base).IsSame(Base) && (b.Positive).IsSame(Positive);
         }
 
         /// <summary>
@@ -192,7 +190,6 @@ namespace ExprParser
             {
                 #region Locals
 
-                bool bw = false;
                 string l;
                 double k;
                 double j;
@@ -212,7 +209,7 @@ namespace ExprParser
                     l = Base.res;
                     k = Positive.res;
 
-                    if (double.IsNaN(k) || bw || double.IsInfinity(k))
+                    if (double.IsNaN(k) || double.IsInfinity(k))
                         throw new CannotConvertToIntException(this, k);
 
                     j = k + 0.5;
@@ -273,11 +270,10 @@ namespace ExprParser
 
         internal void Calc()
         {
-            var bw = false;
             var l = Base.res;
             var k = Positive.res;
 
-            if (double.IsNaN(k) || bw || double.IsInfinity(k))
+            if (double.IsNaN(k) || double.IsInfinity(k))
                 throw new CannotConvertToIntException(this, k);
 
             var j = k + 0.5;
@@ -594,7 +590,6 @@ namespace ExprParser
 
         public override bool IsSame(IOptExpr oe)
         {
-            var d = true;
             if (!(oe is OptOMltExpr b))
                 return false;
             else
@@ -605,7 +600,7 @@ namespace ExprParser
                     return false;
                 if (!(b.Negative.Count == Negative.Count))
                     return false;
-                return PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(b.Positive, Positive).All(IsPositivePairSame) && d && PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(b.Negative, Negative).All(IsNegativePairSame);
+                return PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(b.Positive, Positive).All(IsPositivePairSame) && PABCSystem_implementation______.PABCSystem_implementation______.ZipTuple(b.Negative, Negative).All(IsNegativePairSame);
             }
         }
 
@@ -614,7 +609,6 @@ namespace ExprParser
             {
                 #region Locals
 
-                bool bw = false;
                 bool is_str = false;
                 bool is_empty = false;
                 string str = null;
@@ -684,7 +678,7 @@ namespace ExprParser
                         count /= OptExprBase.ObjToNumUnsafe(o);
                     }
 
-                    if (double.IsNaN(count) || bw || double.IsInfinity(count))
+                    if (double.IsNaN(count) || double.IsInfinity(count))
                         throw new CannotConvertToIntException(this, count);
 
                     cnt = new System.Numerics.BigInteger(count + 0.5);
@@ -771,7 +765,6 @@ namespace ExprParser
         /// </summary>
         internal void Calc()
         {
-            var bw = false;
 
             if (Positive.Concat(Negative).Any(a => a.GetRes() is string))
             {
@@ -811,7 +804,7 @@ namespace ExprParser
                     l /= OptExprBase.ObjToNumUnsafe(o);
                 }
 
-                if (double.IsNaN(l) || bw || double.IsInfinity(l))
+                if (double.IsNaN(l) || double.IsInfinity(l))
                     throw new CannotConvertToIntException(this, l);
 
                 var cnt = new System.Numerics.BigInteger(l + 0.5);

@@ -139,13 +139,12 @@ public abstract class OptNFuncExpr : OptNExprBase, IOptFuncExpr
 	}
 	protected internal void CheckParamsBase()
 	{
-		var b = true;
 		var tps = GetTps();
 		if (par.Length != tps.Length) throw new InvalidFuncParamCountException(this, this.name, tps.Length, par.Length);
 			foreach (var ii in PABCSystem.PABCSystem.Range(0, tps.Length - 1))
 			{
 				// An argument typed object passes against any parameter type.
-				if (par[ii].GetResType() != tps[ii] && (b && par[ii].GetResType() != typeof(object))) throw new InvalidFuncParamTypesException(this, this.name, ii, tps[ii], par[ii].GetResType());
+				if (par[ii].GetResType() != tps[ii] && par[ii].GetResType() != typeof(object)) throw new InvalidFuncParamTypesException(this, this.name, ii, tps[ii], par[ii].GetResType());
 			}
 	}
 }

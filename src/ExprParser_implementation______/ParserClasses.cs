@@ -585,18 +585,16 @@ namespace ExprParser_implementation______
         public void Calc()
         {
 
-            var n = false;
-
             var cp1 = ExprParser.OptExprBase.ObjToNum(par[1].GetRes());
             var cp2 = ExprParser.OptExprBase.ObjToNum(par[2].GetRes());
 
             // NaN and infinity have no integer value, so they are rejected before the BigInteger
             // conversion.
-            if (Double.IsNaN(cp1) || n || Double.IsInfinity(cp1))
+            if (Double.IsNaN(cp1) || Double.IsInfinity(cp1))
                 throw new CannotConvertToIntException(this, cp1);
 
 
-            if (Double.IsNaN(cp2) || n || Double.IsInfinity(cp2))
+            if (Double.IsNaN(cp2) || Double.IsInfinity(cp2))
                 throw new CannotConvertToIntException(this, cp2);
 
             // Rounds half up by adding 0.5 before the BigInteger constructor truncates toward
@@ -617,12 +615,12 @@ namespace ExprParser_implementation______
             // bad index is reported before any work on the text.
             res = ExprParser.OptExprBase.ObjToStr(par[0].GetRes());
 
-            if ((cut1 < 0 || n || cut2 < 0))
+            if ((cut1 < 0 || cut2 < 0))
                 throw new CutOutOfRangeException(this, res, cut1, cut2);
 
             // Both bounds are inclusive indices, so each must be below the length. For "hello",
             // 0..4 is valid and 5 is rejected.
-            if ((cut1 >= res.Length || n || cut2 >= res.Length))
+            if ((cut1 >= res.Length || cut2 >= res.Length))
                 throw new CutOutOfRangeException(this, res, cut1, cut2);
 
             // The range checks above guarantee both values lie in [0, Length), so these casts to
